@@ -5,3 +5,4 @@ cd "$(dirname "$0")/.."
 export MONO_IOMAP=all
 dotnet build CLAudio.sln -c Release -v q -nologo
 dotnet test tests/Net10.Tests/Net10.Tests.csproj -c Release --no-build -v q --nologo
+mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Net48.Tests/bin/Release/net48/Net48.Tests.dll

@@ -30,7 +30,7 @@ namespace MitaRix.Util
 Examples:
 
     /delete-driver /file:oem38.inf /uninstall /force (deletes the oem38.inf driver)
-    /d /p:intel /classname:extension (deletes all extension drivers from intel)
+    /d /provider:intel /classname:extension (deletes all extension drivers from intel)
     /d /file:brinovel-hda.inf /version:1.0.2.8 (deletes a specific version Brinovel driver)";
             }
         }

@@ -23,10 +23,10 @@ namespace MitaRix.Util
 
     Searches for drivers matching the provider parameters. 
 
-    /search /f:cshda.inf /p:brinovel
-    /s /p:intel
+    /search /file:cshda.inf /provider:brinovel
+    /s /provider:intel
     /s /classname:system
-    /s /f:cshda.inf /v:1.2.0";
+    /s /file:cshda.inf /version:1.2.0";
             }
         }
 
