@@ -66,7 +66,8 @@ public static class FeatureToggles
         StartupHibernationSecs,
         CustomBehaviorsPath,
         CopilotSkipStopStreaming,
-        SensoryWakewordPrefix
+        SensoryWakewordPrefix,
+        WaitInValidation
     }
 
     private static Dictionary<Feature, string> EnabledFeatures { get; } = [];

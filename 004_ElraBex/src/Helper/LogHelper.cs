@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace ElraBex.Helper;
 

@@ -11,7 +11,7 @@ public static class MathHelper
     /// Strict comparison: with 2 digits, 1.004 and 1.013 differ by 0.009 and count as equivalent. A
     /// gap of exactly 0.01 does not.
     /// </summary>
-    public static bool AreEquivalent(double valueA, double valueB, int digitsOfPrecision)
+    public static bool AreEquivalent(this double valueA, double valueB, int digitsOfPrecision)
     {
         double precision = 1.0 / Math.Pow(10, digitsOfPrecision);
         return Math.Abs(valueA - valueB) < precision;

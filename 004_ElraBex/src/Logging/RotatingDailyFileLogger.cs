@@ -1,5 +1,8 @@
+using System.IO;
 using System.Linq;
+using ElraBex.Helper;
 using Karambolo.Extensions.Logging.File;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -27,6 +30,28 @@ public class RotatingFileLoggerProvider : FileLoggerProvider
     protected override IFileLoggerProcessor CreateProcessor(IFileLoggerSettings settings)
     {
         return new RotatingFileLoggerProcessor(Context);
+    }
+
+    private const int DEFAULT_MAX_FILES = 7;
+
+    /// <summary>
+    /// Adds the daily rotating log file, &lt;AssemblyName&gt;-&lt;yyyyMMdd&gt;.log under the Logs folder of the
+    /// local app data path, keeping the last seven. The "Logging:RotatingFile" configuration section
+    /// (RootPath, MaxFiles, Files) overrides these defaults.
+    /// </summary>
+    public static void AddLoggingToHost(ILoggingBuilder builder, HostBuilderContext hostContext, LogLevel defaultLogLevel)
+    {
+        builder.SetMinimumLevel(defaultLogLevel);
+        builder.AddFile<RotatingFileLoggerProvider, RotatingFileLoggerOptions>(configure: options =>
+        {
+            options.RootPath ??= Path.Combine(LocalSettingsService.GetLocalAppDataPath(), "Logs");
+            options.MaxFiles ??= DEFAULT_MAX_FILES;
+            options.Files ??= [new RotatingLogFileOptions { Path = LogHelper.AssemblyName + "-<date>.log" }];
+            foreach (var file in options.Files)
+            {
+                file.MinLevel ??= defaultLogLevel;
+            }
+        });
     }
 }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using ElraBex.Enums;
 
 namespace ElraBex.Models
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ElraBex.Enums;
 using ElraBex.Events;
 using ElraBex.Helper;
 using ElraBex.Interfaces;

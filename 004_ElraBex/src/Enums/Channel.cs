@@ -1,0 +1,7 @@
+namespace ElraBex.Enums;
+
+public enum Channel
+{
+    Left,
+    Right
+}
