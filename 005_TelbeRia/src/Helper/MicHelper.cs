@@ -30,20 +30,22 @@ public static class MicHelper
 
             var micBoostName = GetMicrophoneBoostName();
             ICLMMDevice? deviceHolder = null;
-            // Walks downstream devices in the topology, checking each device's subunits for a part
-            // named like the boost control; deviceHolder carries state between steps.
+            // Walks downstream devices in the topology, checking the parts feeding each connector for
+            // one named like the boost control; deviceHolder carries state between steps.
             var device = CLMMDevice.GetDownstreamDevice(enumerator, micDevice, ref deviceHolder);
             while (device != null)
             {
-                var subunitCount = device.DeviceTopology.SubunitCount;
-                for (uint j = 0; j < subunitCount; j++)
+                var connectorCount = device.DeviceTopology.ConnectorCount;
+                for (uint j = 0; j < connectorCount; j++)
                 {
-                    var part = device.DeviceTopology.GetSubunit(j).GetPart();
-                    LogHelper.Logger.LogInformation("Part name {J}: {Name}", j, part.Name);
-                    // With a null boost name this matches only parts whose name is also null.
-                    if (Equals(part.Name, micBoostName))
+                    for (var part = device.DeviceTopology.GetConnector(j).Part.PartsIncoming?[0]; part != null; part = part.PartsIncoming?[0])
                     {
-                        return part.AudioVolumeLevel;
+                        LogHelper.Logger.LogInformation("Part name {J}: {Name}", j, part.Name);
+                        // With a null boost name this matches only parts whose name is also null.
+                        if (Equals(part.Name, micBoostName))
+                        {
+                            return part.AudioVolumeLevel;
+                        }
                     }
                 }
                 device = CLMMDevice.GetDownstreamDevice(enumerator, device, ref deviceHolder);

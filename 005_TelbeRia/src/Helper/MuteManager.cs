@@ -31,7 +31,7 @@ public class MuteManager(ICLMMDeviceEnumerator deviceEnumerator)
     
     public void MuteSessions(eAudioJackType oldJack, eAudioJackType newJack)
     {
-        if (!FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.MuteOnJackRetask))
+        if (!FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.EnableMuteUnmute))
         {
             return;
         }
@@ -82,7 +82,7 @@ public class MuteManager(ICLMMDeviceEnumerator deviceEnumerator)
 
     public void UnmuteSessions(eAudioJackType oldJack, eAudioJackType newJack)
     {
-        if (!FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.MuteOnJackRetask))
+        if (!FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.EnableMuteUnmute))
         {
             return;
         }

@@ -166,7 +166,7 @@ public sealed class SetupApiHelper : IDisposable
     
     /// <summary>
     /// Returns null if the call fails, including when the value doesn't fit in 1024 bytes.
-    /// requiredSize counts bytes, so the trailing UTF-16 null stays in the string.
+    /// requiredSize counts bytes including the UTF-16 terminator, which is trimmed so values compare equal.
     /// </summary>
     private static string? GetDeviceStringProperty(SafeHDEVINFO devInfo, SP_DEVINFO_DATA devInfoData, DEVPROPKEY devPropertyKey)
     {
@@ -180,10 +180,10 @@ public sealed class SetupApiHelper : IDisposable
         // Get the property value
         string? deviceProp = null;
         DEVPROPTYPE pnType = new DEVPROPTYPE();
-        if (SetupDiGetDeviceProperty(devInfo, ref devInfoData, ref devPropertyKey, ref pnType, bufferPtr, (uint)buffer.Length, ref requiredSize, 0))
+        if (SetupDiGetDeviceProperty(devInfo, ref devInfoData, ref devPropertyKey, out pnType, bufferPtr, (uint)buffer.Length, out requiredSize, 0))
         {
 
-            deviceProp = Encoding.Unicode.GetString(buffer, 0, (int)requiredSize);
+            deviceProp = Encoding.Unicode.GetString(buffer, 0, (int)requiredSize).TrimEnd('\0');
         }
         
         bufferHandle.Free();
@@ -192,7 +192,6 @@ public sealed class SetupApiHelper : IDisposable
 
     public void Dispose()
     {
-        SetupDiDestroyDeviceInfoList(_devInfo);
         _devInfo.Dispose();
     }
 }

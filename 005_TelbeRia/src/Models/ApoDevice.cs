@@ -1,3 +1,4 @@
+using ElraBex.Helper;
 using TelbeRia.Helper;
 using TelbeRia.Interfaces;
 
@@ -14,8 +15,8 @@ public class ApoDevice : DeviceBase
 
     #endregion
 
-    public ApoDevice(ICLMMDevice device, AudioDeviceNotificationClient notificationClient) : base(device,
-        notificationClient)
+    public ApoDevice(ICLMMDevice device, AudioDeviceNotificationClient notificationClient, ICLMMDeviceEnumerator enumerator,
+        SingleThreadExecutor? executor = null) : base(device, notificationClient, enumerator, executor)
     {
     }
 }

@@ -117,6 +117,15 @@ public class DeviceApos
     }
 
     private bool HasBrinovelApo { get; }
+
+    /// <summary>
+    /// True when the device carries a Brinovel APO and its effects are not disabled.
+    /// </summary>
+    public static bool IsBrinovelApoEnabled(IDevice device)
+    {
+        var deviceApos = new DeviceApos(device);
+        return deviceApos.HasBrinovelApo && !deviceApos.IsFxDisabled;
+    }
     private List<string> AltApoNameRegKeyPaths { get; } = new();
 
     private readonly IDataStore _dataStore = HostHelper.AppHost.Services.GetRequiredService<IDataStore>();
@@ -235,7 +244,7 @@ public class DeviceApos
     private List<string> UpdateAvailableApos(string apoValueName, List<string> enabledApos)
     {
         var appDataPath = $"{HKLM_CLAPOD_APOS_REG_KEY}\\{DeviceHelper.GuidFromId(ApoDevice.Id)}";
-        using var deviceKey = _dataStore.CreateKey(appDataPath);
+        using var deviceKey = _dataStore.CreateKey(appDataPath, true);
         
         // The app's record keeps every APO ever seen for this slot, so one the user turned off
         // stays listed and can be turned back on. Example: stored {A,B} and enabled {B,C} give

@@ -37,7 +37,7 @@ public sealed class DeviceAudioSessions : IDisposable, IManageAudioSessions
     private readonly ConcurrentDictionary<string, ICLAudioSession> _sessionIdToSessionMap = new();
     private readonly object _sessionIteratingLock = new();
     private readonly object _refreshingAudioSessionManagerLock = new();
-    private bool ExePidMapInvalidated { get; set; }
+    private bool ExePidMapInvalidated { get; set; } = true;
     public double MasterPeakLevel => _mmDevice.MasterPeakLevel;
     private string FriendlyName => _friendlyName ??= _mmDevice.FriendlyName;
 

@@ -1,0 +1,6 @@
+namespace TelbeRia.Events;
+
+public class DeviceIdEventArgs(string deviceId) : EventArgs
+{
+    public string DeviceId { get; } = deviceId;
+}

@@ -1,0 +1,6 @@
+namespace TelbeRia.Interfaces;
+
+public interface IGetAudioClient
+{
+    ICLAudioClient GetAudioClient();
+}

@@ -1,0 +1,10 @@
+namespace TelbeRia.Models;
+
+public enum FxType
+{
+    Lfx,
+    Gfx,
+    Sfx,
+    Mfx,
+    Efx
+}
