@@ -584,6 +584,7 @@ namespace PrivaLor
                                             // If the module lost both serial number and IMEI, the
                                             // values saved in the registry are written back and
                                             // the image switch is run again before anything else.
+                                            GetCurrentSnImei();
                                             if (string.IsNullOrEmpty(snInModule) && string.IsNullOrEmpty(imeiInModule))
                                             {
                                                 var sn = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "ModuleSN");

@@ -11,16 +11,12 @@ using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Management;
 using static MbnApi.MBIM_ACTIVATION_STATE;
-using static MbnInterop;
 using System.Runtime.ExceptionServices;
 using static PrivaLor.Utility.QMI;
-using PrivaLor.Parser;
 
 using Microsoft.Win32;
 
 using PrivaLor.Utility;
-
-using static PrivaLor.MbnConstants;
 
 namespace PrivaLor
 {
@@ -216,7 +212,7 @@ namespace PrivaLor
                                     }
                                     else
                                     {
-                                        registryWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\\CurrentControlSet\\Control\\Pelnolin\\ZalriNex");
+                                        registryWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Pelnolin\ZalriNex");
                                         registryWatcher.RegistryKeyChangeEvent += OnRegistryKeyEventChanged;
                                         registryWatcher.Start();
                                     }
@@ -262,7 +258,7 @@ namespace PrivaLor
                         // string in RmNet mode, and the casts below depend on that.
                         moduleMode = GetModuleMode(out o, null);
                       
-                        if (moduleMode == ModuleMode.Undefined)
+                        if (moduleMode == ModuleMode.Unknown)
                         {
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Got no m_MbnInterface.");
                             Console.WriteLine("Got no m_MbnInterface.");

@@ -49,10 +49,10 @@ namespace PrivaLor
                 {
                     fwupdateWatcher = new RegistryWatcher(Microsoft.Win32.Registry.LocalMachine,
                                                           "SYSTEM\\" +
-                                                          "\\CurrentControlSet\\" +
-                                                          "\\Control\\" +
-                                                          "\\Pelnolin\\" +
-                                                          "\\ZalriNex");
+                                                          "CurrentControlSet\\" +
+                                                          "Control\\" +
+                                                          "Pelnolin\\" +
+                                                          "ZalriNex");
                     fwupdateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForFwUpdate;
                     fwupdateWatcher.Start();
                 }
@@ -75,11 +75,11 @@ namespace PrivaLor
                     {
                         imgstateWatcher = new RegistryWatcher(Microsoft.Win32.Registry.LocalMachine,
                                                           "SOFTWARE\\" +
-                                                          "\\Microsoft\\" +
-                                                          "\\Windows\\" +
-                                                          "\\CurrentVersion\\" +
-                                                          "\\Setup\\" +
-                                                          "\\State");
+                                                          "Microsoft\\" +
+                                                          "Windows\\" +
+                                                          "CurrentVersion\\" +
+                                                          "Setup\\" +
+                                                          "State");
                         imgstateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForImageState;
                         imgstateWatcher.Start();
                     }
@@ -182,20 +182,17 @@ namespace PrivaLor
 
                     if (m_MbnInterfaceManager == null)
                     {
-                        m_MbnInterfaceManager = (MbnApi.MbnInterfaceManager)Activator.CreateInstance(
-                            Marshal.GetTypeFromCLSID(new Guid("BDFEE05B-4418-11DD-90ED-001C257CCFF1")));
+                        m_MbnInterfaceManager = new MbnApi.MbnInterfaceManager();
                     }
 
                     if (m_MbnDeviceServicesManager == null)
                     {
-                        m_MbnDeviceServicesManager = (MbnApi.MbnDeviceServicesManager)Activator.CreateInstance(
-                            Marshal.GetTypeFromCLSID(new Guid("2269DAA3-2A9F-4165-A501-CE00A6F7A75B")));
+                        m_MbnDeviceServicesManager = new MbnApi.MbnDeviceServicesManager();
                     }
 
                     if (m_MbnConnectionManager == null)
                     {
-                        m_MbnConnectionManager = (MbnApi.MbnConnectionManager)Activator.CreateInstance(
-                            Marshal.GetTypeFromCLSID(new Guid("BDFEE05C-4418-11DD-90ED-001C257CCFF1")));
+                        m_MbnConnectionManager = new MbnApi.MbnConnectionManager();
                     }
                     
                     RegisterForNotifications();
@@ -279,7 +276,7 @@ namespace PrivaLor
                     // Get module mode
                     object oInterface;
                     moduleMode = GetModuleMode(out oInterface);
-                    if (moduleMode == ModuleMode.Error)
+                    if (moduleMode == ModuleMode.Unknown)
                     {
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Got no m_MbnInterface.");
                         System.Console.WriteLine($"Got no m_MbnInterface.");

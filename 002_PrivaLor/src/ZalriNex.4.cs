@@ -383,7 +383,8 @@ namespace PrivaLor
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ParseExceptionCode(err));
             }
 
-            radioStateWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\\CurrentControlSet\\Control\\RadioManagement\\SystemRadioState");
+            radioStateWatcher?.Dispose();
+            radioStateWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\RadioManagement\SystemRadioState");
             radioStateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForRadioState;
             radioStateWatcher.Start();
         }

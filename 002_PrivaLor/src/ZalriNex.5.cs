@@ -121,6 +121,7 @@ namespace PrivaLor
             ReadRegistryKey();
             GetCurrentSku();
             GetCurrentOem();
+            GetCurrentSnImei();
 
             if (fwUpdate.CompareTo(FACTORY) == 0)
             {

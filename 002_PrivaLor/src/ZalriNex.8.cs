@@ -462,13 +462,13 @@ namespace PrivaLor
             try
             {
                 // Uses the native registry view, so a 32-bit build on 64-bit Windows still reads
-                // the 64-bit hive. The base key and subkeys opened here are not disposed.
+                // the 64-bit hive. The base key opened here is not disposed.
                 RegistryKey localMachine = RegistryKey.OpenBaseKey(hKey, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                 foreach (string keyPath in keyPaths)
                 {
                     // A null path or name becomes the empty string; an empty name refers to the
                     // key's default value.
-                    var key = localMachine.OpenSubKey(keyPath ?? "");
+                    using (var key = localMachine.OpenSubKey(keyPath ?? ""))
                     if (key != null)
                     {
                         return key.GetValue(name ?? "");
@@ -496,7 +496,7 @@ namespace PrivaLor
                 RegistryKey localMachine = RegistryKey.OpenBaseKey(hKey, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                 foreach (string keyPath in keyPaths)
                 {
-                    var key = localMachine.OpenSubKey(keyPath ?? "", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    using (var key = localMachine.OpenSubKey(keyPath ?? "", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl))
                     if (key != null)
                     {
                         key.SetValue(name ?? "", value, kind);
@@ -525,7 +525,7 @@ namespace PrivaLor
                 RegistryKey localMachine = RegistryKey.OpenBaseKey(hKey, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
                 foreach (string keyPath in keyPaths)
                 {
-                    var key = localMachine.OpenSubKey(keyPath ?? "", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    using (var key = localMachine.OpenSubKey(keyPath ?? "", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl))
                     if (key != null)
                     {
                         key.DeleteValue(name ?? "");

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
-using wmiFunctions;
 using System.Management;
 
 namespace PrivaLor
@@ -60,6 +59,10 @@ namespace PrivaLor
             //---PRISM_RallaNex_FIRST_INSERT_TO_RESET_SWITCH_MODE_TO_USB_110352_20211216 #E
             getOnArrival = true;
             getOnRemoval = false;
+            // The module is back after the flash or reset this service made: the check after
+            // flashing (ProcessOnReadyStateChange) takes over from here.
+            if (switchState == SwitchState.Rebooting || switchState == SwitchState.DownloadDone || switchState == SwitchState.Completed)
+                switchState = SwitchState.Uninstalled;
         }
 
         private void ProcessOnInterfaceRemoval(MbnApi.IMbnInterface oldInterface)

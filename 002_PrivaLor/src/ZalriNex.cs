@@ -107,17 +107,17 @@ namespace PrivaLor
                     // The MBN managers are created only once and reused on later calls.
                     if (m_MbnInterfaceManager == null)
                     {
-                        m_MbnInterfaceManager = (IMbnInterfaceManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BDFEE05B-4418-11DD-90ED-001C257CCFF1")));
+                        m_MbnInterfaceManager = new MbnApi.MbnInterfaceManager();
                     }
 
                     if (m_MbnDeviceServicesManager == null)
                     {
-                        m_MbnDeviceServicesManager = (IMbnDeviceServicesManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("2269DAA3-2A9F-4165-A501-CE00A6F7A75B")));
+                        m_MbnDeviceServicesManager = new MbnApi.MbnDeviceServicesManager();
                     }
 
                     if (m_MbnConnectionManager == null)
                     {
-                        m_MbnConnectionManager = (IMbnConnectionManager)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("BDFEE05C-4418-11DD-90ED-001C257CCFF1")));
+                        m_MbnConnectionManager = new MbnApi.MbnConnectionManager();
                     }
                     // Notifications are registered only after all three managers exist.
                     RegisterForNotifications();
@@ -156,7 +156,7 @@ namespace PrivaLor
                     // interfaceOrId is cast to IMbnInterface in the MBIM branches and used as a
                     // string in the RmNet branch.
                     moduleMode = GetModuleMode(out interfaceOrId, null);
-                    if (moduleMode == ModuleMode.None)
+                    if (moduleMode == ModuleMode.Unknown)
                     {
                         Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] Got no m_MbnInterface.");
                         Console.WriteLine("Got no m_MbnInterface.");

@@ -17,7 +17,7 @@ namespace PrivaLor.Utility
         /// An AutoResetEvent keeps one Set until a WaitOne consumes it, so a reply arriving before
         /// the wait is not lost.
         /// </summary>
-        public static AutoResetEvent waitHandle;
+        public static AutoResetEvent waitHandle = new AutoResetEvent(false);
         public static int loaderOffset = 0;
         public static int loaderLength = 0;
         public static bool loaderTransferStart = false;
