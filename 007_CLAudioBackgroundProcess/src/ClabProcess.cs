@@ -16,7 +16,7 @@ namespace CLAudioBackgroundProcess
         /// Read once when the type is first used, so the startup delay cannot change while the
         /// process runs.
         /// </summary>
-        private static int STARTUP_HIBERNATION_TIME_SECS = FeatureToggles.GetValueInt(FeatureToggles.Feature.AppConstant, 0, false);
+        private static int STARTUP_HIBERNATION_TIME_SECS = FeatureToggles.GetValueInt(FeatureToggles.Feature.StartupHibernationSecs, 0, false);
 
         public ClabProcess()
         {

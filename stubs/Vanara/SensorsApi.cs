@@ -2,7 +2,8 @@
 // event sink), which NuGet does not serve here. A sensor exists when $STANDIN_HOME/sensors/<sensor id>.json
 // exists, e.g. sensors/020b0000-0000-0000-0000-000000000000.json for the hinge sensor:
 // {"CustomValue1": 120, "CustomValue2": 90} (hinge and screen angle). Each change of the file is
-// reported to the event sink as a data report, polled at the report interval set on the sensor.
+// reported to the event sink as a data report (the current reading first, once a sink is set),
+// polled at the report interval set on the sensor.
 using System.Text.Json;
 using Vanara.StandIn;
 using static Vanara.PInvoke.Ole32;
@@ -85,7 +86,7 @@ public static class SensorsApi
                 {
                     pEvents.OnDataUpdated(this, new DataReport(json));
                 }
-            });
+            }, reportInitial: true);
         }
 
         public HRESULT SetProperties(IPortableDeviceValues pProperties, out IPortableDeviceValues ppResults)

@@ -18,11 +18,12 @@ internal static class StandInPoll
 
     /// <summary>
     /// Calls onChange with the new text each time the file's content differs from the last read;
-    /// the first read is only remembered. Dispose the timer to stop watching.
+    /// the first read is only remembered, or reported too when reportInitial. Dispose the timer to
+    /// stop watching.
     /// </summary>
-    public static Timer Watch(string path, Func<int> intervalMs, Action<string?> onChange)
+    public static Timer Watch(string path, Func<int> intervalMs, Action<string?> onChange, bool reportInitial = false)
     {
-        var last = ReadText(path);
+        var last = reportInitial ? null : ReadText(path);
         Timer? timer = null;
         timer = new Timer(_ =>
         {

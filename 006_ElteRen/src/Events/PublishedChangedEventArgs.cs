@@ -1,5 +1,4 @@
 using ElteRen.Models.UseCaseModels;
-using ElraBex.Enum;
 using ElraBex.Events;
 using ElraBex.Models;
 using NAudio.CoreAudioApi.Interfaces;

@@ -51,7 +51,7 @@ public class ConditionPublisherHelper
     {
         // When the feature toggle is on, this instance is always master, bypassing the active-user
         // check.
-        if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.AlwaysMasterTelvevex))
+        if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.IgnoreUserSession))
         {
             CachedIsMasterTelvevex = true;
             return true;

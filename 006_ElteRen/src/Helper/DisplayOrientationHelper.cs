@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using ElteRen.Models;
 using ElraBex.Helper;
+using Microsoft.Extensions.Logging;
 using Vanara.PInvoke;
 using static Vanara.PInvoke.User32;
 namespace ElteRen.Helper;

@@ -20,7 +20,7 @@ public sealed class PowerManagementHelper : IDisposable
 	{
 		_onPowerEventAction = onPowerEventAction;
 		_subscribeParameters.Callback = OnPowerEvent;
-		PowerRegisterSuspendResumeNotification(RegisterSuspendResumeNotificationFlags.DEVICE_NOTIFY_CALLBACK, ref _subscribeParameters, ref _powerHandle);
+		PowerRegisterSuspendResumeNotification(RegisterSuspendResumeNotificationFlags.DEVICE_NOTIFY_CALLBACK, in _subscribeParameters, out _powerHandle);
 	}
 	
 	private Vanara.PInvoke.Win32Error OnPowerEvent(IntPtr context, uint powerEventType, IntPtr setting)
@@ -41,7 +41,6 @@ public sealed class PowerManagementHelper : IDisposable
 
 	public void Dispose()
 	{
-		PowerUnregisterSuspendResumeNotification(_powerHandle);
 		_powerHandle.Dispose();
 	}
 }

@@ -4,6 +4,7 @@ using TelbeRia.Helper;
 using TelbeRia.Models;
 using ElteRen.Models;
 using ElraBex.Helper;
+using Microsoft.Extensions.Logging;
 using ElraBex.Models;
 using NAudio.CoreAudioApi;
 namespace ElteRen.Helper;

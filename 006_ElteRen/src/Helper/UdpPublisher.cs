@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Text;
 using ElraBex.Helper;
+using Microsoft.Extensions.Logging;
 namespace ElteRen.Helper;
 
 public class UdpPublisher

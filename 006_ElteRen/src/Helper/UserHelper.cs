@@ -1,6 +1,7 @@
 using Vanara.PInvoke;
 using static Vanara.PInvoke.WTSApi32;
 using ElraBex.Helper;
+using Microsoft.Extensions.Logging;
 namespace ElteRen.Helper;
 
 public static class UserHelper

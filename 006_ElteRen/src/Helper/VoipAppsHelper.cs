@@ -23,7 +23,7 @@ public static class VoipAppsHelper
 
 	public static bool IsVoipExe(string exePath)
 	{
-		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.complianceModeCoopEnhancements))
+		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.AllAppsAreVoipApps))
 		{
 			return true;
 		}
@@ -34,7 +34,7 @@ public static class VoipAppsHelper
 
 	public static bool IsVoipAppName(string appName)
 	{
-		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.complianceModeCoopEnhancements))
+		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.AllAppsAreVoipApps))
 		{
 			return true;
 		}
@@ -44,7 +44,7 @@ public static class VoipAppsHelper
 	public static string? ExeToAppName(string exeName)
 	{
 		var exe = VoipAppMap.GetValueOrDefault(exeName);
-		if (exe is null && FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.complianceModeCoopEnhancements))
+		if (exe is null && FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.AllAppsAreVoipApps))
 		{
 			//If CoOp is enabled return just the exe name and remove the exe postfix
 			var lastIndex = exeName.LastIndexOf('.');
@@ -64,7 +64,7 @@ public static class VoipAppsHelper
 		}
 
 		//If CoOp is enabled add the exe to the app name
-		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.complianceModeCoopEnhancements) && !appName.Contains(".exe"))
+		if (FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.AllAppsAreVoipApps) && !appName.Contains(".exe"))
 		{
 			return appName + ".exe";
 		}

@@ -57,8 +57,7 @@ public class XuHelper
       dw.WriteBytes(byteArray);
 
       var sendCtrlCmdOp = module.SendCommandAsync(dw.DetachBuffer());
-      // GetResults is called without awaiting the operation, so this relies on the send having
-      // finished by this point.
+      sendCtrlCmdOp.Wait();
       return sendCtrlCmdOp.GetResults();
     }
     catch (Exception e)
@@ -78,7 +77,7 @@ public class XuHelper
     var offset = 0;
     foreach (var array in arrays)
     {
-      Buffer.BlockCopy(array, 0, combined, offset, array.Length);
+      System.Buffer.BlockCopy(array, 0, combined, offset, array.Length);
       offset += array.Length;
     }
 

@@ -16,7 +16,7 @@ namespace ElteRen.Models;
 public sealed class ContortionModel : ContortionModelBase
 {
     /// <summary>
-    /// When false, AngleChanged fires only if the ReportContortionChanges feature toggle is on;
+    /// When false, AngleChanged fires only if the NotifyAngleChanges feature toggle is on;
     /// ContortionChanged is unaffected.
     /// </summary>
     private readonly bool _notifyAngleChanges;
@@ -171,7 +171,7 @@ public sealed class ContortionModel : ContortionModelBase
         // Compared against the sensor-derived contortion, not the reported one, so an override
         // does not hide a real hinge change.
         var contortionChanged = SourceModelContortion != contortion;
-        var sendContortionChangedEvenIfNotNeeded = FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.ReportContortionChanges);
+        var sendContortionChangedEvenIfNotNeeded = FeatureToggles.IsFeatureEnabled(FeatureToggles.Feature.NotifyAngleChanges);
         // AngleChanged fires before ContortionChanged, so listeners get the new angles before the
         // new contortion.
         if (_notifyAngleChanges || sendContortionChangedEvenIfNotNeeded)

@@ -28,7 +28,7 @@ namespace ElteRen.Models
         /// </summary>
         private SourceModelManager()
         {
-            var udpEndpoint = FeatureToggles.GetValue(FeatureToggles.Feature.PublishTelemetryViaUdp);
+            var udpEndpoint = FeatureToggles.GetValue(FeatureToggles.Feature.SubscriberIpAddress);
 
             if (udpEndpoint != null)
             {
@@ -88,7 +88,7 @@ namespace ElteRen.Models
             // One subscriber instance is shared by the orientation and contortion sources so both
             // read the same socket.
             UdpSubscriber subscriber = null;
-            var listenPort = FeatureToggles.GetValue(FeatureToggles.Feature.ListenForUdp);
+            var listenPort = FeatureToggles.GetValue(FeatureToggles.Feature.SourceFromUdpPort);
             if (listenPort != null)
             {
                 // A port value that is not an integer throws here at registration rather than
@@ -105,7 +105,7 @@ namespace ElteRen.Models
 
         private static void AddVoipModel(IServiceCollection services)
         {
-            if (FeatureToggles.GetValue(FeatureToggles.Feature.FakeVoIP) != null)
+            if (FeatureToggles.GetValue(FeatureToggles.Feature.FakeVoipApps) != null)
             {
                 services.AddSingleton<IProvideVoipDetection, Fakes.FakeVoipDetectionModel>();
             }
@@ -133,7 +133,7 @@ namespace ElteRen.Models
             }
             else
             {
-                var publishEndpoint = FeatureToggles.GetValue(FeatureToggles.Feature.PublishTelemetryViaUdp);
+                var publishEndpoint = FeatureToggles.GetValue(FeatureToggles.Feature.SubscriberIpAddress);
 
                 // If telemetry is being published through UDP, always watch angle changes
                 var notifyAngles = !isHeadless || publishEndpoint != null;
@@ -156,8 +156,8 @@ namespace ElteRen.Models
                     return new UdpOrientation(subscriber);
                 });
             }
-            else if (FeatureToggles.GetValue(FeatureToggles.Feature.ForceVertical) != null ||
-                     FeatureToggles.GetValue(FeatureToggles.Feature.TableTop) != null)
+            else if (FeatureToggles.GetValue(FeatureToggles.Feature.FakeOrientation) != null ||
+                     FeatureToggles.GetValue(FeatureToggles.Feature.FakeDisplayOrientation) != null)
             {
                 services.AddSingleton<IProvideOrientation, Fakes.FakeOrientation>();
             }

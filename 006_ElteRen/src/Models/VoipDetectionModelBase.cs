@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ElraBex.Helper;
 using TelbeRia.Helper;
-using ElteRen.Enums;
 using ElteRen.Helper;
 using ElteRen.Interfaces;
 using Microsoft.Extensions.Logging;
@@ -254,7 +253,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
         // Gets every Brinovel playback device and every recording device present now; devices added
         // later come in through AddDeviceToOverriddenAppModels.
-        var model = new VoipAppModel(overrideName, isOverride: true);
+        var model = new VoipAppModel(overrideName, isFake: true);
 
         // Allow all Brinovel output devices ... is there a nicer way to do this?
         foreach (var device in _deviceManager.GetBrinovelPlaybackDevices())

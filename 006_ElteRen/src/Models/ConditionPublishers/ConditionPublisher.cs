@@ -130,7 +130,7 @@ public sealed partial class ConditionPublisher : IDisposable
     /// </summary>
     private void QueuePublishConditionChanges(bool logWhenSkipWriting = true)
     {
-        _writeTuningsExecutor.QueueNamedDebounce(_ => PublishConditionChanges(logWhenSkipWriting), countMS: DEBOUNCE_TIME_MS);
+        _writeTuningsExecutor.QueueNamedDebounce(_ => PublishConditionChanges(logWhenSkipWriting), DelayMilliseconds: DEBOUNCE_TIME_MS);
     }
 
     private void PublishConditionChanges(bool logWhenSkipWriting)
@@ -138,15 +138,15 @@ public sealed partial class ConditionPublisher : IDisposable
         try
         {
             var executeAction = _conditionPublisherHelper.ShouldPublishConditions();
-            if (executeAction == ExecuteAction.Skip)
+            if (executeAction == ExecuteAction.SkipWriting)
             {
                 return;
             }
             
             var immediateConditions = GetCurrentConditions();
-            // A duplicate is skipped only for a plain Execute; other actions always reach
+            // A duplicate is skipped only for a plain Write; other actions always reach
             // publishers.
-            if (executeAction == ExecuteAction.Execute && Equals(immediateConditions, _lastConditions))
+            if (executeAction == ExecuteAction.Write && Equals(immediateConditions, _lastConditions))
             {
                 return;
             }

@@ -1,5 +1,4 @@
 using ElteRen.Helper;
-using ElteRen.Models.Watchers;
 using ElraBex.Helper;
 using ElraBex.Interfaces;
 using static ElraBex.Helper.FeatureToggles;
@@ -21,7 +20,7 @@ public sealed class FakeContortion : ContortionModelBase
     {
         _contortionProperty = new PropertyAccessor<Contortion>(o => SourceModelContortion = o, () => SourceModelContortion);
         SetValueFromRegistry();
-        _contortionWatcher = CreateWatcher(Feature.ContortionData);
+        _contortionWatcher = CreateWatcher(Feature.FakeContortion);
         _contortionWatcher.ValueChanged += OnContortionValueChanged;
     }
 
@@ -34,7 +33,7 @@ public sealed class FakeContortion : ContortionModelBase
     {
         // Angles are randomised only when the toggle actually changed the contortion, so hinge and
         // screen values are not tied to the chosen posture.
-        if (SetPropertyFromFeatureToggle(_contortionProperty, Feature.ContortionData))
+        if (SetPropertyFromFeatureToggle(_contortionProperty, Feature.FakeContortion))
         {
             // Next(361) gives 0 to 360 inclusive.
             HingeAngle = Random.Next(361);

@@ -1,5 +1,4 @@
 using ElteRen.Helper;
-using ElteRen.Models.Watchers;
 using ElraBex.Helper;
 using ElraBex.Interfaces;
 using Windows.Devices.Sensors;
@@ -34,12 +33,12 @@ public sealed class FakeOrientation : OrientationModelBase
         // The initial value is read before the watcher is subscribed, so startup does not depend
         // on a change event.
         SetOrientationFromRegistry();
-        _orientationWatcher = CreateWatcher(Feature.OrientationData);
+        _orientationWatcher = CreateWatcher(Feature.FakeOrientation);
         _orientationWatcher.ValueChanged += OnOrientationValueChanged;
         
         _displayOrientationProperty = new PropertyAccessor<DisplayOrientation>(o => SourceModelDisplayOrientation = o, () => SourceModelDisplayOrientation);
         SetDisplayOrientationFromRegistry();
-        _displayOrientationWatcher = CreateWatcher(Feature.DisplayOrientationData);
+        _displayOrientationWatcher = CreateWatcher(Feature.FakeDisplayOrientation);
         _displayOrientationWatcher.ValueChanged += OnDisplayOrientationValueChanged;
     }
 
@@ -61,7 +60,7 @@ public sealed class FakeOrientation : OrientationModelBase
         }
 
         // The change event is raised only when the toggle actually updated the property.
-        if (SetPropertyFromFeatureToggle(_orientationProperty, Feature.OrientationData))
+        if (SetPropertyFromFeatureToggle(_orientationProperty, Feature.FakeOrientation))
         {
             InvokeOrientationChanged();
         }
@@ -74,7 +73,7 @@ public sealed class FakeOrientation : OrientationModelBase
             return;
         }
 
-        if (SetPropertyFromFeatureToggle(_displayOrientationProperty, Feature.DisplayOrientationData))
+        if (SetPropertyFromFeatureToggle(_displayOrientationProperty, Feature.FakeDisplayOrientation))
         {
             InvokeDisplayOrientationChanged();
         }

@@ -16,7 +16,7 @@ public class FakeVoipDetectionModel : VoipDetectionModelBase
 
     public FakeVoipDetectionModel(DeviceManager<TelvevexDevice> deviceManager) : base(deviceManager)
     {
-        _voipAppsWatcher = CreateWatcher(Feature.VoipAppsDetection);
+        _voipAppsWatcher = CreateWatcher(Feature.FakeVoipApps);
         _voipAppsWatcher.ValueChanged += OnVoipAppsValueChanged;
     }
 

@@ -28,7 +28,7 @@ public class FakeVoipDeviceModel : VoipDetectionDeviceModelBase
     /// </summary>
     private static List<string> GetVoipAppsFromFeatureToggle()
     {
-        string? value = GetValue(Feature.VoipAppsDetection, true);
+        string? value = GetValue(Feature.FakeVoipApps, true);
         if (value == null)
         {
             return [];

@@ -6,12 +6,10 @@ using ElraBex.Helper;
 using TelbeRia.Enums;
 using TelbeRia.Helper;
 using TelbeRia.Models;
-using ElteRen.Enums;
 using IniParser.Model;
 using Microsoft.Extensions.Logging;
 using NAudio.CoreAudioApi;
 using Vanara.PInvoke;
-using Vanara.PInvoke.PowrProf;
 using Windows.Devices.Sensors;
 using EndpointFormFactor = ElraBex.Models.EndpointFormFactor;
 

@@ -148,7 +148,7 @@ public class UseCaseOptions
     /// </summary>
     private static UseCaseOptions? FromSingleIniOrDirectoryOfInis(string path, EndpointFormFactor formFactor, string ssidex)
     {
-        var expandedPath = path.ApplySsidExIfPresent(ssidex);
+        var expandedPath = XuHelper.ApplySsidExIfPresent(path, ssidex);
         // The extension check is case-sensitive, so ".INI" files are not loaded as single files
         // here.
         if (File.Exists(expandedPath) && Path.GetExtension(expandedPath).Equals(INI_EXTENSION))
@@ -208,7 +208,7 @@ public class UseCaseOptions
             }
         }
 
-        var filePath = ((string)ini).ApplySsidExIfPresent(ssidex);
+        var filePath = XuHelper.ApplySsidExIfPresent((string)ini, ssidex);
         var useCaseOptions = UseCaseOptions.FromIni(filePath, formFactor);
         return useCaseOptions;
     }
