@@ -44,8 +44,9 @@ namespace PrivaLor.Utility
         };
 
         /// <summary>
-        /// Runs a tool and returns its output lines, standard output first, then standard error
-        /// (fastboot writes its results there). Empty lines are dropped.
+        /// Runs a tool and returns its output lines (standard output and error, where fastboot
+        /// writes its results; empty lines dropped). A tool still running after five minutes (a
+        /// fastboot left "waiting for any device") is left to the caller, with what it printed so far.
         /// </summary>
         public static List<string> executeCmd(string fileName, string arguments)
         {
@@ -62,19 +63,29 @@ namespace PrivaLor.Utility
                         RedirectStandardError = true,
                         WorkingDirectory = Path.GetDirectoryName(fileName) ?? ""
                     };
-                    process.Start();
-                    var stderr = process.StandardError.ReadToEndAsync();
-                    string stdout = process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
-                    foreach (string text in new string[] { stdout, stderr.Result })
+                    DataReceivedEventHandler received = (sender, e) =>
                     {
-                        foreach (string line in text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                        if (!string.IsNullOrWhiteSpace(e.Data))
                         {
-                            output.Add(line);
+                            lock (output) output.Add(e.Data);
                         }
+                    };
+                    process.OutputDataReceived += received;
+                    process.ErrorDataReceived += received;
+                    process.Start();
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                    if (process.WaitForExit(5 * 60 * 1000))
+                    {
+                        // Waits for the end of the redirected streams as well.
+                        process.WaitForExit();
                     }
                 }
-                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + Path.GetFileName(fileName) + " " + arguments + " => " + string.Join(" | ", output));
+                lock (output)
+                {
+                    Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + Path.GetFileName(fileName) + " " + arguments + " => " + string.Join(" | ", output));
+                    return new List<string>(output);
+                }
             }
             catch (Exception e)
             {

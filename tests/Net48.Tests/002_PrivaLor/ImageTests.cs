@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Microsoft.Win32;
+using PrivaLor;
+using PrivaLor.Utility;
+using Xunit;
+
+namespace Net48.Tests.PrivaLor
+{
+    /// <summary>
+    /// Image switching (JOBS.md 11, 12, 15) through ZalriNex's own handlers: the modem stand-in
+    /// ($STANDIN_HOME/modem/modem.ini) raises arrival and ready state, the service flashes an
+    /// images.zip through adb_tool/fastboot.exe (the stand-in of stubs/fastboot) and writes the
+    /// notifier's markers into %ProgramData%\RallaNex.
+    /// </summary>
+    [Collection("StandIn")]
+    public class ImageTests : IDisposable
+    {
+        const string ServiceKey = @"SYSTEM\CurrentControlSet\Control\Pelnolin\ZalriNex";
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        static readonly string Markers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaNex");
+        static readonly string[] MarkerNames = { "start.txt", "start_downgrade.txt", "downloading.txt", "end.txt", "rebooted.txt", "no_device.txt",
+            "failed.txt", "factory_update_failed.txt", "factory_has_updated.txt", "factory_update_completed.txt", "del_test_profile.txt" };
+
+        readonly string home = Path.Combine(Path.GetTempPath(), "image-" + Guid.NewGuid().ToString("N"));
+        ZalriNex service;
+        Process notifier;
+
+        public ImageTests()
+        {
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "standin-002-tests", "registry"));
+            Environment.SetEnvironmentVariable("STANDIN_HOME", home);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(home, "eventlog"));
+            Registry.LocalMachine.DeleteSubKeyTree(ServiceKey, false);
+            Directory.CreateDirectory(Markers);
+            foreach (string name in MarkerNames.Concat(new[] { "downgrade_agree.txt", "downgrade_disagree.txt", "downgrade_timeout.txt" }))
+                File.Delete(Path.Combine(Markers, name));
+            Modem("present=0");
+        }
+
+        public void Dispose()
+        {
+            if (service != null)
+            {
+                for (int i = 0; i < 600 && (int)Field("switchState") != 0; i++)
+                    Thread.Sleep(100);
+                Call("OnStop");
+                var listener = Field("eventLogListener") as EventLog;
+                if (listener != null)
+                {
+                    try { listener.Dispose(); } catch (ObjectDisposedException) { }
+                    GC.SuppressFinalize(listener);
+                }
+                service.Dispose();
+            }
+            if (notifier != null)
+            {
+                notifier.Kill();
+                notifier.WaitForExit();
+            }
+            Directory.Delete(home, true);
+        }
+
+        void Modem(params string[] lines)
+        {
+            string file = Path.Combine(home, "modem", "modem.ini");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllLines(file + ".tmp", lines);
+            if (File.Exists(file)) File.Delete(file);
+            File.Move(file + ".tmp", file);
+        }
+
+        string ModemFile(string name)
+        {
+            string file = Path.Combine(home, "modem", name);
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        object Call(string method, params object[] args) { return typeof(ZalriNex).GetMethod(method, Any).Invoke(service, args); }
+
+        object Field(string name) { return typeof(ZalriNex).GetField(name, Any).GetValue(service); }
+
+        static void WaitFor(Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 900 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition(), "timed out waiting for " + what);
+        }
+
+        static bool Marker(string name) { return File.Exists(Path.Combine(Markers, name)); }
+
+        /// <summary>A SOP image as ListAllSOPFiles reads it: 1024-byte header, then the parts.</summary>
+        static byte[] Sop(string fw, params string[] carriers)
+        {
+            var header = new List<string> { "SOPHDR 1", "type=SOP" };
+            var parts = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("fw," + fw, "FW " + fw + "\n") };
+            foreach (string c in carriers)
+            {
+                header.Add("carrier=" + c + "," + fw + ",002.010_000");
+                parts.Add(new KeyValuePair<string, string>("pri," + c, "PRI " + c + " " + fw + " 002.010_000\n"));
+            }
+            header.AddRange(parts.Select(p => "part=" + p.Key + "," + p.Value.Length));
+            byte[] bytes = new byte[1024];
+            Encoding.ASCII.GetBytes(string.Join("\n", header) + "\n").CopyTo(bytes, 0);
+            return bytes.Concat(Encoding.ASCII.GetBytes(string.Concat(parts.Select(p => p.Value)))).ToArray();
+        }
+
+        /// <summary>
+        /// The service as it runs on a Torritix host (SSID 0C1A) with images.zip holding firmware
+        /// 00.00.05.10 for ATT and GENERIC; the modem (FCC unlocked) runs `fw` on ATT, found from
+        /// its network 310/410 through the MCC/MNC map. The notifier counts as running while a
+        /// process of its name is there.
+        /// </summary>
+        void Start(string fw)
+        {
+            string images = Path.Combine(home, "images");
+            Directory.CreateDirectory(images);
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(images, "images.zip"), ZipArchiveMode.Create))
+            using (Stream s = zip.CreateEntry("EM7690_00.00.05.10.sop").Open())
+            {
+                byte[] sop = Sop("00.00.05.10", "ATT", "GENERIC");
+                s.Write(sop, 0, sop.Length);
+            }
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServiceKey))
+            {
+                k.SetValue("FWUpdate", "auto");
+                k.SetValue("PowerCycle", 0);
+                k.SetValue("UserModeCount", 0);
+                k.SetValue("IgnoreManufacturerAndSsid", 1);
+                k.SetValue("SSIDForTest", "0C1A");
+                k.SetValue("ImgLocation", images);
+                k.SetValue("Testprofile_Deletion_Done", 2);
+            }
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State"))
+                k.SetValue("ImageState", "IMAGE_STATE_COMPLETE");
+            // ZalriNexNotifier (WPF) cannot run here: a process of its name (a copy of sleep) stands for it.
+            File.Copy("/bin/sleep", Path.Combine(home, "ZalriNexNotifier"));
+            notifier = Process.Start(new ProcessStartInfo(Path.Combine(home, "ZalriNexNotifier"), "600") { UseShellExecute = false });
+
+            service = new ZalriNex();
+            Call("OnStart", new object[] { new string[0] });
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "provider_id=310410", "fw_version=" + fw, "carrier=ATT",
+                "config=ATT_002.009_000", "pref_carrier=ATT", "sku=4131001", "oem_version=30013.900.000", "serial=SN0001", "imei=351234567890123",
+                "bimage=FW 1 GOOD 1 0 0 0 " + fw + "_000|FW 2 EMPTY 0 0 0 0 -|Active FW image is in slot 1|PRI 3 GOOD 0 0 0 002.009_000 " + fw + "_ATT");
+        }
+
+        /// JOBS.md 11: an older firmware is flashed through fastboot, the modem comes back and is
+        /// checked; its lost serial number and IMEI are written back.
+        [Fact]
+        public void OlderFirmwareIsFlashedAndCheckedAfterTheReboot()
+        {
+            Start("00.00.04.03");
+            WaitFor(() => ModemFile("modem.ini").Contains("mode=fastboot"), "the modem held in fastboot");
+            Assert.True(Marker("start.txt"));
+            // The flash loses serial number and IMEI while the modem is in fastboot.
+            Modem(File.ReadAllLines(Path.Combine(home, "modem", "modem.ini")).Select(l => l.StartsWith("serial=") || l.StartsWith("imei=") ? l.Split('=')[0] + "=" : l).ToArray());
+
+            WaitFor(() => ModemFile("at.log").Contains("at*mimei=\"351234567890123\""), "the check after flashing");
+            string state = ModemFile("modem.ini");
+            Assert.Contains("fw_version=00.00.05.10", state);
+            Assert.Contains("config=ATT_002.010_000", state);
+            Assert.Contains("FW 2 GOOD 2 0 0 0 00.00.05.10_000|FW 3 EMPTY 0 0 0 0 -|Active FW image is in slot 2", state);
+            Assert.Contains("002.010_000 00.00.05.10_ATT|PRI 5 GOOD 0 0 0 002.010_000 00.00.05.10_GENERIC", state);
+            Assert.Equal("EM7690", File.ReadAllText(Path.Combine(Markers, "downloading.txt")).Trim());
+            Assert.True(Marker("end.txt") && Marker("rebooted.txt"));
+            WaitFor(() => ModemFile("modem.ini").Contains("serial=SN0001"), "serial number written back");
+            Assert.Contains("at*bboothold", ModemFile("at.log"));
+        }
+
+        /// JOBS.md 12: a newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
+        [Theory]
+        [InlineData("downgrade_disagree.txt", "fw_version=00.00.06.00")]
+        [InlineData("downgrade_agree.txt", "fw_version=00.00.05.10")]
+        public void DowngradeWaitsForTheAnswer(string answer, string firmwareAfter)
+        {
+            Start("00.00.06.00");
+            WaitFor(() => Marker("start_downgrade.txt"), "the downgrade prompt");
+            Assert.False(Marker("start.txt"));
+            File.Create(Path.Combine(Markers, answer)).Close();
+
+            WaitFor(() => !Marker(answer), "the answer to be taken");
+            Assert.Equal(0, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("DowngradeCount"));
+            WaitFor(() => (int)Field("switchState") == 0 && ModemFile("modem.ini").Contains(firmwareAfter), "the modem firmware");
+            Assert.Equal(answer == "downgrade_agree.txt", ModemFile("at.log").Contains("at*bboothold"));
+        }
+
+        /// JOBS.md 15: each state's marker lands where ZalriNexNotifier watches (security changes
+        /// of *.txt in %ProgramData%\RallaNex) with the given lines.
+        [Fact]
+        public void NotifyToastWritesTheMarkersTheNotifierWatches()
+        {
+            var seen = new List<string>();
+            using (var watcher = new FileSystemWatcher(Markers, "*.txt") { NotifyFilter = NotifyFilters.Security })
+            {
+                watcher.Changed += (s, e) => { lock (seen) seen.Add(e.Name); };
+                watcher.EnableRaisingEvents = true;
+                foreach (Cmd.DownloadState state in Enum.GetValues(typeof(Cmd.DownloadState)))
+                    Cmd.NotifyToast(state, new List<string> { "modem" });
+                WaitFor(() => { lock (seen) return MarkerNames.All(n => seen.Contains(n)); }, "a change event for every marker");
+            }
+            Assert.All(MarkerNames, n => Assert.Equal("modem", File.ReadAllText(Path.Combine(Markers, n)).Trim()));
+        }
+    }
+}
