@@ -1,5 +1,5 @@
-// Stand-in for NAudio 2.2.1's AudioFileReader (the NAudio package, which pulls in the Windows-only
-// NAudio.Wasapi and WinMM): reads WAV files through NAudio.Core's WaveFileReader and SampleChannel and
+// Stand-in for NAudio 2.2.1's AudioFileReader (the NAudio package, which needs NAudio.WinForms, not
+// served here; on Windows TelbeRia compiles this file in): reads WAV files through NAudio.Core's WaveFileReader and SampleChannel and
 // gives 32-bit float samples with a Volume, as the real reader does for WAV.
 using NAudio.Wave.SampleProviders;
 
