@@ -94,7 +94,7 @@ namespace MbnApi
 
         private static void Complete(Action<IMbnDeviceServicesEvents> call)
         {
-            // The module takes a moment to answer; the reply never overtakes the call that asked.
+            // The module takes a moment to answer, on the event thread; the caller is not waited for.
             MbnEvents.deviceServiceEvents.Post(() => Thread.Sleep(20));
             MbnEvents.Raise(MbnEvents.deviceServiceEvents, call);
         }

@@ -42,9 +42,10 @@ static class Fastboot
 
     static void Save()
     {
+        // Replaced in one rename: the service's watcher never finds the file missing.
         File.WriteAllLines(StateFile + ".tmp", lines);
-        if (File.Exists(StateFile)) File.Delete(StateFile);
-        File.Move(StateFile + ".tmp", StateFile);
+        if (File.Exists(StateFile)) File.Replace(StateFile + ".tmp", StateFile, null);
+        else File.Move(StateFile + ".tmp", StateFile);
     }
 
     static int Fail(string message)

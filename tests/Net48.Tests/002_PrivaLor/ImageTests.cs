@@ -74,8 +74,8 @@ namespace Net48.Tests.PrivaLor
             string file = Path.Combine(home, "modem", "modem.ini");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllLines(file + ".tmp", lines);
-            if (File.Exists(file)) File.Delete(file);
-            File.Move(file + ".tmp", file);
+            if (File.Exists(file)) File.Replace(file + ".tmp", file, null);
+            else File.Move(file + ".tmp", file);
         }
 
         string ModemFile(string name)
@@ -173,6 +173,9 @@ namespace Net48.Tests.PrivaLor
             Assert.True(Marker("end.txt") && Marker("rebooted.txt"));
             WaitFor(() => ModemFile("modem.ini").Contains("serial=SN0001"), "serial number written back");
             Assert.Contains("at*bboothold", ModemFile("at.log"));
+            // With both lost, the restore runs the image switch again (at+cgmm first); it ends at None.
+            WaitFor(() => { string log = ModemFile("at.log"); return log.Substring(log.IndexOf("at*mimei=")).Contains("at+cgmm") && (int)Field("switchState") == 0; },
+                "the image switch after the restore");
         }
 
         /// JOBS.md 12: a newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
@@ -189,6 +192,9 @@ namespace Net48.Tests.PrivaLor
             WaitFor(() => !Marker(answer), "the answer to be taken");
             Assert.Equal(0, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("DowngradeCount"));
             WaitFor(() => (int)Field("switchState") == 0 && ModemFile("modem.ini").Contains(firmwareAfter), "the modem firmware");
+            // The check after the flash ends by starting the PC info timer.
+            if (answer == "downgrade_agree.txt")
+                WaitFor(() => ((System.Timers.Timer)Field("pcinfoTimer")).Enabled, "the check after flashing");
             Assert.Equal(answer == "downgrade_agree.txt", ModemFile("at.log").Contains("at*bboothold"));
         }
 

@@ -141,8 +141,8 @@ namespace Net48.Tests.PrivaLor
             Assert.Equal(1, EventLog("RallaNex").Split(new[] { "The module is on roaming." }, StringSplitOptions.None).Length - 1);
 
             Modem("present=0");
-            WaitFor(() => EventLog("Application").Contains("The module is removal."), "removal entry");
-            Assert.Null(Field("m_MbnInterface"));
+            // The handler logs the removal first and clears the interface last.
+            WaitFor(() => EventLog("Application").Contains("The module is removal.") && Field("m_MbnInterface") == null, "removal entry, interface cleared");
         }
 
         /// JOBS.md 13: the challenge is asked for, no answer can be made without the key, the modem stays locked.
@@ -173,7 +173,8 @@ namespace Net48.Tests.PrivaLor
             Set(HostVersionKey, "UBR", 800);
             Start();
             Modem("present=1", "fcc_locked=0", "testprof=0");
-            WaitFor(() => ModemFile("modem.ini").Contains("testprof=1"), "test profile deletion");
+            // The check ends (switchState None) once the deletion was sent.
+            WaitFor(() => ModemFile("modem.ini").Contains("testprof=1") && (int)Field("switchState") == 0, "test profile deletion");
 
             Assert.Contains("iot_disable_mode=1", ModemFile("modem.ini"));
             Assert.Equal(0, Get("Testprofile_Delete_Counter"));
