@@ -612,10 +612,9 @@ namespace PrivaLor
                 ATCommand readyCommand = new ATCommand();
                 readyCommand.cmd = atCommand;
 
-                // Send request data. The command is queued first: the reply comes on another
-                // thread and may arrive before QueryCommand returns.
-                atQ.Enqueue(readyCommand);
+                // Send request data.
                 deviceService.QueryCommand((uint)DEVICE_COMMAND.RawOutputChannel, requestBufferData, out readyCommand.reqId);
+                atQ.Enqueue(readyCommand);
                 Console.WriteLine(string.Format("Send AT command: {0}, Request ID: {1}", atCommand, readyCommand.reqId));
                 if (writeLog) Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] Send AT command: {atCommand}, Request ID: {readyCommand.reqId}");
 
