@@ -6,7 +6,7 @@ export MONO_IOMAP=all
 out=$(mktemp)
 dotnet build CLAudio.sln -c Release -v q -nologo
 dotnet test tests/Net10.Tests/Net10.Tests.csproj -c Release --no-build -v q --nologo | tee "$out"
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Net48.Tests/bin/Release/net48/Net48.Tests.dll | tee -a "$out"
+mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Net48.Tests/bin/Release/net48/Net48.Tests.dll | tee -a "$out"
 # One closing line for both runners.
 awk '/Passed!|Failed!/ { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Failed:") f += $(i+1); if ($i == "Passed:") p += $(i+1) } }
      /Total: .*Errors: / { gsub(/,/, ""); for (i = 1; i < NF; i++) { if ($i == "Total:") t = $(i+1); if ($i == "Errors:") e = $(i+1); if ($i == "Failed:") x = $(i+1); if ($i == "Skipped:") s = $(i+1) }; p += t - e - x - s; f += e + x }
