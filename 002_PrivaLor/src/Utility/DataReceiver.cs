@@ -18,14 +18,22 @@ namespace PrivaLor.Utility
 
         private static readonly List<byte> readBuffer = new List<byte>();
 
-        public static void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
+        /// <summary>The bytes waiting on the port, or null when there are none.</summary>
+        private static byte[] ReadAvailable(SerialPort port)
         {
-            SerialPort port = (SerialPort)sender;
             int count = port.BytesToRead;
             if (count == 0)
-                return;
+                return null;
             byte[] data = new byte[count];
             port.Read(data, 0, count);
+            return data;
+        }
+
+        public static void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
+        {
+            byte[] data = ReadAvailable((SerialPort)sender);
+            if (data == null)
+                return;
 
             if (Global.currentState == State.SAHARA_STAGE)
             {
@@ -76,12 +84,9 @@ namespace PrivaLor.Utility
         /// </summary>
         public static void FH_Read_ReceivedHandler(object sender, SerialDataReceivedEventArgs e)
         {
-            SerialPort port = (SerialPort)sender;
-            int count = port.BytesToRead;
-            if (count == 0)
+            byte[] data = ReadAvailable((SerialPort)sender);
+            if (data == null)
                 return;
-            byte[] data = new byte[count];
-            port.Read(data, 0, count);
             readBuffer.AddRange(data);
 
             string text = Encoding.ASCII.GetString(readBuffer.ToArray());
