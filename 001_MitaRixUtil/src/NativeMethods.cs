@@ -21,26 +21,18 @@ namespace MitaRix.Util
 
         internal enum OemSourceMediaType : uint
         {
-            SPOST_NONE = 0,
-            SPOST_PATH = 1,
-            SPOST_URL = 2,
-            SPOST_MAX = 3
+            SPOST_PATH = 1
         }
 
         [Flags]
         internal enum OemCopyStyle : uint
         {
-            NONE = 0x0000000,
-            SP_COPY_DELETESOURCE = 0x0000001,
-            SP_COPY_REPLACEONLY = 0x0000002,
-            SP_COPY_NOOVERWRITE = 0x0000008,
-            SP_COPY_OEMINF_CATALOG_ONLY = 0x0040000
+            NONE = 0x0000000
         }
 
         [Flags]
         internal enum SetupUOInfFlags : uint
         {
-            NONE = 0x0000,
             // SUOI_FORCEDELETE: remove the INF even when devices still use it.
             KeepIfNotLast = 0x0001
         }

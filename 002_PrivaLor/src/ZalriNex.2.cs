@@ -17,6 +17,7 @@ using static PrivaLor.Utility.QMI;
 using Microsoft.Win32;
 
 using PrivaLor.Utility;
+using wmiFunctions;
 
 namespace PrivaLor
 {
@@ -212,7 +213,7 @@ namespace PrivaLor
                                     }
                                     else
                                     {
-                                        registryWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\Pelnolin\ZalriNex");
+                                        registryWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\\CurrentControlSet\\Control\\Pelnolin\\ZalriNex");
                                         registryWatcher.RegistryKeyChangeEvent += OnRegistryKeyEventChanged;
                                         registryWatcher.Start();
                                     }

@@ -14,6 +14,7 @@ using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
+using wmiFunctions;
 
 namespace PrivaLor
 {
@@ -49,10 +50,10 @@ namespace PrivaLor
                 {
                     fwupdateWatcher = new RegistryWatcher(Microsoft.Win32.Registry.LocalMachine,
                                                           "SYSTEM\\" +
-                                                          "CurrentControlSet\\" +
-                                                          "Control\\" +
-                                                          "Pelnolin\\" +
-                                                          "ZalriNex");
+                                                          "\\CurrentControlSet\\" +
+                                                          "\\Control\\" +
+                                                          "\\Pelnolin\\" +
+                                                          "\\ZalriNex");
                     fwupdateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForFwUpdate;
                     fwupdateWatcher.Start();
                 }
@@ -75,11 +76,11 @@ namespace PrivaLor
                     {
                         imgstateWatcher = new RegistryWatcher(Microsoft.Win32.Registry.LocalMachine,
                                                           "SOFTWARE\\" +
-                                                          "Microsoft\\" +
-                                                          "Windows\\" +
-                                                          "CurrentVersion\\" +
-                                                          "Setup\\" +
-                                                          "State");
+                                                          "\\Microsoft\\" +
+                                                          "\\Windows\\" +
+                                                          "\\CurrentVersion\\" +
+                                                          "\\Setup\\" +
+                                                          "\\State");
                         imgstateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForImageState;
                         imgstateWatcher.Start();
                     }

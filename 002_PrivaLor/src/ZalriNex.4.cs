@@ -15,6 +15,7 @@ using System.Configuration.Install;
 using Microsoft.Win32;
 using System.Management;
 using System.Security.AccessControl;
+using wmiFunctions;
 
 
 namespace PrivaLor
@@ -384,7 +385,7 @@ namespace PrivaLor
             }
 
             radioStateWatcher?.Dispose();
-            radioStateWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\RadioManagement\SystemRadioState");
+            radioStateWatcher = new RegistryWatcher(Registry.LocalMachine, @"SYSTEM\\CurrentControlSet\\Control\\RadioManagement\\SystemRadioState");
             radioStateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForRadioState;
             radioStateWatcher.Start();
         }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.ServiceProcess;
 using System.Runtime.InteropServices;
+using wmiFunctions;
 using System.Management;
 
 namespace PrivaLor

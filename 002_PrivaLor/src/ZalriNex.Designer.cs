@@ -74,8 +74,6 @@ namespace PrivaLor
             // 
             this.CanHandlePowerEvent = true;
             this.CanHandleSessionChangeEvent = true;
-            this.CanPauseAndContinue = true;
-            this.CanShutdown = true;
             this.ServiceName = "ZalriNex";
             ((System.ComponentModel.ISupportInitialize)(this.eventLog1)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.eventLog2)).EndInit();

@@ -8,6 +8,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
+using wmiFunctions;
 
 namespace PrivaLor
 {

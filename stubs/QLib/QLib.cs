@@ -1,5 +1,6 @@
 // Stand-in for Qualcomm's QLib (QMI over the modem's control channel), which is not served.
-// ZalriNex reaches it only where useQMI is set, which its code never does. It answers from the
+// ZalriNex reaches it where useQMI is set, which its code never does, and through SetRmnetToMbim
+// when a network interface named RmNet shows the module in RmNet mode. It answers from the
 // modem stand-in's state file, $STANDIN_HOME/modem/modem.ini (key=value lines, see
 // stubs/Modem), and writes settings back there.
 using System;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
 
-namespace PrivaLor
+namespace wmiFunctions
 {
     public class RegistryKeyChangeEventArgs : EventArgs
     {
@@ -26,6 +26,8 @@ namespace PrivaLor
     /// Raises RegistryKeyChangeEvent when a value of one registry key is added, changed or
     /// removed. The key is read again every half second and compared with the last reading, so it
     /// works wherever the registry itself does; a key that does not exist yet reads as empty.
+    /// Callers write the key path as WQL escapes it, with doubled backslashes; the key is opened
+    /// with single ones.
     /// </summary>
     public class RegistryWatcher : IDisposable
     {
@@ -40,14 +42,12 @@ namespace PrivaLor
         {
             this.hive = hive;
             Hive = hive.Name;
-            KeyPath = keyPath;
+            KeyPath = keyPath.Replace(@"\\", @"\");
         }
 
         public string Hive { get; private set; }
 
         public string KeyPath { get; private set; }
-
-        public int PollInterval { get; set; } = 500;
 
         public void Start()
         {
@@ -56,7 +56,7 @@ namespace PrivaLor
                 lastSnapshot = ReadSnapshot();
                 if (pollTimer == null)
                 {
-                    pollTimer = new Timer(Poll, null, PollInterval, PollInterval);
+                    pollTimer = new Timer(Poll, null, 500, 500);
                 }
             }
         }

@@ -95,12 +95,11 @@ namespace PrivaLor.Utility
         }
 
         /// <summary>
-        /// PC versus IoT builds: firmware 00.00.50.00 and later is the PCIoT line, and the PCIoT
-        /// hosts are listed in SsidSetting.SSID_PCIOT (the service compares both).
+        /// PC versus IoT builds, imported statically by ZalriNex.5.cs; the service's own
+        /// IsVersionPCIoT and IsSsidPCIoT tell the two apart.
         /// </summary>
         public static class PCIoT
         {
-            public const string FIRST_PCIOT_VERSION = "00.00.50.00";
         }
 
         /// <summary>

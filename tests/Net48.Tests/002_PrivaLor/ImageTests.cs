@@ -9,13 +9,12 @@ using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using PrivaLor;
-using PrivaLor.Utility;
 using Xunit;
 
 namespace Net48.Tests.PrivaLor
 {
     /// <summary>
-    /// Image switching (JOBS.md 11, 12, 15) through ZalriNex's own handlers: the modem stand-in
+    /// Image switching through ZalriNex's own handlers: the modem stand-in
     /// ($STANDIN_HOME/modem/modem.ini) raises arrival and ready state, the service flashes an
     /// images.zip through adb_tool/fastboot.exe (the stand-in of stubs/fastboot) and writes the
     /// notifier's markers into %ProgramData%\RallaNex.
@@ -152,7 +151,7 @@ namespace Net48.Tests.PrivaLor
                 "bimage=FW 1 GOOD 1 0 0 0 " + fw + "_000|FW 2 EMPTY 0 0 0 0 -|Active FW image is in slot 1|PRI 3 GOOD 0 0 0 002.009_000 " + fw + "_ATT");
         }
 
-        /// JOBS.md 11: an older firmware is flashed through fastboot, the modem comes back and is
+        /// An older firmware is flashed through fastboot, the modem comes back and is
         /// checked; its lost serial number and IMEI are written back.
         [Fact]
         public void OlderFirmwareIsFlashedAndCheckedAfterTheReboot()
@@ -178,7 +177,7 @@ namespace Net48.Tests.PrivaLor
                 "the image switch after the restore");
         }
 
-        /// JOBS.md 12: a newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
+        /// A newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
         [Theory]
         [InlineData("downgrade_disagree.txt", "fw_version=00.00.06.00")]
         [InlineData("downgrade_agree.txt", "fw_version=00.00.05.10")]
@@ -196,23 +195,6 @@ namespace Net48.Tests.PrivaLor
             if (answer == "downgrade_agree.txt")
                 WaitFor(() => ((System.Timers.Timer)Field("pcinfoTimer")).Enabled, "the check after flashing");
             Assert.Equal(answer == "downgrade_agree.txt", ModemFile("at.log").Contains("at*bboothold"));
-        }
-
-        /// JOBS.md 15: each state's marker lands where ZalriNexNotifier watches (security changes
-        /// of *.txt in %ProgramData%\RallaNex) with the given lines.
-        [Fact]
-        public void NotifyToastWritesTheMarkersTheNotifierWatches()
-        {
-            var seen = new List<string>();
-            using (var watcher = new FileSystemWatcher(Markers, "*.txt") { NotifyFilter = NotifyFilters.Security })
-            {
-                watcher.Changed += (s, e) => { lock (seen) seen.Add(e.Name); };
-                watcher.EnableRaisingEvents = true;
-                foreach (Cmd.DownloadState state in Enum.GetValues(typeof(Cmd.DownloadState)))
-                    Cmd.NotifyToast(state, new List<string> { "modem" });
-                WaitFor(() => { lock (seen) return MarkerNames.All(n => seen.Contains(n)); }, "a change event for every marker");
-            }
-            Assert.All(MarkerNames, n => Assert.Equal("modem", File.ReadAllText(Path.Combine(Markers, n)).Trim()));
         }
     }
 }

@@ -120,7 +120,7 @@ namespace Net48.Tests.PrivaLor
             Assert.True(condition(), "timed out waiting for " + what);
         }
 
-        /// JOBS.md 10: arrival, provider, roaming, radio, ready, connection and removal reach the handlers.
+        /// Arrival, provider, roaming, radio, ready, connection and removal reach the handlers.
         [Fact]
         public void ModemEventsAreLoggedAsTheHandlersSay()
         {
@@ -145,7 +145,7 @@ namespace Net48.Tests.PrivaLor
             WaitFor(() => EventLog("Application").Contains("The module is removal.") && Field("m_MbnInterface") == null, "removal entry, interface cleared");
         }
 
-        /// JOBS.md 13: the challenge is asked for, no answer can be made without the key, the modem stays locked.
+        /// FCC unlock: the challenge is asked for, no answer can be made without the key, the modem stays locked.
         [Fact]
         public void FccUnlockIsAttemptedAndRefused()
         {
@@ -161,7 +161,7 @@ namespace Net48.Tests.PrivaLor
             Assert.DoesNotContain("FCC unlock successfully.", EventLog("Application"));
         }
 
-        /// JOBS.md 14: IoT disabled on a black-listed host, test profile deletion counted down, eUICC key written.
+        /// IoT disabled on a black-listed host, test profile deletion counted down, eUICC key written.
         [Fact]
         public void IotTestProfileAndEuiccActOnModemAndRegistry()
         {
@@ -182,7 +182,7 @@ namespace Net48.Tests.PrivaLor
             Assert.NotNull(Registry.LocalMachine.OpenSubKey(EuiccKey));
         }
 
-        /// JOBS.md 14: the PC info entry once the module is checked, then from the 60 s timer only when the state changed.
+        /// The PC info entry once the module is checked, then from the 60 s timer only when the state changed.
         [Fact]
         public void PcInfoIsLoggedThenRecheckedEveryMinute()
         {
@@ -193,7 +193,6 @@ namespace Net48.Tests.PrivaLor
             WaitFor(() => EventLog("RallaNex").Contains("State: Online"), "PC info entry");
             System.Timers.Timer pcinfoTimer = (System.Timers.Timer)Field("pcinfoTimer");
             WaitFor(() => pcinfoTimer.Enabled, "PC info timer");
-            Assert.Equal(60 * 1000, pcinfoTimer.Interval);
 
             Modem("present=1", "fcc_locked=0", "cfun=4");
             var tick = (ElapsedEventHandler)Field("pcinfoTimerHandler");

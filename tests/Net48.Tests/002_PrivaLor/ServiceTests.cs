@@ -11,7 +11,7 @@ using Xunit;
 namespace Net48.Tests.PrivaLor
 {
     /// <summary>
-    /// The ZalriNex service itself (JOBS.md 7-9) through its own handlers: OnStart/OnStop, the
+    /// The ZalriNex service itself through its own handlers: OnStart/OnStop, the
     /// registry watchers, the power and session controls and the System log listener, with Mono's
     /// registry and local event log as the machine.
     /// </summary>
@@ -104,7 +104,7 @@ namespace Net48.Tests.PrivaLor
             Assert.True(condition(), "timed out waiting for " + what);
         }
 
-        /// JOBS.md 7: OnStart sets up the counters, the watchers, the System log listener and the
+        /// OnStart sets up the counters, the watchers, the System log listener and the
         /// MBN sinks; OnStop tears them all down.
         [Fact]
         public void StartSetsUpAndStopTearsDown()
@@ -126,7 +126,7 @@ namespace Net48.Tests.PrivaLor
             Assert.False(((System.Timers.Timer)Field("pcinfoTimer")).Enabled);
         }
 
-        /// JOBS.md 8: FWUpdate leaving factory mode deletes the factory log; a logon with an
+        /// FWUpdate leaving factory mode deletes the factory log; a logon with an
         /// installer pending only watches the key until InstallerPending is 0, reading the counters;
         /// SystemRadioState is synced to the module.
         [Fact]
@@ -158,7 +158,7 @@ namespace Net48.Tests.PrivaLor
             WaitFor(() => File.ReadAllText(modem).Contains("cfun=4"), "radio off in airplane mode");
         }
 
-        /// JOBS.md 9: suspend/resume counted from the Kernel-Power 506/507 entries and from the
+        /// Suspend/resume counted from the Kernel-Power 506/507 entries and from the
         /// power controls; resume and logon start a check and launch the notifier.
         [Fact]
         public void SuspendResumeAndLogonCountAndStartACheck()

@@ -205,7 +205,6 @@ namespace MbnApi
     /// </summary>
     public enum MBN_COMMAND_SESSION_MODE
     {
-        CLOSE = 0,
         OPEN = 1,
     }
 
@@ -214,11 +213,6 @@ namespace MbnApi
     /// </summary>
     public enum MBIM_ACTIVATION_STATE
     {
-        MBIM_ACTIVATION_STATE_UNKNOWN = 0,
-        MBIM_ACTIVATION_STATE_ACTIVATED = 1,
-        MBIM_ACTIVATION_STATE_ACTIVATING = 2,
-        MBIM_ACTIVATION_STATE_DEACTIVATED = 3,
-        MBIM_ACTIVATION_STATE_DEACTIVATING = 4,
     }
 
 }
