@@ -24,11 +24,10 @@ public enum SUPPORTED_AUDIO_JACK_TYPES
 }
 
 /// <summary>
-/// KSPROPERTY Flags values as Windows' ks.h defines them.
+/// KSPROPERTY Flags values the jack requests pass; both getters pass BASIC_SUPPORT, which equals 1.
 /// </summary>
 public enum KsPropertyType
 {
-    KSPROPERTY_TYPE_GET = 0x00000001,
-    KSPROPERTY_TYPE_SET = 0x00000002,
-    KSPROPERTY_TYPE_BASIC_SUPPORT = 0x00000200
+    KSPROPERTY_TYPE_BASIC_SUPPORT = 0x00000001,
+    KSPROPERTY_TYPE_SET = 0x00000002
 }

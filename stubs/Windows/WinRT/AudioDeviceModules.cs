@@ -9,7 +9,7 @@
 // Every command sent is appended, as one line of hex bytes, to audio/modules/<sanitized id>.log.
 // Answers are computed from the command and that state:
 //  - jack retask module {CF38F1CC-...}: KSPROPERTY (set guid 16 bytes, id, flags) + 8-byte value.
-//    Flags SET (2) writes "jackType"; GET (1) or BASIC_SUPPORT (0x200) answers id 0 with
+//    Flags SET (2) writes "jackType"; flag 1 (the getters' request) answers id 0 with
 //    "supportedJackTypes", id 1 with "jackType" (8 bytes, little-endian int first).
 //  - control module {8640D53B-...}: a little-endian int opcode, then data. A set opcode (0, 2, 4, 6,
 //    8, 10, 12, 16) stores its data as the reply of the next opcode, xu[opcode + 1], and answers
@@ -97,7 +97,7 @@ public sealed class AudioDeviceModule
                     ModuleState.Write(_deviceId, state);
                     reply = [];
                 }
-                else if ((flags & 0x201) != 0 && id is 0 or 1)
+                else if ((flags & 1) != 0 && id is 0 or 1)
                 {
                     reply = new byte[8];
                     BitConverter.GetBytes((int?)state[id == 0 ? "supportedJackTypes" : "jackType"] ?? 0).CopyTo(reply, 0);
