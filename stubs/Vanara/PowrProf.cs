@@ -48,23 +48,26 @@ public static class PowrProf
         return Win32Error.ERROR_SUCCESS;
     }
 
-    /// <summary>Releasing the handle ends the registration, as PowerUnregisterSuspendResumeNotification does.</summary>
+    /// <summary>Ends the registration: no more callbacks from power/state.</summary>
+    public static bool PowerUnregisterSuspendResumeNotification(SafeHPOWERNOTIFY RegistrationHandle)
+    {
+        RegistrationHandle.Watch?.Dispose();
+        return !RegistrationHandle.IsInvalid;
+    }
+
+    /// <summary>Releasing the handle ends the registration too.</summary>
     public sealed class SafeHPOWERNOTIFY : SafeHandle
     {
-        private readonly Timer? _watch;
+        internal readonly Timer? Watch;
 
         internal SafeHPOWERNOTIFY(Timer? watch) : base(IntPtr.Zero, true)
         {
-            _watch = watch;
+            Watch = watch;
             if (watch is not null) SetHandle(new IntPtr(1));
         }
 
         public override bool IsInvalid => handle == IntPtr.Zero;
 
-        protected override bool ReleaseHandle()
-        {
-            _watch?.Dispose();
-            return true;
-        }
+        protected override bool ReleaseHandle() => PowerUnregisterSuspendResumeNotification(this);
     }
 }

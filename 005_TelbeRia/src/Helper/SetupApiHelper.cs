@@ -192,6 +192,7 @@ public sealed class SetupApiHelper : IDisposable
 
     public void Dispose()
     {
+        SetupDiDestroyDeviceInfoList(_devInfo);
         _devInfo.Dispose();
     }
 }

@@ -41,6 +41,7 @@ public sealed class PowerManagementHelper : IDisposable
 
 	public void Dispose()
 	{
+		PowerUnregisterSuspendResumeNotification(_powerHandle);
 		_powerHandle.Dispose();
 	}
 }
