@@ -75,14 +75,14 @@ public class CLMMDevice(MMDevice mmDevice) : ICLMMDevice, IGetAudioClient, IDisp
     /// Read from the property store once and cached. The boxed value must be unboxed as uint before
     /// the enum cast.
     /// </summary>
-    public EndpointFormFactor FormFactor => _formFactor ?? (EndpointFormFactor)(uint)(_formFactor = (EndpointFormFactor)(uint)(Properties[PropertyKeys.PKEY_AudioEndpoint_FormFactor]?.Value ?? (uint)EndpointFormFactor.Unknown));
+    public EndpointFormFactor FormFactor => _formFactor ?? (EndpointFormFactor)(uint)(_formFactor = (EndpointFormFactor)(uint)Properties[PropertyKeys.PKEY_AudioEndpoint_FormFactor].Value);
 
     private string? _interfaceKey;
     /// <summary>
     /// A null key is not cached, so the property store is read again on each access until a key is
     /// found.
     /// </summary>
-    public string? InterfaceKey => _interfaceKey ?? (_interfaceKey = (string?)Properties[PropertyKeys.PKEY_Device_InterfaceKey]?.Value);
+    public string? InterfaceKey => _interfaceKey ?? (_interfaceKey = (string?)Properties[PropertyKeys.PKEY_Device_InterfaceKey].Value);
 
     public ICLAudioClient GetAudioClient()
     {

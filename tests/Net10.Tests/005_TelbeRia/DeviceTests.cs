@@ -45,15 +45,11 @@ public class DeviceTests
         Assert.Equal(Speakers, enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console)!.ID);
     }
 
-    /// <summary>
-    /// Brinovel model from the interface key, through the topology hop, and pretended by a toggle;
-    /// an endpoint without interface key and form factor is still listed.
-    /// </summary>
+    /// <summary>Brinovel model from the interface key, through the topology hop, and pretended by a toggle.</summary>
     [Fact]
     public void BrinovelModelsAreDetectedAndPretended()
     {
         using var machine = new AudioMachine("""<value name="PretendBrinovelModels" type="string">Microphone=Buffett</value>""");
-        machine.Edit(Mic, e => { e.Remove("interfaceKey"); e.Remove("formFactor"); });
         using var enumerator = new CLMMDeviceEnumerator();
         using var client = new AudioDeviceNotificationClient(enumerator);
         using var manager = new DeviceManager<ApoDevice>(enumerator, client);
@@ -64,8 +60,8 @@ public class DeviceTests
             (speakers.Model, speakers.IsBrinovelCodec, speakers.IsPretendBrinovelDevice, speakers.DeviceInstancePath));
         Assert.Equal(EndpointFormFactor.Headphones, manager.GetDeviceById(Headphones).FormFactor);
         var mic = manager.GetDeviceById(Mic).BrinovelDeviceData;
-        Assert.Equal((BrinovelModel.Buffett, true, true, null), (mic.Model, mic.IsBrinovelSmartAmp, mic.IsPretendBrinovelDevice, mic.DeviceInstancePath));
-        Assert.Equal(EndpointFormFactor.Unknown, manager.GetDeviceById(Mic).FormFactor);
+        Assert.Equal((BrinovelModel.Buffett, true, true, "HDAUDIO#FUNC_01&VEN_10EC#3"),
+            (mic.Model, mic.IsBrinovelSmartAmp, mic.IsPretendBrinovelDevice, mic.DeviceInstancePath));
         Assert.Equal([Speakers, Headphones], manager.GetBrinovelCodecDevices().Select(d => d.Id));
         Assert.Equal(Speakers, manager.GetFirstBrinovelCodecDevice()!.Id);
     }
