@@ -3,8 +3,8 @@ using ElraBex.Models;
 namespace ElraBex.Events;
 
 /// <summary>
-/// What changed, the profile it concerns (null when the active profile was cleared) and, for a
-/// rename or an active profile change, the previous profile name.
+/// What changed and the profile it concerns (null when the active profile was cleared). The previous
+/// profile name that a rename or an active profile change passes is not kept: nothing reads it.
 /// </summary>
 public class PsapStateChangedEventArgs(PsapStateChangedEventArgs.Type changeType, EqProfile? profile,
     string? previousProfileName = null) : EventArgs
@@ -22,6 +22,4 @@ public class PsapStateChangedEventArgs(PsapStateChangedEventArgs.Type changeType
     public Type ChangeType { get; } = changeType;
 
     public EqProfile? Profile { get; } = profile;
-
-    public string? PreviousProfileName { get; } = previousProfileName;
 }
