@@ -113,22 +113,6 @@ internal static class AudioState
     public static JsonObject? Default(JsonObject root, DataFlow flow, Role role) =>
         List(root, "endpoints").FirstOrDefault(e => Flow(e) == flow && State(e) == DeviceState.Active && IsDefault(e, role));
 
-    /// <summary>Makes deviceId the default of its flow for role (what IPolicyConfig::SetDefaultEndpoint does).</summary>
-    public static void SetDefault(string deviceId, Role role)
-    {
-        Update(root =>
-        {
-            var target = Find(root, deviceId) ?? throw NotFound(deviceId);
-            foreach (var e in List(root, "endpoints").Where(e => Flow(e) == Flow(target)))
-            {
-                var roles = (e["default"] as JsonArray ?? []).Select(r => r!.GetValue<string>())
-                    .Where(r => !string.Equals(r, role.ToString(), StringComparison.OrdinalIgnoreCase)).ToList();
-                if (e == target) roles.Add(role.ToString());
-                e["default"] = new JsonArray(roles.Select(r => (JsonNode)JsonValue.Create(r)!).ToArray());
-            }
-        });
-    }
-
     // ---- change notifications -------------------------------------------------------------
 
     public static void Subscribe(object subscriber)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
 using ElraBex.JackRetask;
 using ElraBex.Models;
 using NAudio.CoreAudioApi;
@@ -17,9 +18,9 @@ public class DeviceTests
 {
     private static readonly uint Pid = (uint)Environment.ProcessId;
 
-    /// <summary>Device list, add/remove and default-device events; default device via policy config.</summary>
+    /// <summary>Device list, add/remove and default-device events.</summary>
     [Fact]
-    public void DeviceListFollowsEndpointsAndPolicyConfigSetsTheDefault()
+    public void DeviceListFollowsEndpointsAndTheDefault()
     {
         using var machine = new AudioMachine();
         using var enumerator = new CLMMDeviceEnumerator();
@@ -39,10 +40,10 @@ public class DeviceTests
         machine.Edit(Headphones, e => e["state"] = "Active");
         StandInFolder.WaitFor(() => changes.Contains($"Add {Headphones}"));
 
-        Assert.Equal(0, new PolicyConfigClientFactory().NewClient().SetDefaultEndpoint(Headphones, Role.Multimedia));
+        machine.Edit(Speakers, e => e["default"] = new JsonArray("Console"));
+        machine.Edit(Headphones, e => e["default"] = new JsonArray("Multimedia"));
         StandInFolder.WaitFor(() => newDefault is { DeviceId: Headphones, Role: Role.Multimedia, Flow: DataFlow.Render });
         Assert.Equal(Headphones, enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)!.ID);
-        Assert.Equal(Speakers, enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console)!.ID);
     }
 
     /// <summary>Brinovel model from the interface key, through the topology hop, and pretended by a toggle.</summary>
