@@ -322,33 +322,16 @@ namespace NAudio.CoreAudioApi
         public PartsList? PartsIncoming => _index + 1 < Parts.Count ? new PartsList([new Part(_deviceId, _index + 1)]) : null;
 
         public AudioVolumeLevel? AudioVolumeLevel =>
-            _index >= 0 && Parts[_index]?["level"] != null ? new AudioVolumeLevel(_deviceId, _index) : null;
+            _index >= 0 && Parts[_index]?["level"] != null ? new AudioVolumeLevel() : null;
     }
 }
 
 namespace NAudio.Wasapi.CoreAudioApi
 {
-    /// <summary>A part's volume control (e.g. microphone boost): its "level" in dB, the same on every channel.</summary>
+    /// <summary>A part's volume control (e.g. microphone boost): a part with a "level" has one.</summary>
     public class AudioVolumeLevel
     {
-        private readonly string _deviceId;
-        private readonly int _index;
-
-        internal AudioVolumeLevel(string deviceId, int index)
-        {
-            _deviceId = deviceId;
-            _index = index;
-        }
-
-        private JsonNode? PartNode(JsonObject root) => (Find(root, _deviceId)?["parts"] as JsonArray)?[_index];
-
-        public uint ChannelCount => (uint)Num(Find(Read(), _deviceId), "channels", 2);
-
-        public float GetLevel(uint channel) => channel < ChannelCount ? (float)Num(PartNode(Read()), "level", 0) : throw new ArgumentOutOfRangeException(nameof(channel));
-
-        public void SetLevel(uint channel, float value) => SetLevelUniform(value);
-
-        public void SetLevelUniform(float value) => Update(root => PartNode(root)!["level"] = value);
+        internal AudioVolumeLevel() { }
     }
 }
 

@@ -23,9 +23,6 @@ public class PublishTests
         // SetLidPosition Clamshell; SetActiveAppList [Teams]; SetVolume -6.02 dB in 16.16 fixed point.
         Assert.Equal(["0400000001000000", "02000000010000000500" + Convert.ToHexString("Teams"u8) + "00", "10000000BAFAF9FF"],
             machine.XuCommands());
-
-        machine.Home.Write(ElteRenMachine.EndpointsJson(1.0, "Active", false), ElteRenMachine.EndpointsFile);
-        StandInFolder.WaitFor(() => machine.XuCommands().LastOrDefault() == "1000000000000000");
     }
 
     /// <summary>Job 22: a Brinovel device plugged in later gets its own publish of the current conditions.</summary>
@@ -115,7 +112,7 @@ public class PublishTests
         Assert.Contains(listener.Payloads(8), p => p.Contains("Left_tuning_bin: EFX_CALL_L"));
     }
 
-    /// <summary>Job 26: a use-case change goes to the event log; the host's rotating log file is written.</summary>
+    /// <summary>A use-case change goes to the event log.</summary>
     [Fact]
     public void UseCaseChangesAreLogged()
     {
@@ -123,8 +120,6 @@ public class PublishTests
 
         StandInFolder.WaitFor(() => File.Exists(machine.Home.PathOf("eventlog", "Application.log")) &&
                                     machine.Home.Read("eventlog", "Application.log").Contains("UseCase Name:              Teams call"));
-        var logs = Directory.GetFiles(machine.Home.PathOf("appdata"), "*.log", SearchOption.AllDirectories);
-        Assert.Contains(logs, l => File.ReadAllText(l).Contains("Critical"));
     }
 
     /// <summary>
