@@ -29,7 +29,7 @@ public class EqProfileTests
     private static LocalSettingsService NewSettings() =>
         new(new FileService(), Options.Create(new LocalSettingsOptions { LocalSettingsFile = "Psap.json" }));
 
-    /// <summary>Job 29: profile changes are notified and persisted through the local settings service.</summary>
+    /// <summary>Profile changes are notified and persisted through the local settings service.</summary>
     [Fact]
     public void ProfileChangesArePersistedThroughLocalSettings()
     {

@@ -10,7 +10,7 @@ public class FeatureTogglesTests
     private static readonly string[] ToggleKey =
         ["registry", "CurrentUser", "software", "brinovel logic", "pellavia", "featuretoggles", "values.xml"];
 
-    /// <summary>Job 18 (toggle part): values and int lists from the registry key, and a watcher.</summary>
+    /// <summary>Values and int lists from the registry key, and a watcher.</summary>
     [Fact]
     public void TogglesComeFromTheRegistryAndAreWatched()
     {

@@ -11,7 +11,7 @@ namespace Net10.Tests.Part004;
 [Collection("StandIn")]
 public class HelperTests
 {
-    /// <summary>Job 28: data store, JSON, dictionary compare, math, files and hashes, INI.</summary>
+    /// <summary>Data store, JSON, dictionary compare, math, files and hashes, INI.</summary>
     [Fact]
     public async Task DataAndFileHelpers()
     {
@@ -49,7 +49,7 @@ public class HelperTests
         Assert.Equal("teams", ini.Sections.GetSectionData("UseCase").GetValueOfFirstKey("Apps"));
     }
 
-    /// <summary>Job 28: debug info, property accessor, debouncer, batch collection, bookend executor,
+    /// <summary>Debug info, property accessor, debouncer, batch collection, bookend executor,
     /// interaction suppressor, fixed-size queue, page data builder.</summary>
     [Fact]
     public void StateAndTimingHelpers()

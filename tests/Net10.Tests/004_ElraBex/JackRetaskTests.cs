@@ -9,7 +9,7 @@ public class JackRetaskTests
     private const string DeviceId = "{0.0.0.00000000}.{6b9b2b52-0000-4000-8000-00000000000a}";
     private static readonly string[] State = ["audio", "modules", "_0.0.0.00000000_._6b9b2b52-0000-4000-8000-00000000000a_.json"];
 
-    /// <summary>Job 30: the jack module is found through the device's interface, read and set.</summary>
+    /// <summary>The jack module is found through the device's interface, read and set.</summary>
     [Fact]
     public async Task JackTypeIsReadAndSetThroughTheAudioDeviceModule()
     {

@@ -9,7 +9,7 @@ namespace Net10.Tests.Part004;
 [Collection("StandIn")]
 public class LoggingTests
 {
-    /// <summary>Job 26: the host's logging writes the daily file (keeping seven) and the event log entry.</summary>
+    /// <summary>The host's logging writes the daily file (keeping seven) and the event log entry.</summary>
     [Fact]
     public void LogsGoToTheRotatingDailyFileAndTheEventLog()
     {

@@ -13,7 +13,7 @@ using static Net10.Tests.Part005.AudioMachine;
 
 namespace Net10.Tests.Part005;
 
-/// <summary>JOBS.md 31: playback, resampling, recording, FX/APOs and tunings, SetupAPI, services.</summary>
+/// <summary>Playback, resampling, recording, FX/APOs and tunings, SetupAPI, services.</summary>
 [Collection("StandIn")]
 public class AudioAndSystemTests
 {

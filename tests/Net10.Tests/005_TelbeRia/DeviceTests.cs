@@ -12,7 +12,7 @@ using static Net10.Tests.Part005.AudioMachine;
 
 namespace Net10.Tests.Part005;
 
-/// <summary>JOBS.md 31: TelbeRia's device jobs on the Core Audio stand-in.</summary>
+/// <summary>TelbeRia's device jobs on the Core Audio stand-in.</summary>
 [Collection("StandIn")]
 public class DeviceTests
 {

@@ -14,7 +14,7 @@ namespace Net10.Tests.Part006;
 [Collection("StandIn")]
 public class PublishTests
 {
-    /// <summary>Job 22: lid position, active app list and volume go to the Brinovel speakers' control module.</summary>
+    /// <summary>Lid position, active app list and volume go to the Brinovel speakers' control module.</summary>
     [Fact]
     public void ConditionsArePublishedAsXuCommands()
     {
@@ -25,7 +25,7 @@ public class PublishTests
             machine.XuCommands());
     }
 
-    /// <summary>Job 22: a Brinovel device plugged in later gets its own publish of the current conditions.</summary>
+    /// <summary>A Brinovel device plugged in later gets its own publish of the current conditions.</summary>
     [Fact]
     public void AnAddedBrinovelDeviceIsPublishedTo()
     {
@@ -57,7 +57,7 @@ public class PublishTests
         StandInFolder.WaitFor(() => File.Exists(machine.Home.PathOf(fx)) && machine.Home.Read(fx).Contains("EFX_HP12_L"));
     }
 
-    /// <summary>Job 23: the INI's first matching use case is written as tunings; a changed condition picks another.</summary>
+    /// <summary>The INI's first matching use case is written as tunings; a changed condition picks another.</summary>
     [Fact]
     public void UseCaseTuningsAreWrittenToTheRegistry()
     {
@@ -68,7 +68,7 @@ public class PublishTests
         StandInFolder.WaitFor(() => machine.Home.Read(ElteRenMachine.FxProperties).Contains("EFX_DEF_L"), 15000);
     }
 
-    /// <summary>Job 24: a UDP posture packet is the hinge source, and posture changes are relayed out.</summary>
+    /// <summary>A UDP posture packet is the hinge source, and posture changes are relayed out.</summary>
     [Fact]
     public void UdpPostureIsReceivedAndRelayed()
     {
@@ -98,7 +98,7 @@ public class PublishTests
         }
     }
 
-    /// <summary>Job 25: telemetry events for a default endpoint change and for written tunings.</summary>
+    /// <summary>Telemetry events for a default endpoint change and for written tunings.</summary>
     [Fact]
     public void TelemetryEventsAreRaised()
     {
@@ -123,7 +123,7 @@ public class PublishTests
     }
 
     /// <summary>
-    /// Job 27: resume republishes the same conditions; a locked session publishes nothing and its
+    /// Resume republishes the same conditions; a locked session publishes nothing and its
     /// unlock rewrites; an unchanged condition is not republished.
     /// </summary>
     [Fact]

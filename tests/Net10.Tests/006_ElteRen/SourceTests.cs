@@ -15,7 +15,7 @@ public class SourceTests
 {
     private const string HingeSensor = "020b0000-0000-0000-0000-000000000000.json";
 
-    /// <summary>Job 18: the fake toggles choose the fakes and feed them; a changed toggle is watched.</summary>
+    /// <summary>The fake toggles choose the fakes and feed them; a changed toggle is watched.</summary>
     [Fact]
     public void FakeTogglesChooseAndFeedTheFakes()
     {
@@ -39,7 +39,7 @@ public class SourceTests
         Assert.Equal(Contortion.Tablet, ElteRenMachine.Service<IProvideContortion>().ReportedContortion);
     }
 
-    /// <summary>Job 19: the orientation sensor and the integrated display's rotation, and their changes.</summary>
+    /// <summary>The orientation sensor and the integrated display's rotation, and their changes.</summary>
     [Fact]
     public void OrientationComesFromTheSensorAndTheDisplay()
     {
@@ -65,7 +65,7 @@ public class SourceTests
         Assert.Contains(DisplayOrientation.LandscapeFlipped, changes);
     }
 
-    /// <summary>Job 20: the hinge sensor's angles give posture and angles; a new posture is published.</summary>
+    /// <summary>The hinge sensor's angles give posture and angles; a new posture is published.</summary>
     [Fact]
     public void HingeSensorGivesPostureAndAngles()
     {
@@ -82,7 +82,7 @@ public class SourceTests
         Assert.Equal(3, contortion.HingeAngle);
     }
 
-    /// <summary>Job 21: a VoIP app's sessions on the Brinovel speakers and a mic; polling stops while locked.</summary>
+    /// <summary>A VoIP app's sessions on the Brinovel speakers and a mic; polling stops while locked.</summary>
     [Fact]
     public void VoipAppsAreDetectedAndPollingPausesWhileLocked()
     {

@@ -10,7 +10,7 @@ namespace Net10.Tests.Part007;
 public class ProgramTests
 {
     /// <summary>
-    /// Job 17: Main hibernates for the toggle's seconds, then starts the source models (the first
+    /// Main hibernates for the toggle's seconds, then starts the source models (the first
     /// XU commands), and exits when a newer instance starts.
     /// </summary>
     [Fact]
