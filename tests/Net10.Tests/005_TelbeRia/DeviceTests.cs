@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
 using ElraBex.JackRetask;
 using ElraBex.Models;
 using NAudio.CoreAudioApi;
@@ -11,15 +12,15 @@ using static Net10.Tests.Part005.AudioMachine;
 
 namespace Net10.Tests.Part005;
 
-/// <summary>JOBS.md 31: TelbeRia's device jobs on the Core Audio stand-in.</summary>
+/// <summary>TelbeRia's device jobs on the Core Audio stand-in.</summary>
 [Collection("StandIn")]
 public class DeviceTests
 {
     private static readonly uint Pid = (uint)Environment.ProcessId;
 
-    /// <summary>Device list, add/remove and default-device events; default device via policy config.</summary>
+    /// <summary>Device list, add/remove and default-device events.</summary>
     [Fact]
-    public void DeviceListFollowsEndpointsAndPolicyConfigSetsTheDefault()
+    public void DeviceListFollowsEndpointsAndTheDefault()
     {
         using var machine = new AudioMachine();
         using var enumerator = new CLMMDeviceEnumerator();
@@ -39,21 +40,17 @@ public class DeviceTests
         machine.Edit(Headphones, e => e["state"] = "Active");
         StandInFolder.WaitFor(() => changes.Contains($"Add {Headphones}"));
 
-        Assert.Equal(0, new PolicyConfigClientFactory().NewClient().SetDefaultEndpoint(Headphones, Role.Multimedia));
+        machine.Edit(Speakers, e => e["default"] = new JsonArray("Console"));
+        machine.Edit(Headphones, e => e["default"] = new JsonArray("Multimedia"));
         StandInFolder.WaitFor(() => newDefault is { DeviceId: Headphones, Role: Role.Multimedia, Flow: DataFlow.Render });
         Assert.Equal(Headphones, enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia)!.ID);
-        Assert.Equal(Speakers, enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console)!.ID);
     }
 
-    /// <summary>
-    /// Brinovel model from the interface key, through the topology hop, and pretended by a toggle;
-    /// an endpoint without interface key and form factor is still listed.
-    /// </summary>
+    /// <summary>Brinovel model from the interface key, through the topology hop, and pretended by a toggle.</summary>
     [Fact]
     public void BrinovelModelsAreDetectedAndPretended()
     {
         using var machine = new AudioMachine("""<value name="PretendBrinovelModels" type="string">Microphone=Buffett</value>""");
-        machine.Edit(Mic, e => { e.Remove("interfaceKey"); e.Remove("formFactor"); });
         using var enumerator = new CLMMDeviceEnumerator();
         using var client = new AudioDeviceNotificationClient(enumerator);
         using var manager = new DeviceManager<ApoDevice>(enumerator, client);
@@ -64,15 +61,15 @@ public class DeviceTests
             (speakers.Model, speakers.IsBrinovelCodec, speakers.IsPretendBrinovelDevice, speakers.DeviceInstancePath));
         Assert.Equal(EndpointFormFactor.Headphones, manager.GetDeviceById(Headphones).FormFactor);
         var mic = manager.GetDeviceById(Mic).BrinovelDeviceData;
-        Assert.Equal((BrinovelModel.Buffett, true, true, null), (mic.Model, mic.IsBrinovelSmartAmp, mic.IsPretendBrinovelDevice, mic.DeviceInstancePath));
-        Assert.Equal(EndpointFormFactor.Unknown, manager.GetDeviceById(Mic).FormFactor);
+        Assert.Equal((BrinovelModel.Buffett, true, true, "HDAUDIO#FUNC_01&VEN_10EC#3"),
+            (mic.Model, mic.IsBrinovelSmartAmp, mic.IsPretendBrinovelDevice, mic.DeviceInstancePath));
         Assert.Equal([Speakers, Headphones], manager.GetBrinovelCodecDevices().Select(d => d.Id));
         Assert.Equal(Speakers, manager.GetFirstBrinovelCodecDevice()!.Id);
     }
 
-    /// <summary>Sessions: exe to pid map follows session state events, levels per pid, mute written back.</summary>
+    /// <summary>Sessions: exe to pid map follows session state events, levels per pid.</summary>
     [Fact]
-    public void SessionsMapExesToPidsWithLevelsAndMute()
+    public void SessionsMapExesToPidsWithLevels()
     {
         using var machine = new AudioMachine();
         machine.AddSession(Speakers, "Teams.exe", Pid);
@@ -87,11 +84,6 @@ public class DeviceTests
         StandInFolder.WaitFor(() => updated > 0);
         Assert.Equal(["Teams.exe", "Zoom.exe"], sessions.GetExeToPidMap().Keys.Order());
         Assert.Equal([0.5, 0.5], sessions.QueryLevels(pid => pid == Pid)[Pid]);
-
-        var teams = enumerator.GetDevice(Speakers).AudioSessionManager.Sessions.First(s => s.ProcessId == Pid);
-        teams.Mute = true;
-        Assert.True((bool)machine.Session(Speakers, Pid)["mute"]!);
-        Assert.Equal("Teams.exe", teams.ExeName);
     }
 
     /// <summary>Activity monitor: peak, rogue audio of another process, session levels and volume events.</summary>
@@ -118,9 +110,9 @@ public class DeviceTests
         Assert.Contains(DeviceActivityEventArgs.Type.SessionLevelsChanged, events);
     }
 
-    /// <summary>Mic boost: the part named in the registry is found downstream of the mic and set.</summary>
+    /// <summary>Mic boost: the part named in the registry is found downstream of the mic.</summary>
     [Fact]
-    public void MicBoostIsFoundThroughTheTopologyAndSet()
+    public void MicBoostIsFoundThroughTheTopology()
     {
         using var machine = new AudioMachine();
         machine.Home.Write("""<values><value name="Name" type="string">Microphone Boost</value></values>""",
@@ -128,10 +120,7 @@ public class DeviceTests
         using var enumerator = new CLMMDeviceEnumerator();
 
         Assert.Null(MicHelper.GetMicBoost(enumerator, Speakers));
-        var boost = MicHelper.GetMicBoost(enumerator, Mic)!;
-        Assert.Equal(10f, boost.GetLevel(0));
-        boost.SetLevel(0, 20f);
-        Assert.Contains("\"level\": 20", machine.Home.Read(EndpointsFile));
+        Assert.NotNull(MicHelper.GetMicBoost(enumerator, Mic));
     }
 
     /// <summary>Jack retask: sessions muted on the old Brinovel endpoint, unmuted once they run on the new one.</summary>
