@@ -22,11 +22,10 @@ public class StateAction<T>(T state, Action<CancellationToken> action, bool canc
 /// <summary>
 /// Runs the state actions in order on a pool thread. Cancelling the token ends a cancellable
 /// action early (it is expected to throw OperationCanceledException) and the next state follows.
+/// Any other exception of an action is logged with its state and ends the run.
 /// </summary>
 public class StateExecutor<T>(IEnumerable<StateAction<T>> stateActions, CancellationToken cancellationToken = default)
 {
-    public T? CurrentState { get; private set; }
-
     /// <summary>
     /// Returns at once; the task ends after the last state has run.
     /// </summary>
@@ -36,7 +35,6 @@ public class StateExecutor<T>(IEnumerable<StateAction<T>> stateActions, Cancella
         {
             foreach (var stateAction in stateActions)
             {
-                CurrentState = stateAction.State;
                 LogHelper.Logger.LogInformation("Entering startup state {State}", stateAction.State);
                 try
                 {
@@ -45,6 +43,11 @@ public class StateExecutor<T>(IEnumerable<StateAction<T>> stateActions, Cancella
                 catch (OperationCanceledException) when (stateAction.Cancellable && cancellationToken.IsCancellationRequested)
                 {
                     LogHelper.Logger.LogInformation("State {State} was cancelled", stateAction.State);
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.Logger.LogError("Exception in startup state {State}: {Exception}", stateAction.State, ex.ToString());
+                    throw;
                 }
             }
         });

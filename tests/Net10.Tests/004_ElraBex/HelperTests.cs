@@ -3,6 +3,8 @@ using System.Collections.Specialized;
 using ElraBex.Helper;
 using ElraBex.Models;
 using IniParser.Parser;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Windows.System;
 using Feature = ElraBex.Helper.FeatureToggles.Feature;
 
@@ -107,5 +109,28 @@ public class HelperTests
         page.PageName = "Home";
         page.PageName = "Settings";
         Assert.Equal(1, renamed);
+    }
+
+    /// <summary>An exception thrown by a state's action reaches the log with the state's name.</summary>
+    [Fact]
+    public async Task StateExecutorLogsTheExceptionOfAState()
+    {
+        using var home = new StandInFolder();
+        home.Set("Logging__RotatingFile__RootPath", home.PathOf("logs"));
+        try
+        {
+            HostHelper.Initialize((context, services) =>
+                services.AddLogging(builder => LogHelper.CustomizeLogging(builder, context, LogLevel.Warning)));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => new StateExecutor<string>(
+                [new("Broken", _ => throw new InvalidOperationException("Malformed IP"), false)]).RunAsync());
+        }
+        finally
+        {
+            LogHelper.UseMockLogger();
+        }
+
+        var log = home.Read("logs", Path.GetFileName(Assert.Single(Directory.GetFiles(home.PathOf("logs")))));
+        Assert.Contains("Broken", log);
+        Assert.Contains("Malformed IP", log);
     }
 }
