@@ -11,6 +11,8 @@ export STANDIN_HOME
 export MONO_REGISTRY_PATH="$STANDIN_HOME/registry"
 export MONO_EVENTLOG_TYPE="local:$STANDIN_HOME/eventlog"
 export MONO_IOMAP=all
-# The service key the installer creates (values get their defaults from the service).
-mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/control/pelnolin/zalrinex" "$STANDIN_HOME/eventlog"
+# The service key the installer creates (values get their defaults from the service), and the folders
+# whose files raise power and session events.
+mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/system/currentcontrolset/control/pelnolin/zalrinex" "$STANDIN_HOME/eventlog" \
+  "$STANDIN_HOME/power" "$STANDIN_HOME/session"
 exec mono-service --no-daemon -d:"${ZALRINEX_BIN:-$here/bin/Debug/net48}" -l:"$STANDIN_HOME/zalrinex.lock" -m:ZalriNex ZalriNex.exe

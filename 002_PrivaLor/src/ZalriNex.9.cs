@@ -81,9 +81,10 @@ namespace PrivaLor
             else
                 eventLog2.WriteEntry("The module is removal.", System.Diagnostics.EventLogEntryType.Information, 1002);
             // Only the AT and DM port bits are compared, so the state is kept once both ports were
-            // seen; otherwise a pending USB composition switch or EFS download also keeps it, and
-            // any other removal drops back to None.
-            if ((matchedFound & MatchedFound.Matched) != (MatchedFound.DataPortAt|MatchedFound.DataPortDm) && setUsbcomp == false && IsEfsDownloaded() == false && switchState != SwitchState.SwitchToUsbComp)
+            // seen; otherwise a pending USB composition switch or EFS download, or the reset of
+            // the pass after flashing (Uninstalled), also keeps it, and any other removal drops
+            // back to None.
+            if ((matchedFound & MatchedFound.Matched) != (MatchedFound.DataPortAt|MatchedFound.DataPortDm) && setUsbcomp == false && IsEfsDownloaded() == false && switchState != SwitchState.SwitchToUsbComp && switchState != SwitchState.Uninstalled)
             {
                 switchState = SwitchState.None;
             }

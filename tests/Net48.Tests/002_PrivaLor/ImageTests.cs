@@ -106,6 +106,18 @@ namespace Net48.Tests.PrivaLor
                 header.Add("carrier=" + c + "," + fw + ",002.010_000");
                 parts.Add(new KeyValuePair<string, string>("pri," + c, "PRI " + c + " " + fw + " 002.010_000\n"));
             }
+            return Pack(header, parts);
+        }
+
+        /// <summary>An OEM PRI image for one SKU.</summary>
+        static byte[] OemSop(string sku, string version)
+        {
+            return Pack(new List<string> { "SOPHDR 1", "type=OEM", "oem=" + sku + "," + version },
+                new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("oem," + sku, "OEM " + sku + " " + version + "\n") });
+        }
+
+        static byte[] Pack(List<string> header, List<KeyValuePair<string, string>> parts)
+        {
             header.AddRange(parts.Select(p => "part=" + p.Key + "," + p.Value.Length));
             byte[] bytes = new byte[1024];
             Encoding.ASCII.GetBytes(string.Join("\n", header) + "\n").CopyTo(bytes, 0);
@@ -116,17 +128,19 @@ namespace Net48.Tests.PrivaLor
         /// The service as it runs on a Torritix host (SSID 0C1A) with images.zip holding firmware
         /// 00.00.05.10 for ATT and GENERIC; the modem (FCC unlocked) runs `fw` on ATT, found from
         /// its network 310/410 through the MCC/MNC map. The notifier counts as running while a
-        /// process of its name is there.
+        /// process of its name is there. With `oem`, images.zip also holds that OEM PRI for the host's SKU.
         /// </summary>
-        void Start(string fw)
+        void Start(string fw, string oem = null)
         {
             string images = Path.Combine(home, "images");
             Directory.CreateDirectory(images);
             using (ZipArchive zip = ZipFile.Open(Path.Combine(images, "images.zip"), ZipArchiveMode.Create))
-            using (Stream s = zip.CreateEntry("EM7690_00.00.05.10.sop").Open())
             {
-                byte[] sop = Sop("00.00.05.10", "ATT", "GENERIC");
-                s.Write(sop, 0, sop.Length);
+                foreach (var entry in new Dictionary<string, byte[]> { { "EM7690_00.00.05.10.sop", Sop("00.00.05.10", "ATT", "GENERIC") },
+                    { "EM7690_OEM.sop", oem == null ? null : OemSop("4131001", oem) } })
+                    if (entry.Value != null)
+                        using (Stream s = zip.CreateEntry(entry.Key).Open())
+                            s.Write(entry.Value, 0, entry.Value.Length);
             }
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServiceKey))
             {
@@ -175,6 +189,20 @@ namespace Net48.Tests.PrivaLor
             // With both lost, the restore runs the image switch again (at+cgmm first); it ends at None.
             WaitFor(() => { string log = ModemFile("at.log"); return log.Substring(log.IndexOf("at*mimei=")).Contains("at+cgmm") && (int)Field("switchState") == 0; },
                 "the image switch after the restore");
+        }
+
+        /// With an OEM PRI to write and the USB composition already right, the module's reset after
+        /// the OEM PRI is taken keeps the pass after flashing: the module comes back and is checked.
+        [Fact]
+        public void OemPriResetEndsWithTheCheckAfterFlashing()
+        {
+            Start("00.00.04.03", "30013.900.001");
+            WaitFor(() => ModemFile("at.log").Contains("at*mgetoempriinfo=1"), "the OEM PRI to be taken");
+            WaitFor(() => Marker("rebooted.txt"), "the module back after its reset");
+            string log = ModemFile("at.log");
+            Assert.Contains("at*breset", log.Substring(log.IndexOf("at*mgetoempriinfo=1")));
+            Assert.Contains("oem_version=30013.900.001", ModemFile("modem.ini"));
+            WaitFor(() => ((System.Timers.Timer)Field("pcinfoTimer")).Enabled, "the check after flashing");
         }
 
         /// A newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
