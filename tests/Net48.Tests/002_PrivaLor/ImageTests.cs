@@ -113,20 +113,39 @@ namespace Net48.Tests.PrivaLor
             return bytes.Concat(Encoding.ASCII.GetBytes(string.Concat(parts.Select(p => p.Value)))).ToArray();
         }
 
+        /// EFS files beside the images, on a modem that has their firmware and PRI: they are written into the
+        /// module's EFS over its DM port (one in a folder, in several chunks), EFS_Updated is set and
+        /// the module is reset.
+        [Fact]
+        public void EfsFilesBesideTheImagesAreWrittenOverTheDmPort()
+        {
+            string efs = Path.Combine(home, "images", "EFS");
+            Directory.CreateDirectory(Path.Combine(efs, "config"));
+            byte[] networks = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(0, 100).Select(i => "310 " + (400 + i) + "\n")));
+            File.WriteAllBytes(Path.Combine(efs, "config", "home_networks.txt"), networks);
+            File.WriteAllBytes(Path.Combine(efs, "band_pref"), new byte[] { 1, 0, 0, 0 });
+            Start("00.00.05.10", "ATT");
+
+            WaitFor(() => ModemFile("at.log").Contains("at*breset"), "the module reset after the EFS download");
+            Assert.Equal(1, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("EFS_Updated"));
+            Assert.Equal(networks, File.ReadAllBytes(Path.Combine(home, "modem", "efs", "config", "home_networks.txt")));
+            Assert.Equal(new byte[] { 1, 0, 0, 0 }, File.ReadAllBytes(Path.Combine(home, "modem", "efs", "band_pref")));
+        }
+
         /// <summary>
         /// The service as it runs on a Torritix host (SSID 0C1A) with images.zip holding firmware
-        /// 00.00.05.10 for ATT and GENERIC; the modem (FCC unlocked) runs `fw` on ATT, found from
+        /// 00.00.05.10 for ATT and GENERIC (or the carriers given); the modem (FCC unlocked) runs `fw` on ATT, found from
         /// its network 310/410 through the MCC/MNC map. The notifier counts as running while a
         /// process of its name is there.
         /// </summary>
-        void Start(string fw)
+        void Start(string fw, params string[] carriers)
         {
             string images = Path.Combine(home, "images");
             Directory.CreateDirectory(images);
             using (ZipArchive zip = ZipFile.Open(Path.Combine(images, "images.zip"), ZipArchiveMode.Create))
             using (Stream s = zip.CreateEntry("EM7690_00.00.05.10.sop").Open())
             {
-                byte[] sop = Sop("00.00.05.10", "ATT", "GENERIC");
+                byte[] sop = Sop("00.00.05.10", carriers.Length > 0 ? carriers : new[] { "ATT", "GENERIC" });
                 s.Write(sop, 0, sop.Length);
             }
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServiceKey))
@@ -148,6 +167,7 @@ namespace Net48.Tests.PrivaLor
             service = new ZalriNex();
             Call("OnStart", new object[] { new string[0] });
             Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "provider_id=310410", "fw_version=" + fw, "carrier=ATT",
+                "manufacturer=Jalsanix Wireless Incorporated", "dm_port=Jalsanix Wireless DM Port",
                 "config=ATT_002.009_000", "pref_carrier=ATT", "sku=4131001", "oem_version=30013.900.000", "serial=SN0001", "imei=351234567890123",
                 "bimage=FW 1 GOOD 1 0 0 0 " + fw + "_000|FW 2 EMPTY 0 0 0 0 -|Active FW image is in slot 1|PRI 3 GOOD 0 0 0 002.009_000 " + fw + "_ATT");
         }

@@ -204,5 +204,20 @@ namespace Net48.Tests.PrivaLor
             tick(pcinfoTimer, null);
             Assert.Equal(entries, Directory.GetFiles(Path.Combine(home, "eventlog", "RallaNex"), "*.log").Length);
         }
+
+        /// A removal while the module lists its QDLoader (download) port is logged as its crash.
+        [Fact]
+        public void RemovalIntoTheQdloaderPortIsLoggedAsACrash()
+        {
+            Start();
+            string[] modem = { "manufacturer=Jalsanix Wireless Incorporated", "qdloader_port=Jalsanix Wireless QDLoader Port", "ready=INITIALIZED" };
+            Modem(modem.Concat(new[] { "present=1" }).ToArray());
+            WaitFor(() => EventLog("RallaNex").Contains("The module is arrival."), "arrival entry");
+
+            Modem(modem.Concat(new[] { "present=0", "qdloader=1" }).ToArray());
+            WaitFor(() => EventLog("RallaNex").Contains("InstanceID: 9001\nEntryType: 1\nSource: RallaNex"), "crash entry");
+            Assert.Contains("The module is crash.", EventLog("RallaNex"));
+            Assert.DoesNotContain("The module is removal.", EventLog("RallaNex"));
+        }
     }
 }
