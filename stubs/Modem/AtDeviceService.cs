@@ -81,7 +81,7 @@ namespace MbnApi
             string command = Encoding.ASCII.GetString(deviceServiceData, 0, end < 0 ? deviceServiceData.Length : end).Trim();
             ModemState.AppendAtLog(command);
             var state = ModemState.Read();
-            if (!ModemState.Present(state) || ModemState.Get(state, "at_ready", "1") != "1" || commandID != (uint)DEVICE_COMMAND.RawOutputChannel)
+            if (!ModemState.Present(state) || ModemState.Get(state, "at_ready", "") == "0" || commandID != (uint)DEVICE_COMMAND.RawOutputChannel)
             {
                 Complete(s => s.OnQueryCommandComplete(this, commandID, new byte[0], unchecked((int)0x80070015), id));
                 return;
@@ -107,24 +107,25 @@ namespace MbnApi
         /// <summary>Fills the reply lines for one command; false answers ERROR.</summary>
         private static bool Answer(string command, Dictionary<string, string> st, List<string> lines)
         {
-            Func<string, string, string> get = (key, def) => ModemState.Get(st, key, def);
-            string fw = get("fw_version", "00.00.04.03"), carrier = get("carrier", "GENERIC"), config = get("config", "GENERIC_002.009_000");
+            Func<string, string> get = key => ModemState.Get(st, key, "");
+            string fw = get("fw_version"), carrier = get("carrier"), config = get("config");
             string c = command.ToLowerInvariant();
             switch (c.Contains("=") ? c.Substring(0, c.IndexOf('=') + 1) : c)
             {
                 case "at":
                     return true;
                 case "at+cgmm":
-                    lines.Add(get("model", "EM7690"));
+                    lines.Add(get("model"));
                     return true;
                 case "at+cgsn":
-                    lines.Add(get("imei", ""));
+                    lines.Add(get("imei"));
                     return true;
                 case "at*bimpref?":
-                    string prefFw = get("pref_fw_version", fw), prefCarrier = get("pref_carrier", carrier);
+                    // With no preference set, the current image is the preferred one.
+                    string prefFw = ModemState.Get(st, "pref_fw_version", fw), prefCarrier = ModemState.Get(st, "pref_carrier", carrier);
                     lines.Add("preferred fw version:    " + prefFw);
                     lines.Add("preferred carrier name:  " + prefCarrier);
-                    lines.Add("preferred config name:   " + get("pref_config", config));
+                    lines.Add("preferred config name:   " + ModemState.Get(st, "pref_config", config));
                     lines.Add("current fw version:      " + fw);
                     lines.Add("current carrier name:    " + carrier);
                     lines.Add("current config name:     " + config);
@@ -137,14 +138,16 @@ namespace MbnApi
                         lines.Add("Reset required, the carrier changes on the next boot");
                     return true;
                 case "at*bsku?":
-                    lines.Add("*BSKU: " + get("sku", "4131001"));
+                    lines.Add("*BSKU: " + get("sku"));
                     return true;
                 case "at*bpriid?":
-                    lines.Add("PRI Part Number: " + get("sku", "4131001"));
-                    lines.Add("Revision: " + get("oem_version", "SC7590-82.4.0.5-30013.91.00"));
+                    lines.Add("PRI Part Number: " + get("sku"));
+                    lines.Add("Revision: " + get("oem_version"));
                     return true;
                 case "at*ucomp?":
-                    lines.Add("Interface bitmask: " + get("usbcomp", "00001010") + " (diag,nmea,modem,mbim)");
+                    if (get("usbcomp") == "")
+                        return false;
+                    lines.Add("Interface bitmask: " + get("usbcomp") + " (diag,nmea,modem,mbim)");
                     return true;
                 case "at*ucomp=":
                     string comp = Arg(command).Split(',').Last();
@@ -157,15 +160,15 @@ namespace MbnApi
                     ModemState.Write("dpv", Arg(command));
                     return true;
                 case "at*mdpver?":
-                    lines.Add(get("dpv", ""));
+                    lines.Add(get("dpv"));
                     return true;
                 case "at*bpcinfo?":
-                    lines.Add("State: " + (get("cfun", "1") == "1" ? "Online" : "LPM"));
-                    lines.Add("LPM voters - Temp:0, Volt:0, User:" + get("lpm_user", "0") + ", W_DISABLE:0, IMSWITCH:0, BIOS:0, LWM2M:0, OMADM:0, FOTA:0");
+                    lines.Add("State: " + (get("cfun") == "1" ? "Online" : "LPM"));
+                    lines.Add("LPM voters - Temp:0, Volt:0, User:" + get("lpm_user") + ", W_DISABLE:0, IMSWITCH:0, BIOS:0, LWM2M:0, OMADM:0, FOTA:0");
                     lines.Add("LPM persistence - None");
                     return true;
                 case "at*mpcfccauth?":
-                    lines.Add("Lock state: " + get("fcc_locked", "1"));
+                    lines.Add("Lock state: " + get("fcc_locked"));
                     return true;
                 case "at*bauth?":
                     // A fresh challenge each time; the stand-in holds no key, so none can be answered.
@@ -178,38 +181,38 @@ namespace MbnApi
                 case "at*bauth=":
                     return false;
                 case "at+cfun?":
-                    lines.Add("+CFUN: " + get("cfun", "1"));
+                    lines.Add("+CFUN: " + get("cfun"));
                     return true;
                 case "at+cfun=":
                     ModemState.Write("cfun", Arg(command));
                     return true;
                 case "at*iotdisablemode?":
-                    lines.Add("IOTDISABLEMODE: " + get("iot_disable_mode", "0"));
+                    lines.Add("IOTDISABLEMODE: " + get("iot_disable_mode"));
                     return true;
                 case "at*iotdisablemode=":
                     ModemState.Write("iot_disable_mode", Arg(command));
                     return true;
                 case "at*bchktestprof?":
-                    if (get("testprof", "none") == "none")
+                    if (get("testprof") == "")
                         return false;
-                    lines.Add("*BCHKTESTPROF: " + get("testprof", "none"));
+                    lines.Add("*BCHKTESTPROF: " + get("testprof"));
                     return true;
                 case "at*bdeltestprof=":
-                    if (get("testprof", "none") == "none")
+                    if (get("testprof") == "")
                         return false;
                     ModemState.Write("testprof", "1");
                     return true;
                 case "at*mgetoempriinfo=":
-                    lines.Add(get("oempriinfo", "2"));
+                    lines.Add(get("oempriinfo"));
                     return true;
                 case "at*boemprireset?":
-                    lines.Add(get("oemprireset", "1"));
+                    lines.Add(get("oemprireset"));
                     return true;
                 case "at*mresetoempri=":
-                    lines.Add(get("mresetoempri", "0"));
+                    lines.Add(get("mresetoempri"));
                     return true;
                 case "at*mtunecodedel=":
-                    if (get("tunecode", "") == "")
+                    if (get("tunecode") == "")
                     {
                         lines.Add("No Tunecode Path in Device");
                         return true;
@@ -218,10 +221,10 @@ namespace MbnApi
                     lines.Add("Success Deleted");
                     return true;
                 case "at*bimage?":
-                    lines.AddRange(get("bimage", "FW 1 GOOD 1 0 0 0 " + fw + "_" + config).Split('|'));
+                    lines.AddRange(get("bimage").Split('|'));
                     return true;
                 case "at*bjpfccautoreboot?":
-                    lines.Add(get("jpfccautoreboot", "0"));
+                    lines.Add(get("jpfccautoreboot"));
                     return true;
                 case "at*bjpfccautoreboot=":
                     ModemState.Write("jpfccautoreboot", Arg(command));
@@ -230,7 +233,7 @@ namespace MbnApi
                     ModemState.Write("serial", Arg(command));
                     return true;
                 case "at*msnrw?":
-                    lines.Add(get("serial", ""));
+                    lines.Add(get("serial"));
                     return true;
                 case "at*mimei=":
                     ModemState.Write("imei", Arg(command));
@@ -259,8 +262,8 @@ namespace MbnApi
                 if (mode == "fastboot")
                     return;
                 Thread.Sleep(1500);
-                string pref = ModemState.Get(st, "pref_carrier", ModemState.Get(st, "carrier", "GENERIC"));
-                ModemState.Write("present", "1", "ready", "INITIALIZED", "carrier", pref == "AUTO-SIM" ? ModemState.Get(st, "carrier", "GENERIC") : pref);
+                string pref = ModemState.Get(st, "pref_carrier", ModemState.Get(st, "carrier", ""));
+                ModemState.Write("present", "1", "ready", "INITIALIZED", "carrier", pref == "AUTO-SIM" ? ModemState.Get(st, "carrier", "") : pref);
             }) { IsBackground = true }.Start();
         }
 

@@ -41,7 +41,7 @@ namespace MbnApi
         public Array GetConnections()
         {
             var state = ModemState.Read();
-            return ModemState.Get(state, "connected", "0") == "1"
+            return ModemState.Get(state, "connected", "") == "1"
                 ? new IMbnConnection[] { new ModemConnection(ModemState.Get(state, "provider_name", ""), ModemInterface.Id(state)) } : new IMbnConnection[0];
         }
     }
@@ -142,7 +142,7 @@ namespace MbnApi
 
         public static void RaiseChanges(Dictionary<string, string> before, Dictionary<string, string> after)
         {
-            Func<string, string, bool> changed = (key, def) => ModemState.Get(before, key, def) != ModemState.Get(after, key, def);
+            Func<string, bool> changed = key => ModemState.Get(before, key, "") != ModemState.Get(after, key, "");
             bool wasPresent = ModemState.Present(before), isPresent = ModemState.Present(after);
             IMbnInterface iface = ModemInterface.Get(ModemInterface.Id(isPresent ? after : before));
             if (wasPresent && !isPresent)
@@ -158,19 +158,19 @@ namespace MbnApi
                 Raise<IMbnInterfaceEvents>(s => s.OnReadyStateChange(iface));
                 return;
             }
-            if (changed("ready", "INITIALIZED"))
+            if (changed("ready"))
                 Raise<IMbnInterfaceEvents>(s => s.OnReadyStateChange(iface));
-            if (changed("provider_id", "310410") || changed("provider_name", "AT&T"))
+            if (changed("provider_id") || changed("provider_name"))
                 Raise<IMbnInterfaceEvents>(s => s.OnHomeProviderAvailable(iface));
-            if (changed("register", "HOME"))
+            if (changed("register"))
                 Raise<IMbnRegistrationEvents>(s => s.OnRegisterStateChange((IMbnRegistration)iface));
-            if (changed("radio_sw", "ON") || changed("radio_hw", "ON"))
+            if (changed("radio_sw") || changed("radio_hw"))
                 Raise<IMbnRadioEvents>(s => s.OnRadioStateChange((IMbnRadio)iface));
-            if (changed("connected", "0"))
+            if (changed("connected"))
             {
-                var connection = new ModemConnection(ModemState.Get(after, "provider_name", "AT&T"), iface.InterfaceID);
+                var connection = new ModemConnection(ModemState.Get(after, "provider_name", ""), iface.InterfaceID);
                 uint requestId = ModemInterface.NextRequestId();
-                if (ModemState.Get(after, "connected", "0") == "1")
+                if (ModemState.Get(after, "connected", "") == "1")
                     Raise<IMbnConnectionEvents>(s => s.OnConnectComplete(connection, requestId, 0));
                 else
                     Raise<IMbnConnectionEvents>(s => s.OnDisconnectComplete(connection, requestId, 0));
@@ -227,7 +227,7 @@ namespace MbnApi
         private static readonly Dictionary<string, ModemInterface> interfaces = new Dictionary<string, ModemInterface>();
         private static int lastRequestId;
 
-        public static string Id(Dictionary<string, string> state) { return ModemState.Get(state, "interface_id", "{7E1F2A6C-5D3B-4C8E-9A10-2B3C4D5E6F70}"); }
+        public static string Id(Dictionary<string, string> state) { return ModemState.Get(state, "interface_id", ""); }
 
         public static uint NextRequestId() { return (uint)Interlocked.Increment(ref lastRequestId); }
 
@@ -262,17 +262,17 @@ namespace MbnApi
         }
 
         public string InterfaceID { get { return id; } }
-        public MBN_READY_STATE GetReadyState() { return Parse<MBN_READY_STATE>("MBN_READY_STATE_", ModemState.Get(State(), "ready", "INITIALIZED")); }
+        public MBN_READY_STATE GetReadyState() { return Parse<MBN_READY_STATE>("MBN_READY_STATE_", ModemState.Get(State(), "ready", "")); }
 
         public MBN_PROVIDER GetHomeProvider()
         {
             var state = State();
-            return new MBN_PROVIDER { providerID = ModemState.Get(state, "provider_id", "310410"), providerName = ModemState.Get(state, "provider_name", "AT&T"), providerState = 1, dataClass = 0 };
+            return new MBN_PROVIDER { providerID = ModemState.Get(state, "provider_id", ""), providerName = ModemState.Get(state, "provider_name", ""), providerState = 1, dataClass = 0 };
         }
 
-        public MBN_RADIO SoftwareRadioState { get { return Parse<MBN_RADIO>("MBN_RADIO_", ModemState.Get(State(), "radio_sw", "ON")); } }
-        public MBN_RADIO HardwareRadioState { get { return Parse<MBN_RADIO>("MBN_RADIO_", ModemState.Get(State(), "radio_hw", "ON")); } }
-        public MBN_REGISTER_STATE GetRegisterState() { return Parse<MBN_REGISTER_STATE>("MBN_REGISTER_STATE_", ModemState.Get(State(), "register", "HOME")); }
+        public MBN_RADIO SoftwareRadioState { get { return Parse<MBN_RADIO>("MBN_RADIO_", ModemState.Get(State(), "radio_sw", "")); } }
+        public MBN_RADIO HardwareRadioState { get { return Parse<MBN_RADIO>("MBN_RADIO_", ModemState.Get(State(), "radio_hw", "")); } }
+        public MBN_REGISTER_STATE GetRegisterState() { return Parse<MBN_REGISTER_STATE>("MBN_REGISTER_STATE_", ModemState.Get(State(), "register", "")); }
     }
 
     internal class ModemConnection : IMbnConnection

@@ -167,7 +167,9 @@ namespace Net48.Tests.PrivaLor
             service = new ZalriNex();
             Call("OnStart", new object[] { new string[0] });
             Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "provider_id=310410", "fw_version=" + fw, "carrier=ATT",
-                "manufacturer=Jalsanix Wireless Incorporated", "dm_port=Jalsanix Wireless DM Port",
+                "manufacturer=Jalsanix Wireless Incorporated", "dm_port=Jalsanix Wireless DM Port", "provider_name=AT&T", "model=EM7690",
+                "register=HOME", "radio_sw=ON", "radio_hw=ON", "cfun=1", "lpm_user=0", "usbcomp=00001010", "iot_disable_mode=0",
+                "oempriinfo=2", "oemprireset=1", "mresetoempri=0", "jpfccautoreboot=0",
                 "config=ATT_002.009_000", "pref_carrier=ATT", "sku=4131001", "oem_version=30013.900.000", "serial=SN0001", "imei=351234567890123",
                 "bimage=FW 1 GOOD 1 0 0 0 " + fw + "_000|FW 2 EMPTY 0 0 0 0 -|Active FW image is in slot 1|PRI 3 GOOD 0 0 0 002.009_000 " + fw + "_ATT");
         }

@@ -125,12 +125,12 @@ namespace Net48.Tests.PrivaLor
         public void ModemEventsAreLoggedAsTheHandlersSay()
         {
             Start();
-            Modem("present=1", "provider_id=310410", "provider_name=AT&T");
+            Modem("present=1", "ready=INITIALIZED", "provider_id=310410", "provider_name=AT&T");
             WaitFor(() => EventLog("Application").Contains("The module is arrival. switchState: None, state: MBN_READY_STATE_INITIALIZED")
                 && EventLog("RallaNex").Contains("The module is arrival."), "arrival entries");
             WaitFor(() => Field("m_MbnInterface") != null, "ready state handler");
 
-            Modem("present=1", "provider_id=44010", "provider_name=Docomo", "register=ROAMING", "radio_sw=OFF", "connected=1");
+            Modem("present=1", "ready=INITIALIZED", "provider_id=44010", "provider_name=Docomo", "register=ROAMING", "radio_sw=OFF", "connected=1");
             WaitFor(() => EventLog("RallaNex").Contains("Home Provider: Docomo\nProvider ID: 44010"), "provider entry");
             WaitFor(() => EventLog("RallaNex").Contains("The module is on roaming."), "roaming entry");
             WaitFor(() => EventLog("RallaNex").Contains("The module is connection."), "connection entry");
@@ -152,7 +152,7 @@ namespace Net48.Tests.PrivaLor
             Set(ServiceKey, "IgnoreManufacturerAndSsid", 1);
             Set(ServiceKey, "SSIDForTest", "0C1A");
             Start();
-            Modem("present=1", "fcc_locked=1");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=1");
             WaitFor(() => ModemFile("at.log").Contains("at*bauth?"), "FCC challenge");
             Thread.Sleep(1500);
 
@@ -172,7 +172,7 @@ namespace Net48.Tests.PrivaLor
             Set(HostVersionKey, "CurrentBuild", "26100");
             Set(HostVersionKey, "UBR", 800);
             Start();
-            Modem("present=1", "fcc_locked=0", "testprof=0");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "testprof=0", "iot_disable_mode=0");
             // The check ends (switchState None) once the deletion was sent.
             WaitFor(() => ModemFile("modem.ini").Contains("testprof=1") && (int)Field("switchState") == 0, "test profile deletion");
 
@@ -189,13 +189,13 @@ namespace Net48.Tests.PrivaLor
             Set(ServiceKey, "IgnoreManufacturerAndSsid", 1);
             Set(ServiceKey, "SSIDForTest", "0C1A");
             Start();
-            Modem("present=1", "fcc_locked=0");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "cfun=1");
             WaitFor(() => EventLog("RallaNex").Contains("State: Online"), "PC info entry");
             System.Timers.Timer pcinfoTimer = (System.Timers.Timer)Field("pcinfoTimer");
             WaitFor(() => pcinfoTimer.Enabled, "PC info timer");
             Assert.Equal(60 * 1000, pcinfoTimer.Interval);
 
-            Modem("present=1", "fcc_locked=0", "cfun=4");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0", "cfun=4");
             var tick = (ElapsedEventHandler)Field("pcinfoTimerHandler");
             tick(pcinfoTimer, null);
             Assert.Contains("State: LPM", EventLog("RallaNex"));

@@ -152,7 +152,7 @@ namespace Net48.Tests.PrivaLor
 
             string modem = Path.Combine(home, "modem", "modem.ini");
             Directory.CreateDirectory(Path.GetDirectoryName(modem));
-            File.WriteAllText(modem, "present=1\nfcc_locked=0\n");
+            File.WriteAllText(modem, "present=1\nready=INITIALIZED\nfcc_locked=0\ncfun=1\n");
             WaitFor(() => Field("m_MbnInterface") != null, "modem arrival");
             Set("", 1, RadioKey);
             WaitFor(() => File.ReadAllText(modem).Contains("cfun=4"), "radio off in airplane mode");
