@@ -27,7 +27,6 @@ namespace MbnApi
         }
 
         public uint MaxCommandSize { get { return 2048; } }
-        public uint MaxDataSize { get { return 2048; } }
     }
 
     internal class AtDeviceService : IMbnDeviceService
@@ -53,7 +52,6 @@ namespace MbnApi
         public string InterfaceID { get { return interfaceId; } }
         public string DeviceServiceID { get { return AtDeviceServicesContext.AtServiceId; } }
         public int IsCommandSessionOpen { get { return sessionOpen; } }
-        public int IsDataSessionOpen { get { return 0; } }
 
         public void OpenCommandSession(out uint requestID)
         {

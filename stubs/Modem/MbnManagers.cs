@@ -32,18 +32,6 @@ namespace MbnApi
     public class MbnConnectionManager : MbnConnectionPointContainer, IMbnConnectionManager
     {
         public MbnConnectionManager() : base(typeof(IMbnConnectionEvents)) { }
-
-        public IMbnConnection GetConnection(string connectionID)
-        {
-            return new ModemConnection(connectionID, ModemInterface.Id(ModemState.Read()));
-        }
-
-        public Array GetConnections()
-        {
-            var state = ModemState.Read();
-            return ModemState.Get(state, "connected", "") == "1"
-                ? new IMbnConnection[] { new ModemConnection(ModemState.Get(state, "provider_name", ""), ModemInterface.Id(state)) } : new IMbnConnection[0];
-        }
     }
 
     public class MbnDeviceServicesManager : MbnConnectionPointContainer, IMbnDeviceServicesManager
@@ -115,8 +103,6 @@ namespace MbnApi
             }
         }
 
-        public void EnumConnections(out IEnumConnections ppEnum) { throw new NotSupportedException(); }
-
         /// <summary>Every sink advised for the event interface T, on any manager.</summary>
         internal static List<T> Sinks<T>() where T : class
         {
@@ -168,7 +154,7 @@ namespace MbnApi
                 Raise<IMbnRadioEvents>(s => s.OnRadioStateChange((IMbnRadio)iface));
             if (changed("connected"))
             {
-                var connection = new ModemConnection(ModemState.Get(after, "provider_name", ""), iface.InterfaceID);
+                var connection = new ModemConnection();
                 uint requestId = ModemInterface.NextRequestId();
                 if (ModemState.Get(after, "connected", "") == "1")
                     Raise<IMbnConnectionEvents>(s => s.OnConnectComplete(connection, requestId, 0));
@@ -277,8 +263,5 @@ namespace MbnApi
 
     internal class ModemConnection : IMbnConnection
     {
-        public ModemConnection(string connectionId, string interfaceId) { ConnectionID = connectionId; InterfaceID = interfaceId; }
-        public string ConnectionID { get; private set; }
-        public string InterfaceID { get; private set; }
     }
 }

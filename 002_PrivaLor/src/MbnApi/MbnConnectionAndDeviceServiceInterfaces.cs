@@ -15,17 +15,10 @@ namespace MbnApi
     [TypeIdentifier]
     public interface IMbnConnectionManager
     {
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        [return: MarshalAs(UnmanagedType.Interface)]
-        IMbnConnection GetConnection([In, MarshalAs(UnmanagedType.BStr)] string connectionID);
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        [return: MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_UNKNOWN,
-                                SafeArrayUserDefinedSubType = typeof(IMbnConnection))]
-        Array GetConnections();
     }
 
     /// <summary>
-    /// Only the two ID properties are declared; they keep the first slots after IUnknown.
+    /// The connection the connection events hand over; the service calls none of its members.
     /// </summary>
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -33,20 +26,6 @@ namespace MbnApi
     [TypeIdentifier]
     public interface IMbnConnection
     {
-        [DispId(0x1708)]
-        string ConnectionID
-        {
-            [MethodImpl(MethodImplOptions.InternalCall)]
-            [return: MarshalAs(UnmanagedType.BStr)]
-            get;
-        }
-        [DispId(0x1709)]
-        string InterfaceID
-        {
-            [MethodImpl(MethodImplOptions.InternalCall)]
-            [return: MarshalAs(UnmanagedType.BStr)]
-            get;
-        }
     }
 
     /// <summary>
@@ -85,12 +64,6 @@ namespace MbnApi
         IMbnDeviceService GetDeviceService([In, MarshalAs(UnmanagedType.BStr)] string deviceServiceID);
         [DispId(0x1f03)]
         uint MaxCommandSize
-        {
-            [MethodImpl(MethodImplOptions.InternalCall)]
-            get;
-        }
-        [DispId(0x1f04)]
-        uint MaxDataSize
         {
             [MethodImpl(MethodImplOptions.InternalCall)]
             get;
@@ -146,12 +119,6 @@ namespace MbnApi
             [MethodImpl(MethodImplOptions.InternalCall)]
             get;
         }
-        [DispId(0x200a)]
-        int IsDataSessionOpen
-        {
-            [MethodImpl(MethodImplOptions.InternalCall)]
-            get;
-        }
     }
 
     /// <summary>
@@ -187,8 +154,6 @@ namespace MbnApi
         void Advise([In, MarshalAs(UnmanagedType.IUnknown)] object pUnkSink, out uint pdwCookie);
         [MethodImpl(MethodImplOptions.InternalCall)]
         void Unadvise([In] uint dwCookie);
-        [MethodImpl(MethodImplOptions.InternalCall)]
-        void EnumConnections([MarshalAs(UnmanagedType.Interface)] out IEnumConnections ppEnum);
     }
 
     /// <summary>
