@@ -49,8 +49,16 @@ namespace Net48.Tests.PrivaLor
         {
             if (service != null)
             {
-                for (int i = 0; i < 600 && (int)Field("switchState") != 0; i++)
+                // The service's pass has ended once switchState is None and the modem got no AT command
+                // for 1.5 s; a pass left running would send its commands into the next test's modem.
+                string log = null;
+                for (int i = 0, quiet = 0; i < 600 && quiet < 15; i++)
+                {
+                    string now = ModemFile("at.log");
+                    quiet = (int)Field("switchState") == 0 && now == log ? quiet + 1 : 0;
+                    log = now;
                     Thread.Sleep(100);
+                }
                 Call("OnStop");
                 var listener = Field("eventLogListener") as EventLog;
                 if (listener != null)

@@ -167,8 +167,12 @@ namespace Net48.Tests.PrivaLor
             WriteKernelPower(506, "1");
             WaitFor(() => 1.Equals(Get("Suspend")), "suspend flag");
             WriteKernelPower(507, "", "", "", "", "", "", "", "", "", "7");
-            WaitFor(() => 9.Equals(Get("UserModeCount")) && Get("Suspend") == null, "counted resume");
+            // The handler's field is watched while it reads the registry: Mono's registry loses a read
+            // of a key whose equal, opened in another thread, is closed meanwhile.
+            WaitFor(() => 9.Equals(Field("userModeCount")), "counted resume");
+            WaitFor(() => Get("Suspend") == null, "suspend flag removed");
             Assert.Equal(4, Get("PowerCycle"));
+            Assert.Equal(9, Get("UserModeCount"));
 
             Call("OnPowerEvent", PowerBroadcastStatus.Suspend);
             Assert.Equal(1, Get("Suspend"));
@@ -193,7 +197,7 @@ namespace Net48.Tests.PrivaLor
             Start();
             WriteKernelPower(506, "1");
             WriteKernelPower(507, "", "", "", "", "", "", "", "", "", "7");
-            WaitFor(() => 0.Equals(Get("UserModeCount")) && Field("eventLogListener") == null, "last count");
+            WaitFor(() => 0.Equals(Field("userModeCount")) && Field("eventLogListener") == null, "last count");
 
             WriteKernelPower(506, "1");
             Thread.Sleep(1000);
