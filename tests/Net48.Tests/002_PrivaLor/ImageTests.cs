@@ -245,6 +245,9 @@ namespace Net48.Tests.PrivaLor
             Start("00.00.06.00");
             WaitFor(() => Marker("start_downgrade.txt"), "the downgrade prompt");
             Assert.False(Marker("start.txt"));
+            // The prompt is written before the service watches for the answer, as a user answers later.
+            WaitFor(() => Field("fileSystemWatcher") != null, "the watch for the answer");
+            Thread.Sleep(500);
             File.Create(Path.Combine(Markers, answer)).Close();
 
             WaitFor(() => !Marker(answer), "the answer to be taken");
