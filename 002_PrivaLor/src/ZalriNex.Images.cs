@@ -119,6 +119,7 @@ namespace PrivaLor
         /// </summary>
         private void EFSUpdate()
         {
+            efsState = EfsOperationState.IDLE;
             efsInHost.Clear();
             string efsFolder = Path.Combine(detectFolder ?? string.Empty, "EFS");
             if (Directory.Exists(efsFolder))

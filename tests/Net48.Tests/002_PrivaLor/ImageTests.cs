@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -49,16 +50,8 @@ namespace Net48.Tests.PrivaLor
         {
             if (service != null)
             {
-                // The service's pass has ended once switchState is None and the modem got no AT command
-                // for 1.5 s; a pass left running would send its commands into the next test's modem.
-                string log = null;
-                for (int i = 0, quiet = 0; i < 600 && quiet < 15; i++)
-                {
-                    string now = ModemFile("at.log");
-                    quiet = (int)Field("switchState") == 0 && now == log ? quiet + 1 : 0;
-                    log = now;
-                    Thread.Sleep(100);
-                }
+                // A pass left running would send its commands into the next test's modem.
+                PassEnded();
                 Call("OnStop");
                 var listener = Field("eventLogListener") as EventLog;
                 if (listener != null)
@@ -102,6 +95,21 @@ namespace Net48.Tests.PrivaLor
             Assert.True(condition(), "timed out waiting for " + what);
         }
 
+        /// <summary>The service's pass has ended once switchState is None and the modem got no AT command for 1.5 s.</summary>
+        bool PassEnded()
+        {
+            string log = null;
+            int quiet = 0;
+            for (int i = 0; i < 600 && quiet < 15; i++)
+            {
+                string now = ModemFile("at.log");
+                quiet = (int)Field("switchState") == 0 && now == log ? quiet + 1 : 0;
+                log = now;
+                Thread.Sleep(100);
+            }
+            return quiet == 15;
+        }
+
         static bool Marker(string name) { return File.Exists(Path.Combine(Markers, name)); }
 
         /// <summary>A SOP image as ListAllSOPFiles reads it: 1024-byte header, then the parts.</summary>
@@ -134,7 +142,7 @@ namespace Net48.Tests.PrivaLor
 
         /// EFS files beside the images, on a modem that has their firmware and PRI: they are written into the
         /// module's EFS over its DM port (one in a folder, in several chunks), EFS_Updated is set and
-        /// the module is reset.
+        /// the module is reset. A later check, with nothing written, does not reset it again.
         [Fact]
         public void EfsFilesBesideTheImagesAreWrittenOverTheDmPort()
         {
@@ -149,6 +157,12 @@ namespace Net48.Tests.PrivaLor
             Assert.Equal(1, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("EFS_Updated"));
             Assert.Equal(networks, File.ReadAllBytes(Path.Combine(home, "modem", "efs", "config", "home_networks.txt")));
             Assert.Equal(new byte[] { 1, 0, 0, 0 }, File.ReadAllBytes(Path.Combine(home, "modem", "efs", "band_pref")));
+
+            Assert.True(PassEnded(), "the check after the reset to end");
+            Call("OnSessionChange", ServiceTests.Session(SessionChangeReason.SessionLogon));
+            Assert.True(PassEnded(), "the check at logon to end");
+            string log = ModemFile("at.log");
+            Assert.Equal(log.IndexOf("at*breset"), log.LastIndexOf("at*breset"));
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace Net48.Tests.PrivaLor
             started = true;
         }
 
-        static object Session(SessionChangeReason reason)
+        internal static object Session(SessionChangeReason reason)
         {
             return Activator.CreateInstance(typeof(SessionChangeDescription), Any, null, new object[] { reason, 1 }, null);
         }
