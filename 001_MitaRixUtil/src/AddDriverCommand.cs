@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace MitaRix.Util
@@ -34,7 +35,12 @@ namespace MitaRix.Util
         public override bool RunInternal()
         {
             // Arguments[1] is taken as the INF path or wildcard pattern. With no second argument
-            // this throws IndexOutOfRangeException.
+            // the command's usage is shown.
+            if (Arguments.Length < 2)
+            {
+                Console.WriteLine(Description);
+                return false;
+            }
             repository = new FolderDriverRepository(Arguments[1]);
             List<DriverPackage> drivers = repository.GetDrivers();
             bool install = HasSwitch("/install");

@@ -14,8 +14,7 @@ namespace MitaRix.Util
         }
         /// <summary>
         /// Uninstalls every device that matches InstanceId across all classes. It returns the
-        /// thread's last Win32 error, which after a normal run is usually the one left by the
-        /// enumeration ending.
+        /// thread's last Win32 error, the one left by the last call it made.
         /// </summary>
         internal uint Uninstall()
         {
@@ -25,14 +24,12 @@ namespace MitaRix.Util
 
             Program.Log.Information("Device Uninstall with ID " + InstanceId);
             info = NativeMethods.SetupDiGetClassDevs(IntPtr.Zero, InstanceId, IntPtr.Zero, NativeMethods.DIGCF_ALLCLASSES);
-            // The handle is compared as a 64-bit value with 0xffffffff. On 64-bit,
-            // INVALID_HANDLE_VALUE is -1, which never equals that value.
-            if ((long)(IntPtr)info != INVALID_HANDLE_VALUE)
+            // INVALID_HANDLE_VALUE is the pointer-sized -1 on both 32-bit and 64-bit.
+            if (info != new IntPtr(-1))
             {
                 NativeMethods.SP_DEVINFO_DATA data = new NativeMethods.SP_DEVINFO_DATA();
-                // A hard-coded 32 is the SP_DEVINFO_DATA size on 64-bit and differs on 32-bit.
-                // SetupAPI rejects a wrong cbSize.
-                data.cbSize = 32;
+                // SetupAPI rejects a cbSize other than the structure's size on this platform.
+                data.cbSize = (uint)Marshal.SizeOf(data);
                 while (NativeMethods.SetupDiEnumDeviceInfo(info, i, ref data))
                 {
                     Program.Log.Information($"device index {i}");
@@ -44,6 +41,7 @@ namespace MitaRix.Util
                     }
                     i++;
                 }
+                NativeMethods.SetupDiDestroyDeviceInfoList(info);
             }
             else
             {

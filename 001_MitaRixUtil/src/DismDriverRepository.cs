@@ -35,6 +35,10 @@ namespace MitaRix.Util
                 // Any DISM failure is logged as information only and leaves an empty repository.
                 Program.Log.Information(e.Message);
             }
+            finally
+            {
+                DismApi.Shutdown();
+            }
         }
 
         public List<DriverPackage> GetDrivers()

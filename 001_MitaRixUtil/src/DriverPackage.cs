@@ -42,6 +42,7 @@ namespace MitaRix.Util
         internal uint AddDriver(bool install, bool shouldForce)
         {
             bool rebootNeeded = false;
+            bool done;
             // Without force, zero flags let setup refuse a driver when the same or a better one is
             // already installed.
             uint flags = (uint)(shouldForce ? NativeMethods.DIIRFLAG_FORCE_INF : 0);
@@ -49,7 +50,7 @@ namespace MitaRix.Util
             if (install)
             {
                 Program.Log.Information($"Using DiInstallDriver (install: {install}, force: {shouldForce})");
-                NativeMethods.DiInstallDriver(IntPtr.Zero, OriginalFilename, flags, out rebootNeeded);
+                done = NativeMethods.DiInstallDriver(IntPtr.Zero, OriginalFilename, flags, out rebootNeeded);
                 RequiresReboot = rebootNeeded;
                 Program.Log.Information($"Requires reboot: {RequiresReboot}");
             }
@@ -61,7 +62,7 @@ namespace MitaRix.Util
                 UInt32 requiredSize = 0; //not needed
                 
                 Program.Log.Information($"Using SetupCopyOEMInf");
-                NativeMethods.SetupCopyOEMInf(OriginalFilename, null, NativeMethods.OemSourceMediaType.SPOST_PATH,
+                done = NativeMethods.SetupCopyOEMInf(OriginalFilename, null, NativeMethods.OemSourceMediaType.SPOST_PATH,
                     NativeMethods.OemCopyStyle.NONE, destFilename, (uint)destFilename.Capacity, ref requiredSize,
                     IntPtr.Zero);
 
@@ -70,9 +71,8 @@ namespace MitaRix.Util
                 PublishedName = destFilename.ToString();
             }
 
-            // The call results are not checked, so the last Win32 error is returned whether or not
-            // the call failed.
-            return (uint)Marshal.GetLastWin32Error();
+            // OK when the call succeeded, else the Win32 error it left.
+            return done ? (uint)ReturnCode.OK : (uint)Marshal.GetLastWin32Error();
         }
 
         internal uint DeleteDriver(bool force)

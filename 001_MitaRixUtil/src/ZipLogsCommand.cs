@@ -31,8 +31,8 @@ namespace MitaRix.Util
 
         public override bool RunInternal()
         {
-            // A random folder name keeps repeated runs from colliding. The folder is not removed
-            // afterwards.
+            // A random folder name keeps repeated runs from colliding. The folder is removed once
+            // the zip is written.
             string tempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + "-csinst");
             DirectoryInfo crsLogsDir = Directory.CreateDirectory(tempDir);
 
@@ -53,6 +53,7 @@ namespace MitaRix.Util
                 File.Delete("csinst-logs.zip");
             }
             System.IO.Compression.ZipFile.CreateFromDirectory(crsLogsDir.FullName, "csinst-logs.zip");
+            crsLogsDir.Delete(true);
 
             return true;
         }
@@ -63,16 +64,15 @@ namespace MitaRix.Util
             string[] files = Directory.GetFiles(Path.GetTempPath(), pattern);
             int max = 20;
             int current = 0;
-            // Walks backwards through the list, assuming the later names are the newer logs.
-            // Because the check comes after the copy, up to max + 1 files are copied: 21 with max
-            // 20.
+            // Walks backwards through the list, assuming the later names are the newer logs, and
+            // copies at most max files.
             for (int i = files.Count() - 1; i >= 0; i--)
             {
-                File.Copy(files[i], Path.Combine(dir.FullName, Path.GetFileName(files[i])));
                 if (current == max)
                 {
                     break;
                 }
+                File.Copy(files[i], Path.Combine(dir.FullName, Path.GetFileName(files[i])));
                 current++;
             }
         }

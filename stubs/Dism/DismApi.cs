@@ -48,6 +48,10 @@ namespace Microsoft.Dism
         {
         }
 
+        public static void Shutdown()
+        {
+        }
+
         public static DismSession OpenOnlineSession()
         {
             string home = Environment.GetEnvironmentVariable("STANDIN_HOME");

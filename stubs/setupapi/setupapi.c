@@ -350,6 +350,12 @@ int SetupDiEnumDeviceInfo(void *DeviceInfoSet, unsigned MemberIndex, SP_DEVINFO_
     return ok();
 }
 
+int SetupDiDestroyDeviceInfoList(void *DeviceInfoSet)
+{
+    free(DeviceInfoSet);
+    return ok();
+}
+
 /* Removes the device from the device list. */
 int DiUninstallDevice(void *hwndParent, void *DeviceInfoSet, SP_DEVINFO_DATA *DeviceInfoData, unsigned Flags,
                       int *NeedReboot)

@@ -23,13 +23,15 @@ namespace Brinovel
             // literal become single backslashes in the instance name.
             ObjectQuery query = new ObjectQuery("SELECT * FROM MS_SystemInformation Where InstanceName=\"ROOT\\\\mssmbios\\\\0000_0\"");
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
-
-            // Only the first match is used; the method returns on the first entry. With no match
-            // the result is null, so callers must handle null.
-            foreach (ManagementObject entry in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+            using (ManagementObjectCollection entries = searcher.Get())
             {
-                return entry["SystemSKU"].ToString();
+                // Only the first match is used; the method returns on the first entry. With no match
+                // the result is null, so callers must handle null.
+                foreach (ManagementObject entry in entries)
+                {
+                    return entry["SystemSKU"].ToString();
+                }
             }
 
             return null;
