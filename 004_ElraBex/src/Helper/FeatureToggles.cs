@@ -283,9 +283,12 @@ public static class FeatureToggles
         InitializeStaticFeatures(dataStore, enabledFeatures);
     }
 
+    /// <summary>
+    /// With no key yet, the key is created empty, so the watcher sees the value once it is set.
+    /// </summary>
     public static IDataStoreWatcher CreateWatcher(Feature feature)
     {
-        return _dataStoreEntry.CreateWatcher(feature.ToString());
+        return (_dataStoreEntry ??= new RegistryDataStore().CreateKey(FEATURE_TOGGLE_REG_KEY, true)).CreateWatcher(feature.ToString());
     }
 
     public static bool AccessibilityUnlocked

@@ -30,7 +30,7 @@ public class LocalSettingsService : ILocalSettingsService
         // A transient store starts empty because the file is deleted at construction.
         if (options.Value.IsTransient == true)
         {
-            File.Delete(Path.Combine(_applicationDataFolder, _localSettingsFile));
+            _fileService.Delete(_applicationDataFolder, _localSettingsFile);
         }
 
         _settings = new Dictionary<string, object>();

@@ -102,8 +102,8 @@ namespace ElraBex.Models
             // Remove any existing profile with the same name (if exists) before adding
             Profiles.RemoveAll(e => 
             {
-                // Replacement matches names case-insensitively, while GetProfile and the
-                // active-name test below compare case-sensitively.
+                // Replacement and the active-name test below match names case-insensitively,
+                // while GetProfile and the cached-name test compare case-sensitively.
                 var profileMatched = e.Name.Equals(profile.Name, StringComparison.InvariantCultureIgnoreCase);
                 // ProfileDeleted fires from inside the RemoveAll predicate, while the list is
                 // still being compacted, so a handler must not modify Profiles.
@@ -116,7 +116,7 @@ namespace ElraBex.Models
 
             // If a profile under the same name was flagged as the active profile, 
             // make the new profile flagged as the active profile as well!
-            if (ActiveProfile?.Name == profile.Name || profile.Name.Equals(_cachedActiveProfileName))
+            if (ActiveProfile?.Name.Equals(profile.Name, StringComparison.InvariantCultureIgnoreCase) is true || profile.Name.Equals(_cachedActiveProfileName))
             {
                 // The cached name is not cleared here, so a later AddProfile with that same name
                 // is made active as well.

@@ -59,4 +59,33 @@ public class EqProfileTests
         Assert.Equal(3, profile.UseCaseIndexMap[Channel.Right]);
         Assert.Equal("Renamed", saved.ReadSettings<string>("ActiveProfile"));
     }
+
+    /// <summary>A profile added under the active name in other letter case replaces it and becomes active.</summary>
+    [Fact]
+    public void ReplacingTheActiveProfileInOtherCaseKeepsItActive()
+    {
+        using var home = new StandInFolder();
+        var notifier = new SavingNotifier(NewSettings());
+        var manager = new EqProfileManager(notifier, activeProfile: "Mine");
+        notifier.Manager = manager;
+        manager.AddProfile(new EqProfile { Name = "Mine" });
+
+        var replacement = new EqProfile { Name = "MINE" };
+        manager.AddProfile(replacement);
+
+        Assert.Same(replacement, Assert.Single(manager.Profiles));
+        Assert.Same(replacement, manager.ActiveProfile);
+    }
+
+    /// <summary>A transient store can be made before its local app data folder exists.</summary>
+    [Fact]
+    public void TransientSettingsStartWithoutTheirFolder()
+    {
+        using var home = new StandInFolder();
+        var settings = new LocalSettingsService(new FileService(),
+            Options.Create(new LocalSettingsOptions { LocalSettingsFile = "Psap.json", IsTransient = true }));
+
+        settings.SaveSettings("ActiveProfile", "Mine");
+        Assert.Equal("Mine", NewSettings().ReadSettings<string>("ActiveProfile"));
+    }
 }

@@ -41,4 +41,20 @@ public class FeatureTogglesTests
         Assert.Equal("Faceup", FeatureToggles.GetValue(Feature.FakeOrientation, forceRegRead: true));
         Assert.Contains("name=\"FakeOrientation\" type=\"string\">Faceup<", home.Read(ToggleKey));
     }
+
+    /// <summary>With no toggle key, toggles read as unset and a watcher sees the first value set.</summary>
+    [Fact]
+    public void WatcherWorksBeforeTheToggleKeyExists()
+    {
+        using var home = new StandInFolder();
+        FeatureToggles.ResetEnabledFeatures(new RegistryDataStore());
+        Assert.Null(FeatureToggles.GetValue(Feature.FakeContortion, forceRegRead: true));
+
+        using var watcher = FeatureToggles.CreateWatcher(Feature.FakeContortion);
+        var changed = 0;
+        watcher.ValueChanged += (_, _) => Interlocked.Increment(ref changed);
+        FeatureToggles.SetValue(Feature.FakeContortion, "Laptop");
+        StandInFolder.WaitFor(() => changed == 1);
+        Assert.Equal("Laptop", FeatureToggles.GetValue(Feature.FakeContortion, forceRegRead: true));
+    }
 }
