@@ -35,12 +35,13 @@ public sealed class ActionDebouncer : IDisposable
 
         _timer.Elapsed += (_, _) =>
         {
+            var handledCount = _queueCount;
             // The flag is true when the timer fired with the Pause timeout instead of the normal
             // delay, meaning the action was forced.
             action(!_timer.Interval.AreEquivalent(_originalDelayMs, 1));
-            // The count is reset only after the action returns, so WaitUntilActionRuns also waits
-            // for the action itself.
-            _queueCount = 0;
+            // The queues seen before the action are taken off only after it returns, so
+            // WaitUntilActionRuns also waits for the action itself and for a queue made meanwhile.
+            Interlocked.Add(ref _queueCount, -handledCount);
         };
 
         _timer.AutoReset = false;
@@ -56,7 +57,7 @@ public sealed class ActionDebouncer : IDisposable
     {
         // The normal delay is restored here in case Pause had set the timeout interval.
         _timer.Interval = _originalDelayMs;
-        _queueCount++;
+        Interlocked.Increment(ref _queueCount);
         // Stop followed by Start restarts the countdown, so only the last of a burst of calls
         // fires the action.
         _timer.Stop();

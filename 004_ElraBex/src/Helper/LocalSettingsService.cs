@@ -19,6 +19,7 @@ public class LocalSettingsService : ILocalSettingsService
     private readonly IFileService _fileService;
     private readonly string _localSettingsFile;
 
+    private readonly object _saveLock = new();
     private bool _isInitialized;
     private IDictionary<string, object> _settings;
 
@@ -54,9 +55,17 @@ public class LocalSettingsService : ILocalSettingsService
     {
         Initialize();
 
-        _settings[key] = await JsonHelper.StringifyAsync(value);
-        // Every save rewrites the whole file with all settings.
-        await Task.Run(() => _fileService.Save(_applicationDataFolder, _localSettingsFile, _settings));
+        var text = await JsonHelper.StringifyAsync(value);
+        // Every save rewrites the whole file with all settings. Saves take turns, so none changes
+        // the dictionary while another writes it.
+        await Task.Run(() =>
+        {
+            lock (_saveLock)
+            {
+                _settings[key] = text;
+                _fileService.Save(_applicationDataFolder, _localSettingsFile, _settings);
+            }
+        });
     }
     
     public T ReadSettings<T>(string key)
@@ -76,8 +85,11 @@ public class LocalSettingsService : ILocalSettingsService
     {
         Initialize();
 
-        _settings[key] = JsonHelper.Stringify(value);
-        _fileService.Save(_applicationDataFolder, _localSettingsFile, _settings);
+        lock (_saveLock)
+        {
+            _settings[key] = JsonHelper.Stringify(value);
+            _fileService.Save(_applicationDataFolder, _localSettingsFile, _settings);
+        }
     }
 
     /// <summary>
