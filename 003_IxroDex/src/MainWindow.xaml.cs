@@ -2,10 +2,12 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -28,6 +30,11 @@ namespace IxroDex
         /// within 120 s.
         /// </summary>
         System.Timers.Timer expirationTimer;
+        /// <summary>
+        /// Held while the timeout or an answer takes the pending prompt, so only one of them
+        /// writes its marker.
+        /// </summary>
+        readonly object expirationLock = new object();
         [DllImport("shell32.dll", SetLastError = true)]
         static extern int SetCurrentProcessExplicitAppUserModelID(
             [MarshalAs(UnmanagedType.LPWStr)] string AppID);
@@ -267,6 +274,8 @@ namespace IxroDex
                     ToastNotification toast2 = toast;
                     // Button presses use background activation and arrive through
                     // ToastNotificationManagerCompat.OnActivated, not through the appId notifier.
+                    // The handler is subscribed once, however many prompts arrive.
+                    ToastNotificationManagerCompat.OnActivated -= ToastNotificationManagerCompat_OnActivated;
                     ToastNotificationManagerCompat.OnActivated += ToastNotificationManagerCompat_OnActivated;
                     ToastNotificationManagerCompat.CreateToastNotifier().Show(toast2);
 
@@ -281,14 +290,23 @@ namespace IxroDex
                     expirationTimer = new System.Timers.Timer(1000 * 120);
                     expirationTimer.Elapsed += new System.Timers.ElapsedEventHandler((object se, System.Timers.ElapsedEventArgs ev) =>
                     {
-                        // The timer is one-shot (AutoReset false), so it releases itself before
-                        // writing the timeout marker.
-                        expirationTimer.Dispose();
-                        expirationTimer = null;
+                        lock (expirationLock)
+                        {
+                            // A timer that an answer or a newer prompt has released writes nothing.
+                            if (se != expirationTimer)
+                            {
+                                return;
+                            }
 
-                        // An empty file is enough. The service reacts to the file name, not its
-                        // content.
-                        File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_timeout.txt")).Close();
+                            // The timer is one-shot (AutoReset false), so it releases itself before
+                            // writing the timeout marker.
+                            expirationTimer.Dispose();
+                            expirationTimer = null;
+
+                            // An empty file is enough. The service reacts to the file name, not its
+                            // content.
+                            File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_timeout.txt")).Close();
+                        }
                     });
                     expirationTimer.AutoReset = false;
                     expirationTimer.Enabled = true;
@@ -375,7 +393,7 @@ namespace IxroDex
                         {
                             progress = 0.99;
                         }
-                        data.Values["progressValue"] = progress.ToString() ?? "";
+                        data.Values["progressValue"] = progress.ToString(CultureInfo.InvariantCulture) ?? "";
 
                         // Update
                         var notifier = ToastNotificationManager.CreateToastNotifier(appId);
@@ -617,8 +635,8 @@ namespace IxroDex
 
         /// <summary>
         /// Reuses the first registered AppUserModelId whose name contains "AlviLor-". Otherwise it
-        /// creates "AlviLor-" plus 16 random characters under the first HKEY_USERS subkey whose
-        /// name contains "Classes".
+        /// creates "AlviLor-" plus 16 random characters under the current user's Classes hive in
+        /// HKEY_USERS.
         /// </summary>
         private void GetAppId()
         {
@@ -648,11 +666,11 @@ namespace IxroDex
                 Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 
                 var classesKey = string.Empty;
-                // Takes the first per-user Classes hive listed under HKEY_USERS; if none matches,
-                // classesKey stays empty and the key is created at the HKEY_USERS root.
+                // Takes the current user's Classes hive (<SID>_Classes) under HKEY_USERS; if it is
+                // not listed, classesKey stays empty and the key is created at the HKEY_USERS root.
                 foreach (var user in userRoot.GetSubKeyNames())
                 {
-                    if (user.Contains("Classes"))
+                    if (user.Equals(WindowsIdentity.GetCurrent().User?.Value + "_Classes", StringComparison.OrdinalIgnoreCase))
                     {
                         classesKey = user;
                         break;
@@ -695,34 +713,43 @@ namespace IxroDex
 
         /// <summary>
         /// Handles the Yes and No buttons of the downgrade prompt. Either answer cancels the
-        /// pending timeout before writing its own marker, so the service never sees both an answer
-        /// and a timeout for one prompt.
+        /// pending timeout before writing its own marker, and an answer after the timeout writes
+        /// nothing, so the service never sees both an answer and a timeout for one prompt.
         /// </summary>
         private void ToastNotificationManagerCompat_OnActivated(ToastNotificationActivatedEventArgsCompat e)
         {
             ToastArguments toastArgs = ToastArguments.Parse(e.Argument);
 
             string val;
-            // Any other action, such as a click on the toast body, writes nothing.
-            if (toastArgs.TryGetValue("action", out val) && val == "downgrade_agree")
+            lock (expirationLock)
             {
-                if (expirationTimer != null)
+                // No pending prompt: the timeout or an earlier answer has already taken it.
+                if (expirationTimer == null)
                 {
-                    expirationTimer.Dispose();
-                    expirationTimer = null;
+                    return;
                 }
 
-                File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_agree.txt")).Close();
-            }
-            else if (toastArgs.TryGetValue("action", out val) == true && val == "downgrade_disagree")
-            {
-                if (expirationTimer != null)
+                // Any other action, such as a click on the toast body, writes nothing.
+                if (toastArgs.TryGetValue("action", out val) && val == "downgrade_agree")
                 {
-                    expirationTimer.Dispose();
-                    expirationTimer = null;
-                }
+                    if (expirationTimer != null)
+                    {
+                        expirationTimer.Dispose();
+                        expirationTimer = null;
+                    }
 
-                File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_disagree.txt")).Close();
+                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_agree.txt")).Close();
+                }
+                else if (toastArgs.TryGetValue("action", out val) == true && val == "downgrade_disagree")
+                {
+                    if (expirationTimer != null)
+                    {
+                        expirationTimer.Dispose();
+                        expirationTimer = null;
+                    }
+
+                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_disagree.txt")).Close();
+                }
             }
         }
 
