@@ -66,15 +66,13 @@ public class EqProfileTests
     {
         using var home = new StandInFolder();
         var notifier = new SavingNotifier(NewSettings());
-        var manager = new EqProfileManager(notifier, activeProfile: "Mine");
-        notifier.Manager = manager;
-        manager.AddProfile(new EqProfile { Name = "Mine" });
+        notifier.Manager = new EqProfileManager(notifier, [new EqProfile { Name = "Mine" }], "Mine");
 
         var replacement = new EqProfile { Name = "MINE" };
-        manager.AddProfile(replacement);
+        notifier.Manager.AddProfile(replacement);
 
-        Assert.Same(replacement, Assert.Single(manager.Profiles));
-        Assert.Same(replacement, manager.ActiveProfile);
+        Assert.Same(replacement, Assert.Single(notifier.Manager.Profiles));
+        Assert.Same(replacement, notifier.Manager.ActiveProfile);
     }
 
     /// <summary>A transient store can be made before its local app data folder exists.</summary>
