@@ -59,4 +59,31 @@ public class EqProfileTests
         Assert.Equal(3, profile.UseCaseIndexMap[Channel.Right]);
         Assert.Equal("Renamed", saved.ReadSettings<string>("ActiveProfile"));
     }
+
+    /// <summary>A profile added under the active name in other letter case replaces it and becomes active.</summary>
+    [Fact]
+    public void ReplacingTheActiveProfileInOtherCaseKeepsItActive()
+    {
+        using var home = new StandInFolder();
+        var notifier = new SavingNotifier(NewSettings());
+        notifier.Manager = new EqProfileManager(notifier, [new EqProfile { Name = "Mine" }], "Mine");
+
+        var replacement = new EqProfile { Name = "MINE" };
+        notifier.Manager.AddProfile(replacement);
+
+        Assert.Same(replacement, Assert.Single(notifier.Manager.Profiles));
+        Assert.Same(replacement, notifier.Manager.ActiveProfile);
+    }
+
+    /// <summary>A transient store can be made before its local app data folder exists.</summary>
+    [Fact]
+    public void TransientSettingsStartWithoutTheirFolder()
+    {
+        using var home = new StandInFolder();
+        var settings = new LocalSettingsService(new FileService(),
+            Options.Create(new LocalSettingsOptions { LocalSettingsFile = "Psap.json", IsTransient = true }));
+
+        settings.SaveSettings("ActiveProfile", "Mine");
+        Assert.Equal("Mine", NewSettings().ReadSettings<string>("ActiveProfile"));
+    }
 }
