@@ -91,17 +91,23 @@ public static class User32
         return (T)name;
     }
 
-    /// <summary>Fills the current mode of "\\.\DISPLAYn" (the n-th display of the file); false when there is none.</summary>
+    private const uint ENUM_CURRENT_SETTINGS = unchecked((uint)-1);
+
+    /// <summary>
+    /// Fills a mode of "\\.\DISPLAYn" (the n-th display of the file): ENUM_CURRENT_SETTINGS gives its current
+    /// mode; a mode index lists its one supported mode, 0, at the default orientation. False when there is none.
+    /// </summary>
     public static bool EnumDisplaySettings(string lpszDeviceName, uint iModeNum, ref DEVMODE lpDevMode)
     {
         var displays = ReadDisplays();
         const string prefix = @"\\.\DISPLAY";
-        if (!lpszDeviceName.StartsWith(prefix) || !int.TryParse(lpszDeviceName[prefix.Length..], out var n) || n < 1 || n > displays.Count)
+        if (!lpszDeviceName.StartsWith(prefix) || !int.TryParse(lpszDeviceName[prefix.Length..], out var n) || n < 1 || n > displays.Count ||
+            iModeNum is not (0 or ENUM_CURRENT_SETTINGS))
         {
             return false;
         }
 
-        lpDevMode.dmDisplayOrientation = displays[n - 1].Rotation switch
+        lpDevMode.dmDisplayOrientation = iModeNum == 0 ? DMDO.DMDO_DEFAULT : displays[n - 1].Rotation switch
         {
             90 => DMDO.DMDO_90,
             180 => DMDO.DMDO_180,

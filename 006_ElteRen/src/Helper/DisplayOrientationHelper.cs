@@ -10,6 +10,7 @@ public static class DisplayOrientationHelper
 {
 	private static readonly string WorkingDirectory = Directory.GetParent(System.Reflection.Assembly.GetExecutingAssembly().Location)?.FullName!;
 	private const string AUD_POS_EXE = "AudPos.exe";
+	private const uint ENUM_CURRENT_SETTINGS = unchecked((uint)-1);
 
 	private static readonly Dictionary<DisplayOrientation, int> OrientationToIntMap = new()
 	{
@@ -112,7 +113,7 @@ public static class DisplayOrientationHelper
 
 		int i = 1;
 		Vanara.PInvoke.DMDO value = Vanara.PInvoke.DMDO.DMDO_DEFAULT;
-		while (EnumDisplaySettings($"\\\\.\\DISPLAY{i}", 0, ref dm))
+		while (EnumDisplaySettings($"\\\\.\\DISPLAY{i}", ENUM_CURRENT_SETTINGS, ref dm))
 		{
 			if (i > 1)
 			{

@@ -83,11 +83,11 @@ public class VoipAppModel
     }
 
     /// <summary>
-    /// Hashes the list references while Equals compares contents, so two equal models can hash
-    /// differently.
+    /// Hashes the name and the lists' contents, as Equals compares them, so equal models hash
+    /// alike.
     /// </summary>
     public override int GetHashCode()
     {
-        return HashCode.Combine(ExeName, PlaybackDevices, RecordingDevices);
+        return HashCode.Combine(ExeName, string.Join(",", PlaybackDevices), string.Join(",", RecordingDevices));
     }
 }

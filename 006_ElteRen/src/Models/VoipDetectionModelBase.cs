@@ -151,8 +151,8 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
             _voipDetectionDeviceModels.Add(detectionModel);
         }
 
-        // Updates the overridden models without the lock.
-        AddDeviceToOverriddenAppModels(device);
+        // Updates the overridden models under the lock, as readers enumerate them under it.
+        lock (_modelListLock) AddDeviceToOverriddenAppModels(device);
 
         ModelOnVoipAppsChanged(this, EventArgs.Empty);
     }
@@ -177,7 +177,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
             _voipDetectionDeviceModels.Remove(detectionModel);
         }
 
-        RemoveDeviceFromOverriddenAppModels(device);
+        lock (_modelListLock) RemoveDeviceFromOverriddenAppModels(device);
 
         ModelOnVoipAppsChanged(this, EventArgs.Empty);
     }
@@ -266,13 +266,19 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
             model.RecordingDevices.Add(device.Id);
         }
 
-        _overriddenVoipAppModels[overrideName] = model;
+        lock (_modelListLock)
+        {
+            _overriddenVoipAppModels[overrideName] = model;
+        }
         VoipAppsChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void RemoveOverriddenVoipApp(string app)
     {
-        _overriddenVoipAppModels.Remove(VoipAppsHelper.AppNameToExe(app));
+        lock (_modelListLock)
+        {
+            _overriddenVoipAppModels.Remove(VoipAppsHelper.AppNameToExe(app));
+        }
         VoipAppsChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -1,4 +1,5 @@
 using ElraBex.Helper;
+using ElteRen.Helper;
 using ElteRen.Interfaces;
 using ElteRen.Models;
 using ElteRen.Models.Fakes;
@@ -65,6 +66,16 @@ public class SourceTests
         Assert.Contains(DisplayOrientation.LandscapeFlipped, changes);
     }
 
+    /// <summary>With no integrated display, the display orientation is the current settings' rotation.</summary>
+    [Fact]
+    public void DisplayOrientationWithoutAnIntegratedDisplayIsTheCurrentRotation()
+    {
+        using var home = new StandInFolder();
+        home.Write("""[ { "FriendlyName": "External", "Internal": false, "Rotation": 90 } ]""", "display", "displays.json");
+
+        Assert.Equal(DisplayOrientation.Portrait, DisplayOrientationHelper.GetDisplayOrientation());
+    }
+
     /// <summary>The hinge sensor's angles give posture and angles; a new posture is published.</summary>
     [Fact]
     public void HingeSensorGivesPostureAndAngles()
@@ -101,5 +112,29 @@ public class SourceTests
 
         machine.Home.Write(ElteRenMachine.EndpointsJson(0.5, "Inactive", false), ElteRenMachine.EndpointsFile);
         StandInFolder.WaitFor(() => voip.ReportedVoipAppModels.Count == 0, 15000);
+    }
+
+    /// <summary>
+    /// Equal app models hash alike; overrides added and removed on one thread leave the app list
+    /// readable on another.
+    /// </summary>
+    [Fact]
+    public void VoipAppModelsHashByContentAndOverridesChangeWhileRead()
+    {
+        using var machine = new ElteRenMachine(start: false);
+        Assert.Single(new HashSet<VoipAppModel> { new("Teams.exe", true), new("teams.exe", true) });
+
+        var voip = ElteRenMachine.Service<IProvideVoipDetection>();
+        voip.VoipAppsOverridden = true;
+        var writer = Task.Run(() =>
+        {
+            for (var i = 0; i < 10000; i++)
+            {
+                VoipAppsHelper.VoipApps.ForEach(voip.AddOverriddenVoipApp);
+                VoipAppsHelper.VoipApps.ForEach(voip.RemoveOverriddenVoipApp);
+            }
+        });
+        while (!writer.IsCompleted) _ = voip.ReportedVoipAppModelsUnfiltered;
+        writer.Wait();
     }
 }
