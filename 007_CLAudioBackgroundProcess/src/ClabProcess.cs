@@ -4,13 +4,14 @@ using ElraBex.Helper;
 namespace CLAudioBackgroundProcess
 {
     /// <summary>
-    /// Hosts the background startup sequence; disposing it stops the source model manager only if
-    /// the secondary state has already created it.
+    /// Hosts the background startup sequence; disposing it stops the source model manager if the
+    /// secondary state has already created it, and otherwise cancels the states still to run.
     /// </summary>
     public sealed class ClabProcess : IDisposable
     {
         private enum StartupStates { Hibernation, Secondary }
         private SourceModelManager? _sourceModelManager;
+        private readonly CancellationTokenSource _startupCancellation = new();
 
         /// <summary>
         /// Read once when the type is first used, so the startup delay cannot change while the
@@ -31,6 +32,7 @@ namespace CLAudioBackgroundProcess
 
         public void Dispose()
         {
+            _startupCancellation.Cancel();
             _sourceModelManager?.Dispose();
         }
 
@@ -46,7 +48,7 @@ namespace CLAudioBackgroundProcess
             StateAction<StartupStates> secondaryState = new(
                 StartupStates.Secondary,
                 RunSecondaryAction,
-                false);
+                true);
 
             // The executor is started without being awaited, so the constructor returns while the
             // states run in order.
@@ -54,7 +56,7 @@ namespace CLAudioBackgroundProcess
                         [
                             hibernationState,
                             secondaryState
-                        ])
+                        ], _startupCancellation.Token)
                     .RunAsync();
         }
 
@@ -63,6 +65,7 @@ namespace CLAudioBackgroundProcess
         /// </summary>
         private void RunSecondaryAction(CancellationToken obj)
         {
+            obj.ThrowIfCancellationRequested();
             // BG process Startup time is crucial.
             // So run secondary resources asynchronously.
             _sourceModelManager = SourceModelManager.CreateAndStart();

@@ -20,7 +20,7 @@ public class SingleInstanceMediator
 		}
 
 		// Signal the existing instance, NOT ours (this has to take precendence over eventing)
-		var hs = new EventWaitHandle(false, EventResetMode.ManualReset, _handshakeName, out _);
+		using var hs = new EventWaitHandle(false, EventResetMode.ManualReset, _handshakeName, out _);
 		_singleInstanceHandle.Set();
 
 		// Handle the OK echo (otherwise the event might stay set)
@@ -42,7 +42,7 @@ public class SingleInstanceMediator
 				return false;
 			}
 
-			var hs = new EventWaitHandle(false, EventResetMode.ManualReset, _handshakeName, out _);
+			using var hs = new EventWaitHandle(false, EventResetMode.ManualReset, _handshakeName, out _);
 			hs.Set(); // ACK
 			_singleInstanceHandle.Dispose(); // Relinquish
 			return true;

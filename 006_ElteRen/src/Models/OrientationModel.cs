@@ -14,6 +14,7 @@ namespace ElteRen.Models;
 public sealed class OrientationModel : OrientationModelBase
 {
     private readonly SimpleOrientationSensor? _simpleOrientationSensor;
+    private readonly Task _displaySettingsSubscribed;
     
     public override string OrientationMessage => _simpleOrientationSensor is not null ? 
         $"{ReportedOrientation}" : $"No sensor. Pretending orientation is {ReportedOrientation}";
@@ -33,7 +34,7 @@ public sealed class OrientationModel : OrientationModelBase
 
         // SystemEvents subscription runs on a thread-pool task, so the constructor can return
         // before the handler is attached.
-        Task.Run(() =>
+        _displaySettingsSubscribed = Task.Run(() =>
         {
             SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
         });
@@ -70,9 +71,9 @@ public sealed class OrientationModel : OrientationModelBase
         {
             _simpleOrientationSensor.OrientationChanged -= SimpleOrientationSensorOnOrientationChanged;
         }
-        // Unsubscribing also runs on a task, so a display change may still reach the handler
-        // shortly after disposal.
-        Task.Run(() =>
+        // Unsubscribing also runs on a task, after the subscribing one, so a display change may
+        // still reach the handler shortly after disposal.
+        _displaySettingsSubscribed.ContinueWith(_ =>
         {
             SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         });

@@ -49,6 +49,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
     /// </summary>
     private readonly Dictionary<string, VoipAppModel> _overriddenVoipAppModels = new();
     private readonly SingleThreadExecutor _executor = new();
+    private readonly Task _sessionSwitchSubscribed;
     private bool _voipAppsOverridden;
 
     /// <summary>
@@ -60,8 +61,8 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
         // Do the creation task async
         InitializedTask = Task.Run(() =>
         {
-            // The list is filled without taking the lock; other readers are kept off it only
-            // because they wait on InitializedTask or only start after the timer starts.
+            // The list is filled under the lock, as a device added meanwhile is added to it from
+            // the device event.
             foreach (var device in deviceManager.GetAllDevices())
             {
                 var detectionModel = NewVoipDetectionDeviceModel(device);
@@ -69,7 +70,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
                 // as timer-found changes.
                 device.DeviceAudioSessions.ExePidMapUpdated += ModelOnVoipAppsChanged;
 
-                _voipDetectionDeviceModels.Add(detectionModel);
+                lock (_modelListLock) _voipDetectionDeviceModels.Add(detectionModel);
             }
 
             UpdateCurrentVoipAppModels();
@@ -84,7 +85,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
         _deviceManager.DeviceChanged += OnDeviceChanged;
         // Subscribed off the calling thread; SystemEvents delivers these events only where it can
         // run its own message window.
-        Task.Run(() =>
+        _sessionSwitchSubscribed = Task.Run(() =>
         {
             SystemEvents.SessionSwitch += OnSessionSwitch;
         });
@@ -144,6 +145,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
     private void OnDeviceAdded(TelvevexDevice device)
     {
         var detectionModel = NewVoipDetectionDeviceModel(device);
+        device.DeviceAudioSessions.ExePidMapUpdated += ModelOnVoipAppsChanged;
 
         lock (_modelListLock)
         {
@@ -159,6 +161,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
     private void OnDeviceRemoved(TelvevexDevice device)
     {
+        device.DeviceAudioSessions.ExePidMapUpdated -= ModelOnVoipAppsChanged;
         lock (_modelListLock)
         {
             // Matches by device Id; a device removed before its model was created is logged and
@@ -391,9 +394,13 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
         var waitResult = InitializedTask.Wait(2000);
         LogHelper.Logger.LogInformation("Disposing VDM, init wait time out: {t}", waitResult);
         _deviceManager.DeviceChanged -= OnDeviceChanged;
-        Task.Run(() =>
+        foreach (var device in _deviceManager.GetAllDevices())
         {
-            // Unsubscribed off the calling thread, the same way it was subscribed.
+            device.DeviceAudioSessions.ExePidMapUpdated -= ModelOnVoipAppsChanged;
+        }
+        _sessionSwitchSubscribed.ContinueWith(_ =>
+        {
+            // Unsubscribed off the calling thread, the same way it was subscribed, once it was.
             SystemEvents.SessionSwitch -= OnSessionSwitch; 
         });
         _executor.Dispose();
@@ -402,10 +409,14 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
     public void ForceRefresh()
     {
-        // Iterated without the lock; the models re-check on the next timer tick.
-        foreach (var model in _voipDetectionDeviceModels)
+        // Iterated under the lock, as device events change the list; the models re-check on the
+        // next timer tick.
+        lock (_modelListLock)
         {
-            model.Invalidate();
+            foreach (var model in _voipDetectionDeviceModels)
+            {
+                model.Invalidate();
+            }
         }
     }
 }

@@ -94,11 +94,15 @@ public class UseCasePublisher : IPublishConditionChanges
             return;
         }
 
-        // CurrentUseCase is set before the write, so a failed write (caught and logged below) is
-        // not retried for the same conditions unless a forced rewrite comes along.
+        // CurrentUseCase is set before the write and cleared when the write fails (caught and
+        // logged below), so the next condition change writes it again.
         CurrentUseCase = matchingUseCase;
         var tunings = new List<Tuning> { CurrentUseCase.EfxTuning, CurrentUseCase.MfxDefaultTuning, CurrentUseCase.MfxMediaTuning };
-        WriteTuningsToRegistry(_device, tunings, CurrentUseCase.Directory, ApoHelper.TuningsLocation.MMDev);
+        if (!WriteTuningsToRegistry(_device, tunings, CurrentUseCase.Directory, ApoHelper.TuningsLocation.MMDev))
+        {
+            CurrentUseCase = null;
+            return;
+        }
         // The blocker is reset only after the tunings are written.
         ApoHelper.ResetTelvevexBlocker(_device);
 
@@ -128,7 +132,7 @@ public class UseCasePublisher : IPublishConditionChanges
         return maybeUseCase;
     }
 
-    private static void WriteTuningsToRegistry(IDevice device, List<Tuning> tunings, string directory, ApoHelper.TuningsLocation location = ApoHelper.TuningsLocation.Default)
+    private static bool WriteTuningsToRegistry(IDevice device, List<Tuning> tunings, string directory, ApoHelper.TuningsLocation location = ApoHelper.TuningsLocation.Default)
     {
         try
         {
@@ -139,10 +143,12 @@ public class UseCasePublisher : IPublishConditionChanges
                 ApoHelper.WriteTuning(device, tuning, directory, location);
                 TelemetryReporter.LogTuningChanged(device.FormFactor, tuning);
             }
+            return true;
         }
         catch (Exception e)
         {
             LogHelper.Logger.LogError("Exception writing use-case: {e}", e.Message);
+            return false;
         }
     }
 
