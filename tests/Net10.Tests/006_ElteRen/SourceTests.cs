@@ -119,7 +119,7 @@ public class SourceTests
     /// readable on another.
     /// </summary>
     [Fact]
-    public void VoipAppModelsHashByContentAndOverridesChangeWhileRead()
+    public async Task VoipAppModelsHashByContentAndOverridesChangeWhileRead()
     {
         using var machine = new ElteRenMachine(start: false);
         Assert.Single(new HashSet<VoipAppModel> { new("Teams.exe", true), new("teams.exe", true) });
@@ -135,6 +135,6 @@ public class SourceTests
             }
         });
         while (!writer.IsCompleted) _ = voip.ReportedVoipAppModelsUnfiltered;
-        writer.Wait();
+        await writer;
     }
 }
