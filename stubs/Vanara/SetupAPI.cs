@@ -1,8 +1,9 @@
 // Stand-in for Vanara.PInvoke.SetupAPI (setupapi.dll device information sets), which NuGet does not
 // serve here. Devices come from $STANDIN_HOME/setupapi/devices.json:
 //   { "devices": [ { "instanceId", "friendlyName", "name", "driverKey", "classGuid", "siblings": [..],
-//                    "hardwareIds": [..], "present": true, "enabled": true } ] }
-// SetupDiChangeState with DIF_PROPERTYCHANGE params writes "enabled" back to that file.
+//                    "hardwareIds": [..], "present": true, "enabled": true, "disableable": true } ] }
+// SetupDiChangeState with DIF_PROPERTYCHANGE params writes "enabled" back to that file; a device with
+// "disableable": false refuses DICS_DISABLE (ERROR_NOT_DISABLEABLE), as a driver that cannot be disabled does.
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -162,7 +163,9 @@ public static partial class SetupAPI
         if (DeviceInfoSet.Ids is not { } ids || !DeviceInfoSet.Params.TryGetValue(DeviceInfoData.DevInst, out var change)) return Fail(87);
         if (change.StateChange is not (DICS.DICS_ENABLE or DICS.DICS_DISABLE)) return true;
         var root = JsonNode.Parse(File.ReadAllText(DevicesPath))!;
-        Device(root["devices"]!.AsArray(), ids[(int)DeviceInfoData.DevInst - 1])!["enabled"] = change.StateChange == DICS.DICS_ENABLE;
+        var device = Device(root["devices"]!.AsArray(), ids[(int)DeviceInfoData.DevInst - 1])!;
+        if (change.StateChange == DICS.DICS_DISABLE && (bool?)device["disableable"] == false) return Fail(unchecked((int)0xE0000231)); // ERROR_NOT_DISABLEABLE
+        device["enabled"] = change.StateChange == DICS.DICS_ENABLE;
         File.WriteAllText(DevicesPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         return true;
     }

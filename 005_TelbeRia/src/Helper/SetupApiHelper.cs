@@ -66,7 +66,7 @@ public sealed class SetupApiHelper : IDisposable
 
     /// <summary>
     /// Returns the first present device, of any class, whose property satisfies the predicate. If
-    /// none match, the device list is not released.
+    /// none match, the device list is released.
     /// </summary>
     public static SetupApiHelper? FindBy(PropertyKeyType propKeyType, Predicate<string> predicate)
     {
@@ -97,6 +97,7 @@ public sealed class SetupApiHelper : IDisposable
         }
         
         LogHelper.Logger.LogError("No device found with propKey: {propKeyType} where predicate satisfied", propKeyType);
+        devInfo.Dispose();
         return null;
     }
 
@@ -107,7 +108,7 @@ public sealed class SetupApiHelper : IDisposable
     
     /// <summary>
     /// Enables or disables the wrapped device globally with a DIF_PROPERTYCHANGE class-install
-    /// request. The return values of both SetupDi calls are ignored.
+    /// request. Throws the Win32 error when either SetupDi call fails.
     /// </summary>
     public void EnableDevice(bool isEnabled)
     {
@@ -131,19 +132,20 @@ public sealed class SetupApiHelper : IDisposable
         
         Marshal.StructureToPtr(propChangeParams, propChangeParamsPtr, true);
         
-        SetupDiSetClassInstallParams(_devInfo, in _devInfoData, propChangeParamsPtr, (uint)propChangeParamsSize);
+        bool paramsSet = SetupDiSetClassInstallParams(_devInfo, in _devInfoData, propChangeParamsPtr, (uint)propChangeParamsSize);
+        // The device list keeps its own copy of the parameters.
+        Marshal.FreeHGlobal(propChangeParamsPtr);
+        Win32Error.ThrowLastErrorIfFalse(paramsSet);
         // Copied locally because SetupDiChangeState takes the struct by ref and the field is
         // readonly.
         SP_DEVINFO_DATA devInfoData = _devInfoData;
-        SetupDiChangeState(_devInfo, ref devInfoData);
-        
-        Marshal.FreeHGlobal(propChangeParamsPtr);
+        Win32Error.ThrowLastErrorIfFalse(SetupDiChangeState(_devInfo, ref devInfoData));
     }
     
     public static void PrintAllNodes()
     {
         // Get device list
-        SafeHDEVINFO devInfo = SetupDiGetClassDevs(IntPtr.Zero, null, HWND.NULL, DIGCF.DIGCF_PRESENT | DIGCF.DIGCF_ALLCLASSES);
+        using SafeHDEVINFO devInfo = SetupDiGetClassDevs(IntPtr.Zero, null, HWND.NULL, DIGCF.DIGCF_PRESENT | DIGCF.DIGCF_ALLCLASSES);
 
         SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA();
         devInfoData.cbSize = (uint)Marshal.SizeOf(devInfoData);
@@ -192,7 +194,7 @@ public sealed class SetupApiHelper : IDisposable
 
     public void Dispose()
     {
-        SetupDiDestroyDeviceInfoList(_devInfo);
+        // The safe handle destroys the device list once, when it is released.
         _devInfo.Dispose();
     }
 }

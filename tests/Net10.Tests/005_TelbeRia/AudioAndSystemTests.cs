@@ -53,6 +53,27 @@ public class AudioAndSystemTests
         Assert.Equal(tone.Length + 2000, Played(machine).Length);
     }
 
+    /// <summary>A WAV file plays at the level set before Play, and a looping one still loops when played again after Stop.</summary>
+    [Fact]
+    public void WavPlaysAtItsLevelAndLoopsAfterAStop()
+    {
+        using var machine = new AudioMachine();
+        using var enumerator = new CLMMDeviceEnumerator();
+        var player = new AudioPlaybackHelper(enumerator.GetDevice(Speakers));
+        var wav = machine.Home.PathOf("beep.wav");
+        WaveFileWriter.CreateWaveFile16(wav, new SignalGenerator(8000, 1) { Gain = 0.25 }.Take(TimeSpan.FromMilliseconds(250)));
+        player.InitializeFromWavFile(wav, shouldLoop: true);
+        player.Level = 0.5;
+        player.Play();
+        player.Stop();
+        var before = Played(machine).Length;
+
+        player.Play();
+        StandInFolder.WaitFor(() => Played(machine).Length > before + 2000);
+        player.Stop();
+        Assert.InRange(Played(machine)[before..].Max(), 0.1f, 0.13f);
+    }
+
     /// <summary>Resampling one second of 16 kHz samples gives one second of 24 kHz WAV.</summary>
     [Fact]
     public void ResamplingWritesA24kHzWav()
@@ -128,7 +149,10 @@ public class AudioAndSystemTests
         Assert.Contains("""name="{d04e05a6-594b-4fb6-a80d-01af5eed7d1d},7" type="string"></value>""", machine.Home.Read([.. fx, "values.xml"]));
     }
 
-    /// <summary>SetupAPI: a present device found by friendly name, its driver key read, then disabled and enabled.</summary>
+    /// <summary>
+    /// SetupAPI: a present device found by friendly name, its driver key read, then disabled and enabled;
+    /// a device that refuses to be disabled makes the call throw.
+    /// </summary>
     [Fact]
     public void SetupApiFindsAndDisablesADevice()
     {
@@ -151,6 +175,12 @@ public class AudioAndSystemTests
         }
         Assert.Contains("\"enabled\": true", machine.Home.Read("setupapi", "devices.json"));
         Assert.Null(SetupApiHelper.FindBy(SetupApiHelper.PropertyKeyType.FriendlyName, "Speakers"));
+
+        machine.Home.Write("""
+            { "devices": [ { "instanceId": "SDCA\\FUNC_4243\\1", "friendlyName": "Brinovel SDCA", "present": true, "enabled": true, "disableable": false } ] }
+            """, "setupapi", "devices.json");
+        using var fixedDevice = SetupApiHelper.FindBy(SetupApiHelper.PropertyKeyType.FriendlyName, "Brinovel SDCA")!;
+        Assert.Throws<COMException>(() => fixedDevice.EnableDevice(false));
     }
 
     /// <summary>Service restart: a running service is stopped, waited for, and started again.</summary>
