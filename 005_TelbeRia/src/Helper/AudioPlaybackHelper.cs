@@ -107,8 +107,9 @@ public sealed class AudioPlaybackHelper
 
     public void Play()
     {
-        // Each Play builds a new provider and player, so the file reader or generator starts
-        // fresh.
+        // Each Play stops the earlier player and builds a new provider and player, so the file
+        // reader or generator starts fresh.
+        Stop();
         var waveProvider = CreateWaveProvider();
         _player = Device.CreateWavePlayer();
         _player.Init(waveProvider);
@@ -116,8 +117,10 @@ public sealed class AudioPlaybackHelper
         OnAudioPlaybackChanged?.Invoke(this, new AudioPlaybackEventArgs(AudioPlaybackEventArgs.AudioState.IsPlaying));
         if (_audioSource == AudioSource.WavFile)
         {
-            // Polls every 100 ms: when playback has stopped and looping is off it raises the
-            // stopped event; with looping on it rewinds and restarts.
+            // Polls every 100 ms: when playback has stopped and looping is off, or Stop has dropped
+            // this player, it raises the stopped event; with looping on it rewinds and restarts. Once
+            // a later Play has replaced this player, it ends and leaves the event to that Play.
+            var player = _player;
             Task.Run(() =>
             {
                 while (true)
@@ -126,7 +129,12 @@ public sealed class AudioPlaybackHelper
                     // check and the restart.
                     lock (Device)
                     {
-                        if (_player?.PlaybackState != PlaybackState.Playing && !_shouldLoop)
+                        if (_player != player && _player != null)
+                        {
+                            return;
+                        }
+
+                        if (_player == null || _player.PlaybackState != PlaybackState.Playing && !_shouldLoop)
                         {
                                 break;
                         }
@@ -153,12 +161,12 @@ public sealed class AudioPlaybackHelper
     {
         lock (Device)
         {
-            // Clearing the loop flag first makes the polling task exit rather than restart the
-            // disposed player.
-            _shouldLoop = false;
+            // Dropping the player makes the polling task exit rather than restart the disposed
+            // player; the loop flag stays for the next Play.
             _player?.Stop();
             _player?.Dispose();
             _player = null;
+            _audioFileReader?.Dispose();
         }
     }
 
@@ -167,7 +175,7 @@ public sealed class AudioPlaybackHelper
         switch (_audioSource)
         {
             case AudioSource.WavFile:
-                _audioFileReader = new AudioFileReader(_wavFilePath);
+                _audioFileReader = new AudioFileReader(_wavFilePath) { Volume = (float)Level };
                 return _audioFileReader;
             case AudioSource.SineGeneration:
                 // The tone is always generated at 48 kHz stereo; the channel configuration is
