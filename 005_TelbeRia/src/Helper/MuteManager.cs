@@ -150,6 +150,12 @@ public class MuteManager(ICLMMDeviceEnumerator deviceEnumerator)
                 s.Mute = false;
             }
         }
+
+        // Sessions of PIDs still muted on the Brinovel device stayed idle through the wait.
+        foreach (var s in localBrinovelDevice?.AudioSessionManager.Sessions.Where(session => mutedPids.Contains(session.ProcessId)) ?? [])
+        {
+            s.Mute = false;
+        }
     }
     
     /// <summary>

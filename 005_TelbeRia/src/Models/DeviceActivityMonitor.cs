@@ -117,9 +117,9 @@ public sealed class DeviceActivityMonitor : TimerProviderBase
 
     public double GetMaxLevelForProcessId(int processId)
     {
-        // Keys are uint, so a negative id never matches and yields 0.0.
+        // Keys are uint, so a negative id never matches and yields 0.0, as does an empty level array.
         var values = LevelsMap.Where(kvp => kvp.Key == processId).ToList();
-        return values.Count == 0 ? 0.0 : values[0].Value.Max();
+        return values.Count == 0 ? 0.0 : values[0].Value.DefaultIfEmpty().Max();
     }
 
     private void OnVolumeNotification(AudioVolumeNotificationData data)

@@ -165,6 +165,8 @@ public sealed class DeviceAudioSessions : IDisposable, IManageAudioSessions
                 _mmDevice.AudioSessionManager.OnSessionCreated -= OnSessionCreated;
 
                 ExeToPidMap.Clear();
+                // The emptied map is rebuilt on the next request.
+                ExePidMapInvalidated = true;
                 _mmDevice.RefreshAudioSessionManager();
                 InitializeWithAudioSessionManager(_mmDevice.AudioSessionManager);
             }

@@ -67,7 +67,7 @@ public class DeviceTests
         Assert.Equal(Speakers, manager.GetFirstBrinovelCodecDevice()!.Id);
     }
 
-    /// <summary>Sessions: exe to pid map follows session state events, levels per pid.</summary>
+    /// <summary>Sessions: exe to pid map follows session state events and survives a session manager refresh, levels per pid.</summary>
     [Fact]
     public void SessionsMapExesToPidsWithLevels()
     {
@@ -84,9 +84,12 @@ public class DeviceTests
         StandInFolder.WaitFor(() => updated > 0);
         Assert.Equal(["Teams.exe", "Zoom.exe"], sessions.GetExeToPidMap().Keys.Order());
         Assert.Equal([0.5, 0.5], sessions.QueryLevels(pid => pid == Pid)[Pid]);
+
+        sessions.RefreshAudioSessionManager();
+        Assert.Equal(["Teams.exe", "Zoom.exe"], sessions.GetExeToPidMap().Keys.Order());
     }
 
-    /// <summary>Activity monitor: peak, rogue audio of another process, session levels and volume events.</summary>
+    /// <summary>Activity monitor: peak, rogue audio of another process, session levels (none for empty peaks) and volume events.</summary>
     [Fact]
     public void ActivityMonitorReportsPeaksRogueAudioAndVolume()
     {
@@ -108,6 +111,10 @@ public class DeviceTests
         Assert.Equal(0.25f, monitor.VolumeChangedData!.MasterVolume);
         Assert.Contains(DeviceActivityEventArgs.Type.RogueAudioChanged, events);
         Assert.Contains(DeviceActivityEventArgs.Type.SessionLevelsChanged, events);
+
+        machine.Edit(Speakers, e => e["sessions"]![0]!["peaks"] = new JsonArray());
+        StandInFolder.WaitFor(() => !monitor.DetectedRogueAudio);
+        Assert.Equal(0.0, monitor.GetMaxLevelForProcessId(4242));
     }
 
     /// <summary>Mic boost: the part named in the registry is found downstream of the mic.</summary>
@@ -123,7 +130,7 @@ public class DeviceTests
         Assert.NotNull(MicHelper.GetMicBoost(enumerator, Mic));
     }
 
-    /// <summary>Jack retask: sessions muted on the old Brinovel endpoint, unmuted once they run on the new one.</summary>
+    /// <summary>Jack retask: sessions muted on the old Brinovel endpoint, unmuted once they run on the new one or the wait ends.</summary>
     [Fact]
     public void SessionsAreMutedAroundAJackRetask()
     {
@@ -144,6 +151,12 @@ public class DeviceTests
         machine.Edit(Headphones, e => e["sessions"]![0]!["state"] = "Active");
         muteManager.UnmuteSessions(eAudioJackType.Speaker, eAudioJackType.Headphone);
         Assert.False((bool)machine.Session(Speakers, Pid)["mute"]!);
+        Assert.False((bool)machine.Session(Headphones, Pid)["mute"]!);
+
+        // A session that stays idle on the new endpoint is unmuted once the wait for it ends.
+        muteManager.MuteSessions(eAudioJackType.Speaker, eAudioJackType.Headphone);
+        machine.Edit(Headphones, e => e["sessions"]![0]!["state"] = "Inactive");
+        muteManager.UnmuteSessions(eAudioJackType.Speaker, eAudioJackType.Headphone);
         Assert.False((bool)machine.Session(Headphones, Pid)["mute"]!);
     }
 }
