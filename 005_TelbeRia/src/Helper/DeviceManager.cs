@@ -169,11 +169,12 @@ public class DeviceManager<TDevice> : IDisposable where TDevice : IDevice
                     newDevice.Dispose();
                 }
                 newDevice = CreateDevice(DeviceEnumerator.GetDevice(e.DeviceId), NotificationClient, DeviceEnumerator, _executor);
-                // A newly created device that is not active is dropped without being added or
+                // A newly created device that is not active is disposed without being added or
                 // announced.
                 if (!DeviceState.Active.Equals(newDevice.State))
                 {
                     LogHelper.Logger.LogInformation("D3: {device} [{state}]", newDevice.FriendlyName, newDevice.State);
+                    newDevice.Dispose();
                     return;
                 }
                 _deviceList.Add(newDevice);
@@ -200,10 +201,11 @@ public class DeviceManager<TDevice> : IDisposable where TDevice : IDevice
         {
             return;
         }
-        // Cleanup runs on a pool thread and is awaited; the init task is disposed only once
-        // finished, since disposing a running task throws.
+        // Cleanup runs on a pool thread and is awaited; it waits for the enumeration to finish
+        // first, so the list it clears and the handlers it removes stay gone.
         Task.Run(() =>
         {
+            Task.WaitAny(InitializedDevicesTask);
             if (InitializedDevicesTask.Status is TaskStatus.RanToCompletion or TaskStatus.Canceled or TaskStatus.Faulted)
             {
                 InitializedDevicesTask.Dispose();

@@ -15,7 +15,8 @@ public static class MicHelper
     public static string GetMicrophoneBoostName()
     {
         // Reads the localized boost control name; null when the key or value is absent.
-        return (string?)Registry.LocalMachine.OpenSubKey(MIC_BOOST_REG_KEY)?.GetValue("Name") ?? null;
+        using var key = Registry.LocalMachine.OpenSubKey(MIC_BOOST_REG_KEY);
+        return (string?)key?.GetValue("Name") ?? null;
     }
     public static AudioVolumeLevel? GetMicBoost(ICLMMDeviceEnumerator enumerator, string id)
     {

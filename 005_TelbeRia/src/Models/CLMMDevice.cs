@@ -60,12 +60,13 @@ public class CLMMDevice(MMDevice mmDevice) : ICLMMDevice, IGetAudioClient, IDisp
     }
 
     /// <summary>
-    /// The cached manager is replaced, so holders of the old instance should re-read
+    /// The cached manager is disposed and replaced, so holders of the old instance should re-read
     /// AudioSessionManager when AudioSessionManagerRefreshed fires.
     /// </summary>
     public void RefreshAudioSessionManager()
     {
         SafeMMDevice.AudioSessionManager.RefreshSessions();
+        _audioSessionManager?.Dispose();
         _audioSessionManager = new CLAudioSessionManager(SafeMMDevice.AudioSessionManager);
         AudioSessionManagerRefreshed?.Invoke(this, EventArgs.Empty);
     }
