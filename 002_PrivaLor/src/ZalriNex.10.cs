@@ -112,9 +112,11 @@ namespace PrivaLor
                 }
             }
 
-            // A running timer means an earlier event's polling loop owns the module. Starting
-            // another loop would register a second handler on the same timer.
-            if (!timer.Enabled)
+            // A running timer means an earlier event's polling loop owns the module, and so does
+            // a check whose handler stopped the timer and still works (Checking, or
+            // Uninstalled_done after a flash). Starting another loop would register a second
+            // handler on the same timer and run a second check beside it.
+            if (!timer.Enabled && switchState != SwitchState.Checking && switchState != SwitchState.Uninstalled_done)
             {
                 // If the host manufacturer is not supported or the SSID is not in the table, do nothing.
                 if (!IgnoreSystemManufacturerAndSsid())
@@ -264,7 +266,7 @@ namespace PrivaLor
                                                     // second reboot afterwards.
                                                     needToRebootForLocSensor = false;
                                                     executeATCmd("at*breset", true);
-                                                    break;
+                                                    return;
                                                 }
                                                 oempriinfo = true;
                                                 break;

@@ -518,16 +518,17 @@ namespace PrivaLor
                 return;
             }
 
-            // The command code and status fields below are read from the raw bytes; only the file
-            // data copied in the FILE_READING case comes from the converted buffer.
+            // The reply is unescaped first, so the command code, the status fields and the file
+            // data below are all read from the converted bytes.
             byte[] response2 = replace_byte_7d(response);
+            response = response2;
 
             if(efsState == EfsOperationState.FILE_READING)
             {
-                // Only the 20-byte header is logged while reading, to keep file contents out of
-                // the log.
-                byte[] subReceive = new byte[20];
-                Buffer.BlockCopy(response2, 0, subReceive, 0, 20);
+                // Only the 20-byte header (or the shorter reply) is logged while reading, to keep
+                // file contents out of the log.
+                byte[] subReceive = new byte[Math.Min(20, response2.Length)];
+                Buffer.BlockCopy(response2, 0, subReceive, 0, subReceive.Length);
                 Console.WriteLine("Receive result: " + BitConverter.ToString(subReceive).Replace("-", " "));
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Receive result: " + BitConverter.ToString(subReceive).Replace("-", " "));
             }
@@ -644,7 +645,7 @@ namespace PrivaLor
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] The State is FILE_READING but SUBSYS_CMD_CODE is not 4.");
                         efsResult = -4;
                     }
-                    else if (response[16] != 0 || response[17] != 0 || response[18] != 0 || response[19] != 0)
+                    else if (response.Length < 20 || response[16] != 0 || response[17] != 0 || response[18] != 0 || response[19] != 0)
                   
                     {
                         Console.WriteLine("Read file fail.");

@@ -458,7 +458,8 @@ namespace PrivaLor
             else if (changeDescription.Reason == SessionChangeReason.SessionLogoff)
             {
                 // Allows suspend counting again on the next logon, and stops both timers so no
-                // poll or PC-info check runs without a user session.
+                // poll or PC-info check runs without a user session. A readiness poll stopped
+                // while Checking ends its check, so the next logon checks again.
                 powerCycleCheck = false;
                 if (timer.Enabled)
                 {
@@ -466,6 +467,10 @@ namespace PrivaLor
                     if (timerHandler != null)
                     {
                         timer.Elapsed -= timerHandler;
+                    }
+                    if (switchState == ZalriNex.SwitchState.Checking)
+                    {
+                        switchState = ZalriNex.SwitchState.None;
                     }
                 }
                 if (pcinfoTimer.Enabled)

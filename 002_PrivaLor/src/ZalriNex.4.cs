@@ -226,7 +226,7 @@ namespace PrivaLor
                             {
                                 Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] The registry key exists. Don't write it again.");
                                 Console.WriteLine("The registry key exists. Don't write it again.");
-                                SetEveryoneFullControl(key);
+                                SetEveryoneReadAccess(key);
                                 key.Close();
                             }
                             else // key doesn't exist.
@@ -234,7 +234,7 @@ namespace PrivaLor
                                 Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] The UBR of host is newer than {buildInfo[1]}. Write registry key.");
                                 Console.WriteLine($"The UBR of host is newer than {buildInfo[1]}. Write registry key.");
                                 key = baseKey.CreateSubKey(keyPath);
-                                SetEveryoneFullControl(key);
+                                SetEveryoneReadAccess(key);
                                 key.Close();
                             }
                         }
@@ -258,7 +258,7 @@ namespace PrivaLor
                     {
                         Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] The registry key exists. Don't write it again.");
                         Console.WriteLine("The registry key exists. Don't write it again.");
-                        SetEveryoneFullControl(key);
+                        SetEveryoneReadAccess(key);
                         key.Close();
                     }
                     else // key doesn't exist.
@@ -266,7 +266,7 @@ namespace PrivaLor
                         Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] The build of host is newer than \"26200\" 25H2. Write registry key.");
                         Console.WriteLine("The build of host is newer than \"26200\" 25H2. Write registry key.");
                         key = baseKey.CreateSubKey(keyPath);
-                        SetEveryoneFullControl(key);
+                        SetEveryoneReadAccess(key);
                         key.Close();
                     }
                 }
@@ -286,16 +286,16 @@ namespace PrivaLor
                 Console.WriteLine(e.StackTrace ?? string.Empty);
             }
         }
-        private void SetEveryoneFullControl(RegistryKey key)
+        private void SetEveryoneReadAccess(RegistryKey key)
         {
             try
             {
-                RegistrySecurity security = new RegistrySecurity();
+                RegistrySecurity security = key.GetAccessControl();
 
-                // Allow full control to Everyone
+                // Allow Everyone to read the key, keeping its existing permissions
                 RegistryAccessRule rule = new RegistryAccessRule(
                     new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                    RegistryRights.FullControl,
+                    RegistryRights.ReadKey,
                     InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.None,
                     AccessControlType.Allow
@@ -303,7 +303,7 @@ namespace PrivaLor
 
                 security.AddAccessRule(rule);
                 key.SetAccessControl(security);
-                Util.WriteLog($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss:fff}] Successfully set Everyone Full Control on {key.Name}");
+                Util.WriteLog($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss:fff}] Successfully set Everyone Read on {key.Name}");
             }
             catch (Exception e)
             {

@@ -50,8 +50,8 @@ namespace PrivaLor
                     downgradeCount--;
                 }
                 SetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "DowngradeCount", downgradeCount, RegistryValueKind.DWord);
-                // Passing confirmed as true lets the flash go ahead even when this answer brought
-                // the stored count down to zero.
+                // Passing confirmed as true lets the flash go ahead without asking again, whatever
+                // count this answer left.
                 StartImageSwitching(downloadFiles, true);
             }
             else if (directoryInfo.Name.Contains("downgrade_disagree.txt") && switchState == SwitchState.Switching)
@@ -103,8 +103,15 @@ namespace PrivaLor
                 StartImageSwitching(downloadFiles, true);
             }
             // The file is deleted whatever branch ran, so a stale answer file cannot trigger a
-            // later prompt.
-            File.Delete(e.FullPath.ToString());
+            // later prompt. A file its writer still holds open stays, and is logged.
+            try
+            {
+                File.Delete(e.FullPath.ToString());
+            }
+            catch (IOException ex)
+            {
+                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ex.Message);
+            }
         }
 
         /// <summary>
@@ -128,9 +135,9 @@ namespace PrivaLor
                 if (VersionCompare(currentVer, preferredVer, VersionFormat.Unknown) > 0)
                 {
                     // When the value is not yet in the registry it defaults to 1, so the first
-                    // downgrade asks the user once.
+                    // downgrade asks the user once. A confirmed call is not asked again.
                     downgradeCount = GetRegistryValueOrDefault(RegistryHive.LocalMachine, regKeyPath, "DowngradeCount", 1, RegistryValueKind.DWord);
-                    if (downgradeCount > 0)
+                    if (downgradeCount > 0 && !confirmed)
                     {
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Notify user fw downgrade confirmation.");
                         Cmd.NotifyToast(Cmd.DownloadState.START_DOWNGRADE);
@@ -201,12 +208,13 @@ namespace PrivaLor
                 Cmd.NotifyToast(Cmd.DownloadState.START);
             }
 
-            // A non-zero result from unpacking stops the switch; switchState is left as it was.
+            // A non-zero result from unpacking stops the switch and resets switchState.
             if (Cmd.UnpackSOP(files) != 0)
             {
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Can't unpack SOP file !! => " + files[0]);
                 Console.WriteLine("Can't unpack SOP file !! => " + files[0]);
                 eventLog1.WriteEntry("Cannot unpack image files.", EventLogEntryType.Error, 9001);
+                switchState = SwitchState.None;
                 return;
             }
 

@@ -243,12 +243,17 @@ namespace PrivaLor
                     using (FileStream ao = new FileStream(i, FileMode.Open, FileAccess.Read))
                     {
                         // A file shorter than 1024 bytes ends the whole session, not just this
-                        // file. Unlike the other failure paths, this one leaves switchState, the
-                        // auth key file and the device unchanged.
+                        // file: like the other failure paths, it resets switchState, deletes the
+                        // auth key file, tells the user and reboots the device.
                         if (ao.Read(capriBuf, 0, 1024) < 1024)
                         {
                             Console.WriteLine("Not supported file format.");
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Not supported file format.");
+                            switchState = SwitchState.None;
+                            File.Delete(authKeyFile);
+                            RemoveAllTempFile();
+                            Cmd.NotifyToast(fwUpdate.CompareTo(FACTORY) == 0 ? Cmd.DownloadState.FACTORY_UPDATE_FAILED : Cmd.DownloadState.FAILED);
+                            Cmd.executeCmd(fastbootPath, "reboot");
                             return;
                         }
                         // Appends one header to sop-hdr.img, which is deleted after each file. It
@@ -342,12 +347,17 @@ namespace PrivaLor
             // once, after every header has been sent.
             if (File.Exists(Path.Combine(tmpfolder, "all_pri.bin")))
             {
-                // On failure this returns early and leaves the auth key file, the other temporary
-                // files and switchState as they are.
+                // On failure this resets switchState, deletes the auth key file and the other
+                // temporary files, tells the user and reboots the device.
                 bool x = Cmd.flash_capri(Path.Combine(tmpfolder, "all_pri.bin"));
                 if (!x)
                 {
                     File.Delete(Path.Combine(tmpfolder, "all_pri.bin"));
+                    switchState = SwitchState.None;
+                    File.Delete(authKeyFile);
+                    RemoveAllTempFile();
+                    Cmd.NotifyToast(fwUpdate.CompareTo(FACTORY) == 0 ? Cmd.DownloadState.FACTORY_UPDATE_FAILED : Cmd.DownloadState.FAILED);
+                    Cmd.executeCmd(fastbootPath, "reboot");
                     return;
                 }
                 File.Delete(Path.Combine(tmpfolder, "all_pri.bin"));

@@ -248,6 +248,9 @@ namespace MbnApi
         }
 
         public string InterfaceID { get { return id; } }
+        public void _VtblGap1_1() { }
+        public void _VtblGap2_1() { }
+        public void _VtblGap3_1() { }
         public MBN_READY_STATE GetReadyState() { return Parse<MBN_READY_STATE>("MBN_READY_STATE_", ModemState.Get(State(), "ready", "")); }
 
         public MBN_PROVIDER GetHomeProvider()

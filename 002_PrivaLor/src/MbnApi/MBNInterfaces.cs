@@ -54,7 +54,8 @@ namespace MbnApi
 
     /// <summary>
     /// Only the members this service uses are declared, so the ones shown must keep their vtable
-    /// positions in their existing order.
+    /// positions in their existing order; the _VtblGap placeholders hold the slots of the unused
+    /// members between them, one slot each.
     /// </summary>
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -75,11 +76,22 @@ namespace MbnApi
         }
 
         /// <summary>
+        /// The slots of GetInterfaceCapability and GetSubscriberInformation, which are not called.
+        /// </summary>
+        void _VtblGap1_1();
+        void _VtblGap2_1();
+
+        /// <summary>
         /// Callers should treat any value outside the declared enum range as unknown rather than
         /// casting blindly.
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall)]
         MBN_READY_STATE GetReadyState();
+
+        /// <summary>
+        /// The slot of InEmergencyMode, which is not called.
+        /// </summary>
+        void _VtblGap3_1();
 
         /// <summary>
         /// Returns the struct by value; its two BSTR fields are freed by the marshaller after the

@@ -131,13 +131,13 @@ namespace PrivaLor.Utility
 
             if (prog_slot_num == -1) // if slot is full, find the Least recently used slot.
             {
-                // Slot 0 is the fallback. LRU values {5, 3, 7} give slot 1, because the first
-                // value only seeds lru_slot and never sets lru_slot_num.
+                // Slot 0 is the fallback. LRU values {5, 3, 7} give slot 1 and {0, 5, 3} give
+                // slot 0: slot 0's value, zero included, seeds lru_slot.
                 int lru_slot_num = 0;
                 int lru_slot = 0;
                 for (int i = 0; i <= 2; i++)
                 {
-                    if (lru_slot == 0)
+                    if (i == 0)
                     {
                         lru_slot = Global.misc_slot_info[i].LRU;
                     }

@@ -59,9 +59,8 @@ namespace PrivaLor.Utility
 
         public static int load_from_local()
         {
-            // This relative path resolves against the current directory, not BaseDirectory as the
-            // other methods use.
-            _data = File.ReadAllBytes("misc.mbn");
+            // Read from BaseDirectory, where save_to_local writes it.
+            _data = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "misc.mbn"));
             return _data.Length;
         }
 
@@ -95,13 +94,13 @@ namespace PrivaLor.Utility
             for (int i = 0; i <= 2; i++)
             {
                 Array.Copy(_data, slot_loc[i], fw_version, 0, 32); // ver
-                if (fw_version == null)
+                if (fw_version[0] == '\0')
                 {
                     Console.WriteLine("Empty Slot");
                     Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Empty Slot");
                     return i;
                 }
-                slot_fw_version = new string(fw_version);
+                slot_fw_version = new string(fw_version).TrimEnd('\0');
                 if (sop_fw_ver == slot_fw_version)
                 {
                     Console.WriteLine("Same firmware version found : {0}", slot_fw_version);
@@ -112,7 +111,7 @@ namespace PrivaLor.Utility
 
             int lru_slot = 0;
             byte[] LRU_count = new byte[4];
-            int least_count = 0;
+            int least_count = int.MaxValue;
             for (int i = 0; i <= 2; i++)
             {
                 Array.Copy(_data, slot_loc[i] + 36, LRU_count, 0, 4); //LRU

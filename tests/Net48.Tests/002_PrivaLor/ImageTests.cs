@@ -165,6 +165,51 @@ namespace Net48.Tests.PrivaLor
             Assert.Equal(log.IndexOf("at*breset"), log.LastIndexOf("at*breset"));
         }
 
+        /// An image shorter than its 1024-byte header ends the flash: the state goes back to None, the
+        /// user is told and the module is rebooted out of fastboot.
+        [Fact]
+        public void ShortImageEndsTheFlashAndRebootsTheModule()
+        {
+            service = new ZalriNex();
+            Modem("present=0", "mode=fastboot", "boothold=1");
+            string image = Path.Combine(home, "short.sop");
+            File.WriteAllBytes(image, new byte[100]);
+            Call("runFastbootFlashByNewProcess", new List<string> { image });
+            Assert.Equal(0, (int)Field("switchState"));
+            Assert.True(Marker("failed.txt"));
+            Assert.Contains("mode=mbim", ModemFile("modem.ini"));
+        }
+
+        /// misc.mbn is read back from beside the program, whatever the working directory; the slot to
+        /// program is none for a build already there, else the first empty one, else the least used.
+        [Fact]
+        public void MiscSlotTableChoosesTheSlotToProgram()
+        {
+            Type misc = typeof(ZalriNex).Assembly.GetType("PrivaLor.Utility.MiscDataManager");
+            Func<string, object, object> call = (name, arg) => misc.GetMethod(name).Invoke(null, arg == null ? new object[0] : new[] { arg });
+            byte[] data = new byte[232];
+            string[] builds = { "00.00.04.03", "00.00.03.01", "00.00.04.10" };
+            int[] lru = { 5, 2, 7 };
+            for (int i = 0; i < 3; i++)
+            {
+                // Slot i: its build at 112 + 40 i, its LRU count 36 bytes further.
+                Encoding.ASCII.GetBytes(builds[i]).CopyTo(data, 112 + 40 * i);
+                BitConverter.GetBytes(lru[i]).CopyTo(data, 112 + 40 * i + 36);
+            }
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = home;
+            call("save_to_local", data);
+            Assert.Equal(232, call("load_from_local", null));
+            Assert.Equal(-1, call("choose_slot_to_program", "00.00.04.03"));
+            Assert.Equal(1, call("choose_slot_to_program", "00.00.05.10"));
+            Array.Clear(data, 192, 32);
+            call("save_to_local", data);
+            call("load_from_local", null);
+            Environment.CurrentDirectory = cwd;
+            Assert.Equal(2, call("choose_slot_to_program", "00.00.05.10"));
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "misc.mbn"));
+        }
+
         /// <summary>
         /// The service as it runs on a Torritix host (SSID 0C1A) with images.zip holding firmware
         /// 00.00.05.10 for ATT and GENERIC (or the carriers given); the modem (FCC unlocked) runs `fw`
@@ -250,12 +295,16 @@ namespace Net48.Tests.PrivaLor
             WaitFor(() => ((System.Timers.Timer)Field("pcinfoTimer")).Enabled, "the check after flashing");
         }
 
-        /// A newer firmware in the modem asks first; "No" keeps it, "Yes" flashes.
+        /// A newer firmware in the modem asks first; "No" keeps it, "Yes" flashes, also with more
+        /// prompts (DowngradeCount) left.
         [Theory]
-        [InlineData("downgrade_disagree.txt", "fw_version=00.00.06.00")]
-        [InlineData("downgrade_agree.txt", "fw_version=00.00.05.10")]
-        public void DowngradeWaitsForTheAnswer(string answer, string firmwareAfter)
+        [InlineData("downgrade_disagree.txt", "fw_version=00.00.06.00", 1)]
+        [InlineData("downgrade_agree.txt", "fw_version=00.00.05.10", 1)]
+        [InlineData("downgrade_agree.txt", "fw_version=00.00.05.10", 2)]
+        public void DowngradeWaitsForTheAnswer(string answer, string firmwareAfter, int prompts)
         {
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServiceKey))
+                k.SetValue("DowngradeCount", prompts);
             Start("00.00.06.00");
             WaitFor(() => Marker("start_downgrade.txt"), "the downgrade prompt");
             Assert.False(Marker("start.txt"));
@@ -265,7 +314,7 @@ namespace Net48.Tests.PrivaLor
             File.Create(Path.Combine(Markers, answer)).Close();
 
             WaitFor(() => !Marker(answer), "the answer to be taken");
-            Assert.Equal(0, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("DowngradeCount"));
+            Assert.Equal(prompts - 1, Registry.LocalMachine.OpenSubKey(ServiceKey).GetValue("DowngradeCount"));
             WaitFor(() => (int)Field("switchState") == 0 && ModemFile("modem.ini").Contains(firmwareAfter), "the modem firmware");
             // The check after the flash ends by starting the PC info timer.
             if (answer == "downgrade_agree.txt")

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Timers;
 using Microsoft.Win32;
@@ -202,6 +203,32 @@ namespace Net48.Tests.PrivaLor
             int entries = Directory.GetFiles(Path.Combine(home, "eventlog", "RallaNex"), "*.log").Length;
             tick(pcinfoTimer, null);
             Assert.Equal(entries, Directory.GetFiles(Path.Combine(home, "eventlog", "RallaNex"), "*.log").Length);
+        }
+
+        /// IMbnInterface's methods sit in their native vtable slots: after IUnknown's three come
+        /// InterfaceID, GetInterfaceCapability, GetSubscriberInformation, GetReadyState, InEmergencyMode
+        /// and GetHomeProvider.
+        [Fact]
+        public void MbnInterfaceMethodsKeepTheirNativeSlots()
+        {
+            Type mbnInterface = typeof(ZalriNex).Assembly.GetType("MbnApi.IMbnInterface");
+            Assert.Equal(6, Marshal.GetComSlotForMethodInfo(mbnInterface.GetMethod("GetReadyState")));
+            Assert.Equal(8, Marshal.GetComSlotForMethodInfo(mbnInterface.GetMethod("GetHomeProvider")));
+        }
+
+        /// A ready state event while a check is under way (its handler stopped the timer) starts no second check.
+        [Fact]
+        public void ReadyStateDuringACheckStartsNoSecondCheck()
+        {
+            Set(ServiceKey, "IgnoreManufacturerAndSsid", 1);
+            Set(ServiceKey, "SSIDForTest", "0C1A");
+            Start();
+            FieldInfo state = typeof(ZalriNex).GetField("switchState", Any);
+            state.SetValue(service, Enum.Parse(state.FieldType, "Checking"));
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0");
+            WaitFor(() => EventLog("Application").Contains("The module is arrival. switchState: Checking"), "arrival entry");
+            Thread.Sleep(6000);
+            Assert.DoesNotContain("at*mpcfccauth?", ModemFile("at.log"));
         }
 
         /// A removal while the module lists its QDLoader (download) port is logged as its crash.

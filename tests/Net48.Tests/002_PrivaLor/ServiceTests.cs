@@ -189,6 +189,24 @@ namespace Net48.Tests.PrivaLor
             Assert.Equal("None", Field("switchState").ToString());
         }
 
+        /// Logging off while the logon's readiness poll waits ends its check, so the next logon checks again.
+        [Fact]
+        public void LogoffDuringTheReadinessPollEndsTheCheck()
+        {
+            Set("IgnoreManufacturerAndSsid", 1);
+            Set("SSIDForTest", "0C1A");
+            string modem = Path.Combine(home, "modem", "modem.ini");
+            Directory.CreateDirectory(Path.GetDirectoryName(modem));
+            File.WriteAllText(modem, "present=1\nready=OFF\nat_ready=0\n");
+            Start();
+            Call("OnSessionChange", Session(SessionChangeReason.SessionLogon));
+            WaitFor(() => ((System.Timers.Timer)Field("timer")).Enabled, "readiness poll");
+            Assert.Equal("Checking", Field("switchState").ToString());
+
+            Call("OnSessionChange", Session(SessionChangeReason.SessionLogoff));
+            Assert.Equal("None", Field("switchState").ToString());
+        }
+
         /// The last UserModeCount tears the System log listener down: later entries are not counted.
         [Fact]
         public void LastUserModeCountStopsListeningToTheSystemLog()
