@@ -243,8 +243,8 @@ namespace PrivaLor
                     using (FileStream ao = new FileStream(i, FileMode.Open, FileAccess.Read))
                     {
                         // A file shorter than 1024 bytes ends the whole session, not just this
-                        // file: like the other failure paths, it resets switchState, deletes the
-                        // auth key file, tells the user and reboots the device.
+                        // file: as on a FAILED reply, switchState is reset, the auth key file
+                        // deleted, the user told and the device rebooted.
                         if (ao.Read(capriBuf, 0, 1024) < 1024)
                         {
                             Console.WriteLine("Not supported file format.");

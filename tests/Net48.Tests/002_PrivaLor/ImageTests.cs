@@ -198,14 +198,20 @@ namespace Net48.Tests.PrivaLor
             }
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = home;
-            call("save_to_local", data);
-            Assert.Equal(232, call("load_from_local", null));
+            try
+            {
+                call("save_to_local", data);
+                Assert.Equal(232, call("load_from_local", null));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
             Assert.Equal(-1, call("choose_slot_to_program", "00.00.04.03"));
             Assert.Equal(1, call("choose_slot_to_program", "00.00.05.10"));
             Array.Clear(data, 192, 32);
             call("save_to_local", data);
             call("load_from_local", null);
-            Environment.CurrentDirectory = cwd;
             Assert.Equal(2, call("choose_slot_to_program", "00.00.05.10"));
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "misc.mbn"));
         }
