@@ -216,6 +216,23 @@ namespace Net48.Tests.PrivaLor
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "misc.mbn"));
         }
 
+        /// A DM port reply shorter than the 20-byte read header, while a file is read, is a failed read:
+        /// the waiting request is woken.
+        [Fact]
+        public void ShortReplyWhileReadingIsAFailedRead()
+        {
+            service = new ZalriNex();
+            FieldInfo state = typeof(ZalriNex).GetField("efsState", Any);
+            state.SetValue(service, Enum.Parse(state.FieldType, "FILE_READING"));
+            Type portType = typeof(ZalriNex).Assembly.GetType("PrivaLor.StandIn.SerialPort");
+            object port = Activator.CreateInstance(portType);
+            ((List<byte>)portType.GetField("received", Any).GetValue(port)).AddRange(new byte[] { 0x4B, 0x13, 0x04, 0x00, 0, 0, 0, 0, 0x12, 0x34, 0x7E });
+            Call("port_DataReceived", port, null);
+            Assert.Equal("FILE_READ", state.GetValue(service).ToString());
+            Assert.Equal(-4, Field("efsResult"));
+            Assert.True(((AutoResetEvent)Field("autoReset")).WaitOne(0));
+        }
+
         /// <summary>
         /// The service as it runs on a Torritix host (SSID 0C1A) with images.zip holding firmware
         /// 00.00.05.10 for ATT and GENERIC (or the carriers given); the modem (FCC unlocked) runs `fw`
