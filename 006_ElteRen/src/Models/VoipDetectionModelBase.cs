@@ -151,10 +151,10 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
         {
             // Added under the lock because the timer may be iterating the list at the same moment.
             _voipDetectionDeviceModels.Add(detectionModel);
-        }
 
-        // Updates the overridden models under the lock, as readers enumerate them under it.
-        lock (_modelListLock) AddDeviceToOverriddenAppModels(device);
+            // The overridden models too, as readers enumerate them under the lock.
+            AddDeviceToOverriddenAppModels(device);
+        }
 
         ModelOnVoipAppsChanged(this, EventArgs.Empty);
     }
@@ -178,9 +178,8 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
             // No more leak
             _voipDetectionDeviceModels.Remove(detectionModel);
+            RemoveDeviceFromOverriddenAppModels(device);
         }
-
-        lock (_modelListLock) RemoveDeviceFromOverriddenAppModels(device);
 
         ModelOnVoipAppsChanged(this, EventArgs.Empty);
     }
