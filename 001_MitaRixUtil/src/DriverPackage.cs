@@ -45,7 +45,7 @@ namespace MitaRix.Util
             bool done;
             // Without force, zero flags let setup refuse a driver when the same or a better one is
             // already installed.
-            uint flags = (uint)(shouldForce ? NativeMethods.DIIRFLAG_FORCE_INF : 0);
+            uint flags = shouldForce ? NativeMethods.DIIRFLAG_FORCE_INF : 0;
 
             if (install)
             {
@@ -116,7 +116,7 @@ namespace MitaRix.Util
 
             Program.Log.Information("Calling SetupUninstallOEMInf (" + PublishedName + ")...");
             if (!NativeMethods
-                .SetupUninstallOEMInf(PublishedName, force ? NativeMethods.SetupUOInfFlags.KeepIfNotLast : 0, IntPtr.Zero))
+                .SetupUninstallOEMInf(PublishedName, force ? NativeMethods.SetupUOInfFlags.SUOI_FORCEDELETE : 0, IntPtr.Zero))
             {
                 Program.Log.Error("SetupUninstallOEMInf failed!");
                 return (uint)Marshal.GetLastWin32Error();

@@ -33,8 +33,8 @@ namespace MitaRix.Util
         [Flags]
         internal enum SetupUOInfFlags : uint
         {
-            // SUOI_FORCEDELETE: remove the INF even when devices still use it.
-            KeepIfNotLast = 0x0001
+            // Remove the INF even when devices still use it.
+            SUOI_FORCEDELETE = 0x0001
         }
 
         [StructLayout(LayoutKind.Sequential)]

@@ -34,7 +34,7 @@ namespace MitaRix.Util
             // A random folder name keeps repeated runs from colliding. The folder is removed once
             // the zip is written.
             string tempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + "-csinst");
-            DirectoryInfo crsLogsDir = Directory.CreateDirectory(tempDir);
+            DirectoryInfo logsDir = Directory.CreateDirectory(tempDir);
 
             //Windows setup api logs
             string devLog = Path.Combine(Environment.ExpandEnvironmentVariables("%SYSTEMROOT%"), "INF", "setupapi.dev.log");
@@ -44,16 +44,16 @@ namespace MitaRix.Util
             File.Copy(setupLog, Path.Combine(tempDir, Path.GetFileName(setupLog)));
 
             //Copy csinst logs
-            CopyLogs("Brinovel_High_Definition_Audio_Driver*.log", crsLogsDir);
-            CopyLogs("*-csutil.log", crsLogsDir);
+            CopyLogs("Brinovel_High_Definition_Audio_Driver*.log", logsDir);
+            CopyLogs("*-csutil.log", logsDir);
 
             //create zip file
             if (File.Exists("csinst-logs.zip"))
             {
                 File.Delete("csinst-logs.zip");
             }
-            System.IO.Compression.ZipFile.CreateFromDirectory(crsLogsDir.FullName, "csinst-logs.zip");
-            crsLogsDir.Delete(true);
+            System.IO.Compression.ZipFile.CreateFromDirectory(logsDir.FullName, "csinst-logs.zip");
+            logsDir.Delete(true);
 
             return true;
         }
