@@ -17,7 +17,7 @@ using Windows.UI.Notifications;
 
 namespace IxroDex
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : System.Windows.Window
     {
         /// <summary>
         /// Raises Changed only for marker files directly in the shared RallaNex data folder, and
@@ -72,7 +72,7 @@ namespace IxroDex
             // before any notifier is created with it.
             GetAppId();
 
-            int ret = SetCurrentProcessExplicitAppUserModelID(appId);
+            SetCurrentProcessExplicitAppUserModelID(appId);
 
             // Runs on a background thread so the registry scan does not delay startup.
             Thread thread = new Thread(() =>
@@ -102,7 +102,6 @@ namespace IxroDex
                             }
 
                             var subKeyValue = subKey.GetValue("DisplayName");
-                            var matchedSubKeyName = subKeyName;
 
                             // Only keys carrying this DisplayName but with a different name are
                             // deleted. A failed delete is logged and the scan goes on.
@@ -110,12 +109,12 @@ namespace IxroDex
                             {
                                 try
                                 {
-                                    root.DeleteSubKeyTree(matchedSubKeyName);
-                                    WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}][Notifier] {matchedSubKeyName} key deleted.");
+                                    root.DeleteSubKeyTree(subKeyName);
+                                    WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}][Notifier] {subKeyName} key deleted.");
                                 }
                                 catch (Exception ex)
                                 {
-                                    WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}][Notifier] {matchedSubKeyName} key delete failed: {ex.Message}.");
+                                    WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}][Notifier] {subKeyName} key delete failed: {ex.Message}.");
                                 }
                             }
                         }
@@ -136,7 +135,7 @@ namespace IxroDex
                 assemblyPath = assemblyPath + ".dll";
                 if (!LOAD_ASSEMBLIES.Contains(assemblyPath))
                     return null;
-                assemblyPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory ?? "", "lib", assemblyPath);
+                assemblyPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lib", assemblyPath);
                 try
                 {
                     return Assembly.LoadFile(assemblyPath);
@@ -161,7 +160,7 @@ namespace IxroDex
                 else
                 {
                     fileSystemWatcher = new FileSystemWatcher();
-                    fileSystemWatcher.Path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex");
+                    fileSystemWatcher.Path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaNex");
                     // With only NotifyFilters.Security, plain content or size writes raise no
                     // event. A marker is noticed when its security descriptor changes.
                     fileSystemWatcher.NotifyFilter = NotifyFilters.Security;
@@ -182,7 +181,7 @@ namespace IxroDex
 
             try
             {
-                DirectoryInfo fullPath = new DirectoryInfo(e.FullPath.ToString());
+                DirectoryInfo fullPath = new DirectoryInfo(e.FullPath);
 
                 // Any marker stops the running download progress timer. Only downloading.txt
                 // starts a new one below.
@@ -271,13 +270,12 @@ namespace IxroDex
                     // The toast expiry and the 120 000 ms timer below both cover 2 minutes, so the
                     // timeout marker is written about when the prompt disappears.
                     toast.ExpirationTime = DateTime.Now.AddMinutes(2);
-                    ToastNotification toast2 = toast;
                     // Button presses use background activation and arrive through
                     // ToastNotificationManagerCompat.OnActivated, not through the appId notifier.
                     // The handler is subscribed once, however many prompts arrive.
                     ToastNotificationManagerCompat.OnActivated -= ToastNotificationManagerCompat_OnActivated;
                     ToastNotificationManagerCompat.OnActivated += ToastNotificationManagerCompat_OnActivated;
-                    ToastNotificationManagerCompat.CreateToastNotifier().Show(toast2);
+                    ToastNotificationManagerCompat.CreateToastNotifier().Show(toast);
 
                     // A new prompt replaces any pending timeout, so only the latest prompt can
                     // produce downgrade_timeout.txt.
@@ -305,7 +303,7 @@ namespace IxroDex
 
                             // An empty file is enough. The service reacts to the file name, not its
                             // content.
-                            File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_timeout.txt")).Close();
+                            File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaNex", "downgrade_timeout.txt")).Close();
                         }
                     });
                     expirationTimer.AutoReset = false;
@@ -317,8 +315,7 @@ namespace IxroDex
 
                     // The marker's lines are read and discarded. Its content does not affect the
                     // toast.
-                    StreamReader sr = new StreamReader(File.OpenRead(e.FullPath.ToString()));
-                    string val = string.Empty;
+                    StreamReader sr = new StreamReader(File.OpenRead(e.FullPath));
 
                     //ReadLines
                     while (sr.EndOfStream == false)
@@ -385,7 +382,7 @@ namespace IxroDex
                         int _minutes = _tsNow.Minutes;
                         int _seconds = _tsNow.Seconds;
                         string time = string.Format("{0:00}:{1:00}", _minutes, _seconds);
-                        data.Values["progressValueString"] = time ?? "";
+                        data.Values["progressValueString"] = time;
                         // One step per 1 s tick: 0.99 / 0.008 ≈ 124 ticks, about 2 minutes, before
                         // the bar stops at 0.99 and waits for end.txt.
                         progress += 0.008; // 2 minute
@@ -393,7 +390,7 @@ namespace IxroDex
                         {
                             progress = 0.99;
                         }
-                        data.Values["progressValue"] = progress.ToString(CultureInfo.InvariantCulture) ?? "";
+                        data.Values["progressValue"] = progress.ToString(CultureInfo.InvariantCulture);
 
                         // Update
                         var notifier = ToastNotificationManager.CreateToastNotifier(appId);
@@ -409,7 +406,7 @@ namespace IxroDex
                     bool isModemSettingUpdate = false;
                     try
                     {
-                        using (StreamReader sr = new StreamReader(e.FullPath.ToString()))
+                        using (StreamReader sr = new StreamReader(e.FullPath))
                         {
                             string str = string.Empty;
                             // Any line containing "modem" marks this as a modem settings update;
@@ -445,7 +442,7 @@ namespace IxroDex
                         int _minutes = _tsNow.Minutes;
                         int _seconds = _tsNow.Seconds;
                         string time = string.Format("{0:00}:{1:00}", _minutes, _seconds);
-                        data.Values["progressValueString"] = time ?? "";
+                        data.Values["progressValueString"] = time;
                         data.Values["progressStatus"] = "Download completed";
                         // Completes the progress toast shown by downloading.txt, matched by tag
                         // and group; a separate toast then announces the reboot.
@@ -621,12 +618,12 @@ namespace IxroDex
                 // Waits 300 ms after showing the toast before deleting the marker. Every branch,
                 // including names that matched nothing, ends with the delete.
                 Thread.Sleep(300);
-                File.Delete(e.FullPath.ToString());
+                File.Delete(e.FullPath);
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message ?? "");
-                Console.WriteLine(ex.StackTrace ?? "");
+                Console.WriteLine(ex.Message);
+                Console.WriteLine(ex.StackTrace);
 
                 WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] {ex.Message}");
                 WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] {ex.StackTrace}");
@@ -656,11 +653,11 @@ namespace IxroDex
                 }
             }
 
-            var randomChar = GenRandomString(16);
+            var randomString = GenRandomString(16);
 
-            if (String.IsNullOrEmpty(randomChar) == false)
+            if (String.IsNullOrEmpty(randomString) == false)
             {
-                appId = "AlviLor-" + randomChar;
+                appId = "AlviLor-" + randomString;
 
                 var userRoot = RegistryKey.OpenBaseKey(RegistryHive.Users,
                 Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
@@ -738,7 +735,7 @@ namespace IxroDex
                         expirationTimer = null;
                     }
 
-                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_agree.txt")).Close();
+                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaNex", "downgrade_agree.txt")).Close();
                 }
                 else if (toastArgs.TryGetValue("action", out val) == true && val == "downgrade_disagree")
                 {
@@ -748,7 +745,7 @@ namespace IxroDex
                         expirationTimer = null;
                     }
 
-                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) ?? "", "RallaNex", "downgrade_disagree.txt")).Close();
+                    File.Create(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RallaNex", "downgrade_disagree.txt")).Close();
                 }
             }
         }
