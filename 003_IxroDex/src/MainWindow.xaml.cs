@@ -378,10 +378,8 @@ namespace IxroDex
 
                         // Only the Minutes and Seconds parts are shown. For example, 75 s shows
                         // "01:15", and 3 675 s shows "01:15" again because the hour is dropped.
-                        var _tsNow = new TimeSpan(0, 0, seconds++);
-                        int _minutes = _tsNow.Minutes;
-                        int _seconds = _tsNow.Seconds;
-                        string time = string.Format("{0:00}:{1:00}", _minutes, _seconds);
+                        var elapsed = new TimeSpan(0, 0, seconds++);
+                        string time = string.Format("{0:00}:{1:00}", elapsed.Minutes, elapsed.Seconds);
                         data.Values["progressValueString"] = time;
                         // One step per 1 s tick: 0.99 / 0.008 ≈ 124 ticks, about 2 minutes, before
                         // the bar stops at 0.99 and waits for end.txt.
@@ -438,10 +436,8 @@ namespace IxroDex
                         NotificationData data = new NotificationData();
                         // Advances the same counter as the progress timer, so the final time is
                         // one second past the last shown tick.
-                        var _tsNow = new TimeSpan(0, 0, seconds++);
-                        int _minutes = _tsNow.Minutes;
-                        int _seconds = _tsNow.Seconds;
-                        string time = string.Format("{0:00}:{1:00}", _minutes, _seconds);
+                        var elapsed = new TimeSpan(0, 0, seconds++);
+                        string time = string.Format("{0:00}:{1:00}", elapsed.Minutes, elapsed.Seconds);
                         data.Values["progressValueString"] = time;
                         data.Values["progressStatus"] = "Download completed";
                         // Completes the progress toast shown by downloading.txt, matched by tag
