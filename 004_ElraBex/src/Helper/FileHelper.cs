@@ -53,7 +53,7 @@ public static partial class FileHelper
             // prefix test.
             if (trimWhitespace)
             {
-                searchLine = MyRegex().Replace(line, "");
+                searchLine = WhitespaceRegex().Replace(line, "");
             }
             
             if (searchLine.StartsWith(searchTerm, StringComparison.InvariantCultureIgnoreCase))
@@ -66,7 +66,7 @@ public static partial class FileHelper
     }
 
     [GeneratedRegex(@"\s+")]
-    private static partial Regex MyRegex(); 
+    private static partial Regex WhitespaceRegex(); 
     
     /// <summary>
     /// Hashes the MD5 of the content together with the UTF-8 path, so identical files at different

@@ -41,11 +41,11 @@ public class LocalSettingsService : ILocalSettingsService
     {
         Initialize();
 
-        if (_settings.TryGetValue(key, out var obj))
+        if (_settings.TryGetValue(key, out var json))
         {
             // Values loaded from the file are strings, because every save stores the serialized
             // text.
-            return await JsonHelper.ToObjectAsync<T>((string)obj);
+            return await JsonHelper.ToObjectAsync<T>((string)json);
         }
 
         return default(T);
@@ -72,10 +72,9 @@ public class LocalSettingsService : ILocalSettingsService
     {
         Initialize();
 
-        if (_settings.TryGetValue(key, out var obj))
+        if (_settings.TryGetValue(key, out var json))
         {
-            var val = JsonHelper.ToObject<T>((string)obj);
-            return val;
+            return JsonHelper.ToObject<T>((string)json);
         }
 
         return default(T);
