@@ -161,9 +161,10 @@ public class JackRetaskComm
                 dw.WriteBytes(data);
                 var buffer = dw.DetachBuffer();
                 var result = await _module.SendCommandAsync(buffer);
-                // The reply is parsed only when Flags equals 1, which is the value of the flag
-                // passed by both getters here. A set request leaves Data untouched.
-                if ((result.Status == SendCommandStatus.Success) && (payload.KsProperty.Flags == 1))
+                // The reply is parsed only for BASIC_SUPPORT, the flag both getters pass. A set
+                // request leaves Data untouched.
+                if ((result.Status == SendCommandStatus.Success) &&
+                    (payload.KsProperty.Flags == (int)KsPropertyType.KSPROPERTY_TYPE_BASIC_SUPPORT))
                 {
                     var readData = DataReader.FromBuffer(result.Result);
                     var responseData = new byte[4];
