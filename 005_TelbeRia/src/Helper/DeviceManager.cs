@@ -133,20 +133,20 @@ public class DeviceManager<TDevice> : IDisposable where TDevice : IDevice
     }
     private void NotificationClient_OnEndpointRemoved(object? sender, DeviceIdEventArgs e)
     {
-        var newDevice = GetDeviceById(e.DeviceId);
+        var removedDevice = GetDeviceById(e.DeviceId);
         lock (_deviceList)
         {
             LogHelper.Logger.LogInformation("Endpoint removed: {DeviceId}", e.DeviceId);
-            if (newDevice is null)
+            if (removedDevice is null)
             {
                 return;
             }
 
-            _deviceList.Remove(newDevice);
+            _deviceList.Remove(removedDevice);
         }
         // Raised outside the lock and before disposal, so handlers still see a live device.
-        DeviceChanged?.Invoke(this, new DeviceEventArgs<TDevice>(DeviceEventArgs<TDevice>.Type.Remove, newDevice));
-        newDevice.Dispose();
+        DeviceChanged?.Invoke(this, new DeviceEventArgs<TDevice>(DeviceEventArgs<TDevice>.Type.Remove, removedDevice));
+        removedDevice.Dispose();
     }
 
     private void NotificationClient_OnEndpointAdded(object? sender, DeviceIdEventArgs e)

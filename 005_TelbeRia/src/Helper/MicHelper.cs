@@ -16,7 +16,7 @@ public static class MicHelper
     {
         // Reads the localized boost control name; null when the key or value is absent.
         using var key = Registry.LocalMachine.OpenSubKey(MIC_BOOST_REG_KEY);
-        return (string?)key?.GetValue("Name") ?? null;
+        return (string?)key?.GetValue("Name");
     }
     public static AudioVolumeLevel? GetMicBoost(ICLMMDeviceEnumerator enumerator, string id)
     {

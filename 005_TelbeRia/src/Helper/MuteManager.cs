@@ -203,7 +203,7 @@ public class MuteManager(ICLMMDeviceEnumerator deviceEnumerator)
     /// Groups sessions on the given devices by PID, keeping only PIDs in the muted set; a PID with
     /// no such session gets no entry.
     /// </summary>
-    private static Dictionary<uint, List<ICLAudioSession>> GetPidToSessionsMap(HashSet<uint> mutedPidsCopy, IEnumerable<ICLMMDevice> allOtherDevices)
+    private static Dictionary<uint, List<ICLAudioSession>> GetPidToSessionsMap(HashSet<uint> mutedPids, IEnumerable<ICLMMDevice> allOtherDevices)
     {
         //go through all the other devices & track what sessions match the PIDs we muted
         var pidToOtherDeviceSessions = new Dictionary<uint, List<ICLAudioSession>>();
@@ -211,7 +211,7 @@ public class MuteManager(ICLMMDeviceEnumerator deviceEnumerator)
         {
             var pid = session.ProcessId;
             //if this is a pid we muted, add it to the map
-            if (mutedPidsCopy.Contains(pid))
+            if (mutedPids.Contains(pid))
             {
                 if (pidToOtherDeviceSessions.TryGetValue(pid, out var sessionList))
                 {

@@ -84,11 +84,11 @@ public sealed class SetupApiHelper : IDisposable
         // Enumeration ends when the index passes the last device and the call returns false.
         while (SetupDiEnumDeviceInfo(devInfo, deviceIndex, ref devInfoData))
         {
-            string? driverKey = GetDeviceStringProperty(devInfo, devInfoData, keyToMatchProp);
+            string? propValue = GetDeviceStringProperty(devInfo, devInfoData, keyToMatchProp);
 
             // Devices without the property, or whose value is over 1024 bytes, give null and are
             // skipped.
-            if (driverKey != null && predicate(driverKey))
+            if (propValue != null && predicate(propValue))
             {
                 return new SetupApiHelper(devInfo, devInfoData);
             }
@@ -151,14 +151,14 @@ public sealed class SetupApiHelper : IDisposable
         devInfoData.cbSize = (uint)Marshal.SizeOf(devInfoData);
         
         DEVPROPKEY driverKeyProp = PropertyKeyMap[PropertyKeyType.DriverKey];
-        DEVPROPKEY rootEnumProp = PropertyKeyMap[PropertyKeyType.DeviceName];
+        DEVPROPKEY deviceNameProp = PropertyKeyMap[PropertyKeyType.DeviceName];
         
         uint deviceIndex = 0;
         
         while (SetupDiEnumDeviceInfo(devInfo, deviceIndex, ref devInfoData))
         {
             string? driverKey = GetDeviceStringProperty(devInfo, devInfoData, driverKeyProp);
-            string? devName = GetDeviceStringProperty(devInfo, devInfoData, rootEnumProp);
+            string? devName = GetDeviceStringProperty(devInfo, devInfoData, deviceNameProp);
 
             LogHelper.Logger.LogInformation("Info: {devName} {driverKey}", devName, driverKey);
 

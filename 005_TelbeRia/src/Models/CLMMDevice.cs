@@ -76,7 +76,7 @@ public class CLMMDevice(MMDevice mmDevice) : ICLMMDevice, IGetAudioClient, IDisp
     /// Read from the property store once and cached. The boxed value must be unboxed as uint before
     /// the enum cast.
     /// </summary>
-    public EndpointFormFactor FormFactor => _formFactor ?? (EndpointFormFactor)(uint)(_formFactor = (EndpointFormFactor)(uint)Properties[PropertyKeys.PKEY_AudioEndpoint_FormFactor].Value);
+    public EndpointFormFactor FormFactor => _formFactor ?? (EndpointFormFactor)(_formFactor = (EndpointFormFactor)(uint)Properties[PropertyKeys.PKEY_AudioEndpoint_FormFactor].Value);
 
     private string? _interfaceKey;
     /// <summary>
@@ -156,8 +156,8 @@ public class CLMMDevice(MMDevice mmDevice) : ICLMMDevice, IGetAudioClient, IDisp
         {
             try
             {
-                var deviceId = topology.GetConnector(i);
-                var id = deviceId.ConnectedToDeviceId;
+                var connector = topology.GetConnector(i);
+                var id = connector.ConnectedToDeviceId;
                 // Equals(null) is false, so with no upstream device nothing is skipped.
                 if (id.Equals(upstreamDevice?.ID, StringComparison.InvariantCultureIgnoreCase))
                     continue;

@@ -145,8 +145,8 @@ public sealed class DeviceActivityMonitor : TimerProviderBase
             PeakLevel = _deviceAudioSessions.MasterPeakLevel;
             LevelsMap = _deviceAudioSessions.QueryLevels(null);
             // Any session with level data from another process counts. Empty arrays are ignored,
-            // and the cast to long lets the uint key compare with the int process id.
-            DetectedRogueAudio = LevelsMap.Any(kvp => kvp.Value.Length != 0 && (long)kvp.Key != Environment.ProcessId);
+            // and the uint key is compared with the int process id as a long.
+            DetectedRogueAudio = LevelsMap.Any(kvp => kvp.Value.Length != 0 && kvp.Key != Environment.ProcessId);
         }
         catch (Exception e)
         {

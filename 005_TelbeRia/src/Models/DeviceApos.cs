@@ -277,9 +277,7 @@ public class DeviceApos
 
     private string GetApoClassName(string apoGuid)
     {
-        const string keyPath = "SOFTWARE\\Classes\\CLSID";
-
-        using var key = _dataStore.OpenKey($"{keyPath}\\{apoGuid}", false);
+        using var key = _dataStore.OpenKey($"{HKLM_CLSID_REG_KEY}\\{apoGuid}", false);
         var className = key?.GetValue("") as string;
         if (className is null)
         {
