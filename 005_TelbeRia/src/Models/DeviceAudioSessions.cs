@@ -114,8 +114,8 @@ public sealed class DeviceAudioSessions : IDisposable, IManageAudioSessions
                     continue;
                 }
 
-                AudioSessionEventHandler asdh = new(this, session);
-                _sessionHandlers[sessionId] = asdh;
+                AudioSessionEventHandler sessionEventsHandler = new(this, session);
+                _sessionHandlers[sessionId] = sessionEventsHandler;
             }
             catch (Exception e)
             {
@@ -153,9 +153,9 @@ public sealed class DeviceAudioSessions : IDisposable, IManageAudioSessions
             lock (_sessionIteratingLock)
             {
                 LogHelper.Logger.LogInformation("RefreshAudioSessionManager Got Lock");
-                foreach (var (_, asdh) in _sessionHandlers)
+                foreach (var (_, sessionEventsHandler) in _sessionHandlers)
                 {
-                    asdh.Unregister();
+                    sessionEventsHandler.Unregister();
                 }
 
                 _sessionHandlers.Clear();
@@ -200,8 +200,8 @@ public sealed class DeviceAudioSessions : IDisposable, IManageAudioSessions
             }
 
             var pname = session.ExeName;
-            AudioSessionEventHandler asdh = new(this, session);
-            _sessionHandlers[sessionId] = asdh;
+            AudioSessionEventHandler sessionEventsHandler = new(this, session);
+            _sessionHandlers[sessionId] = sessionEventsHandler;
             var state = session.State;
             // The new session gets a state entry but is not added to the session map. The next
             // CheckSessionStatesChanged therefore reports a change and invalidates until a
