@@ -60,8 +60,7 @@ public static class DisplayOrientationHelper
 			FriendlyName = targetDeviceName.monitorFriendlyDeviceName;
 			OutputTechnology = targetDeviceName.outputTechnology;
 			Orientation = RotationToDisplayOrientation(pathInfo.targetInfo.rotation);
-			//DISPLAYCONFIG_OUTPUT_TECHNOLOGY_INTERNAL is 0x80000000, which reads as int.MinValue once cast to int
-			IntegratedDisplay = (int)targetDeviceName.outputTechnology == int.MinValue;
+			IntegratedDisplay = targetDeviceName.outputTechnology == Vanara.PInvoke.Gdi32.DISPLAYCONFIG_VIDEO_OUTPUT_TECHNOLOGY.DISPLAYCONFIG_OUTPUT_TECHNOLOGY_INTERNAL;
 		}
 
 		private static DisplayOrientation RotationToDisplayOrientation(Vanara.PInvoke.Gdi32.DISPLAYCONFIG_ROTATION rotation) => rotation switch

@@ -13,8 +13,8 @@ public class SingleInstanceMediator
 		string name = $"{appId}-{userName ?? Environment.UserName}";
 		_handshakeName = $"ack-{name}";
 
-		_singleInstanceHandle = new EventWaitHandle(false, EventResetMode.ManualReset, name, out bool running);
-		if (running)
+		_singleInstanceHandle = new EventWaitHandle(false, EventResetMode.ManualReset, name, out bool createdNew);
+		if (createdNew)
 		{
 			return; // No need to signal, we're the only instance
 		}

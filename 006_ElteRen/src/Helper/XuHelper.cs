@@ -129,14 +129,14 @@ public class XuHelper
 
     foreach (var module in modules)
     {
-      var out2 = SendByteArray(module, GetSsidExCommand());
-      if (out2 == null || out2.Status != 0)
+      var reply = SendByteArray(module, GetSsidExCommand());
+      if (reply == null || reply.Status != 0)
       {
         LogHelper.Logger.LogDebug("Driver didn't like SSIDEx request");
         continue;
       }
 
-      var outBufferReader = DataReader.FromBuffer(out2.Result);
+      var outBufferReader = DataReader.FromBuffer(reply.Result);
       var sampleData = new byte[outBufferReader.UnconsumedBufferLength];
       outBufferReader.ReadBytes(sampleData);
 

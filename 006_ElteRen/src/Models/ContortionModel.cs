@@ -120,8 +120,7 @@ public sealed class ContortionModel : ContortionModelBase
         IPortableDeviceValues sensitivity = (IPortableDeviceValues)new PortableDeviceValues();
         // Sensitivity is passed as a nested value collection keyed by data field, wrapped as an
         // IUnknown under the sensitivity property.
-        PROPERTYKEY sensitivityType = new(new Guid("b14c764f-07cf-41e8-9d82-ebe3d0776a6f"),
-            7);
+        PROPERTYKEY sensitivityType = Sensors.SENSOR_DATA_TYPE_CUSTOM_VALUE1;
         sensitivity.SetUnsignedIntegerValue(ref sensitivityType, SENSOR_SENSITIVITY);
         sensorPropertyValues.SetIUnknownValue(ref valueType, sensitivity);
     }

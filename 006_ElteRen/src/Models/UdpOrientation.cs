@@ -46,10 +46,10 @@ public sealed class UdpOrientation : OrientationModelBase
         {
             if (JsonHelper.ToObject<OrientationEventArgs>(e.Payload.Data) is OrientationEventArgs orientationState)
             {
-                var @orientation = SourceModelOrientation;
+                var orientation = SourceModelOrientation;
                 SourceModelOrientation = orientationState.Orientation;
 
-                if (@orientation != SourceModelOrientation)
+                if (orientation != SourceModelOrientation)
                 {
                     LogHelper.Logger.LogInformation("UDP received orientation: {Orientation}", SourceModelOrientation);
                     InvokeOrientationChanged();
@@ -60,12 +60,12 @@ public sealed class UdpOrientation : OrientationModelBase
         {
             if (JsonHelper.ToObject<DisplayOrientationEventArgs>(e.Payload.Data) is DisplayOrientationEventArgs displayOrientationState)
             {
-                var @displayOrientation = SourceModelDisplayOrientation;
+                var displayOrientation = SourceModelDisplayOrientation;
                 SourceModelDisplayOrientation = displayOrientationState.Orientation;
 
                 // The first received value always raises the event even if it equals the local
                 // seed, so listeners learn the source changed to UDP.
-                if (!_udpDisplayOrientationReceived || @displayOrientation != SourceModelDisplayOrientation)
+                if (!_udpDisplayOrientationReceived || displayOrientation != SourceModelDisplayOrientation)
                 {
                     LogHelper.Logger.LogInformation("UDP received display orientation: {DisplayOrientation}", SourceModelDisplayOrientation);
                     InvokeDisplayOrientationChanged();

@@ -25,8 +25,7 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
     protected abstract IProvideVoipDeviceDetection NewVoipDetectionDeviceModel(TelvevexDevice device);
     /// <summary>
-    /// Passed to the timer base as its rate; the name suggests polling about five times a second,
-    /// but the unit is set by TimerProviderBase.
+    /// Ticks per second passed to the timer base: 0.2 checks the device models every 5 seconds.
     /// </summary>
     private const double FRAME_RATE = 0.2;
     private readonly DeviceManager<TelvevexDevice> _deviceManager;
@@ -133,9 +132,9 @@ public abstract partial class VoipDetectionModelBase : TimerProviderBase, IProvi
 
                 // Joined with newline plus tab, so each app appears on its own indented line under
                 // the header.
-                List<string> l = ["Processes detected:"];
-                l.AddRange(_voipAppModels.Values.Select(model => model.ToString()));
-                return string.Join(Environment.NewLine + "\t", l);
+                List<string> lines = ["Processes detected:"];
+                lines.AddRange(_voipAppModels.Values.Select(model => model.ToString()));
+                return string.Join(Environment.NewLine + "\t", lines);
             }
         }
     }

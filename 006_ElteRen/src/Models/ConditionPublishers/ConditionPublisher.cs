@@ -181,8 +181,7 @@ public sealed partial class ConditionPublisher : IDisposable
             deviceVolumes.Add(device.Id, device.MMDevice.AudioEndpointVolume.MasterVolumeLevel);
         }
 
-        var immediateConditions = new Conditions(voipAppModels, contortion, orientation, displayOrientation, deviceVolumes);
-        return immediateConditions;
+        return new Conditions(voipAppModels, contortion, orientation, displayOrientation, deviceVolumes);
     }
 
     public void Dispose()

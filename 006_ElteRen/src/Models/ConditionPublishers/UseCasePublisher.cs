@@ -121,7 +121,7 @@ public class UseCasePublisher : IPublishConditionChanges
         var displayOrientation = conditions.DisplayOrientation;
         // The volume is rounded down toward negative infinity, so -12.5 dB becomes -13 and 3.7
         // becomes 3. It stays null when the map has no entry for this device.
-        int? volumeDb = conditions.PlaybackVolumeMap.TryGetValue(device.Id, out var volumeDbDoubleNullable) ? (int)Math.Round(volumeDbDoubleNullable, MidpointRounding.ToNegativeInfinity) : null;
+        int? volumeDb = conditions.PlaybackVolumeMap.TryGetValue(device.Id, out var volumeDbDouble) ? (int)Math.Round(volumeDbDouble, MidpointRounding.ToNegativeInfinity) : null;
 
         var maybeUseCase = UseCaseOptions.GetFirstMatch(device, processNames, contortion, orientation, displayOrientation, volumeDb);
         if (maybeUseCase is null)

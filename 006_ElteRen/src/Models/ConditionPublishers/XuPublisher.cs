@@ -113,10 +113,10 @@ public class XuPublisher : IPublishConditionChanges
 
     private static void SendVolumeCommand(AudioDeviceModule module, double volumeDb)
     {
-        var resultFromSendingVoip = XuHelper.SendByteArray(module, GetSerializedVolume(volumeDb))?.Status;
-        if (resultFromSendingVoip != SendCommandStatus.Success)
+        var resultFromSendingVolume = XuHelper.SendByteArray(module, GetSerializedVolume(volumeDb))?.Status;
+        if (resultFromSendingVolume != SendCommandStatus.Success)
         {
-            LogHelper.Logger.LogError("Result from sending volume command: {Res}", resultFromSendingVoip);
+            LogHelper.Logger.LogError("Result from sending volume command: {Res}", resultFromSendingVolume);
         }
     }
 

@@ -7,16 +7,16 @@ namespace ElteRen.Models.Fakes;
 
 public class FakeVoipDeviceModel : VoipDetectionDeviceModelBase
 {
-    private bool ShouldAddFakeVoidApps { get; }
+    private bool ShouldAddFakeVoipApps { get; }
 
     public FakeVoipDeviceModel(TelvevexDevice device) : base(device)
     {
         // Fake apps are reported only for pretend devices or capture endpoints; other devices
         // report none.
-        ShouldAddFakeVoidApps = device.BrinovelDeviceData.IsPretendBrinovelDevice || device.Flow == DataFlow.Capture;
+        ShouldAddFakeVoipApps = device.BrinovelDeviceData.IsPretendBrinovelDevice || device.Flow == DataFlow.Capture;
     }
 
-    public override IEnumerable<string> VoipExes => ShouldAddFakeVoidApps 
+    public override IEnumerable<string> VoipExes => ShouldAddFakeVoipApps 
         ? GetVoipAppsFromFeatureToggle() 
         : new List<string>();
     

@@ -164,14 +164,13 @@ public class UseCase
     private static string GetKeyName(FxType fxType, AudioSignalProcessingMode mode)
     {
         // Only these three pairs are valid; any other pair throws rather than reading a wrong key.
-        var key = (fxType, mode) switch
+        return (fxType, mode) switch
         {
             (FxType.Efx, AudioSignalProcessingMode.Default) => EFX_KEY_NAME,
             (FxType.Mfx, AudioSignalProcessingMode.Default) => MFX_DEFAULT_KEY_NAME,
             (FxType.Mfx, AudioSignalProcessingMode.Media) => MFX_MEDIA_KEY_NAME,
             _ => throw new NotSupportedException($"Not supported: fxType = {fxType}, mode = {mode}")
         };
-        return key;
     }
 
     /// <summary>
@@ -237,7 +236,7 @@ public class UseCase
         var tv = new TuningVersion(0, 0, (uint)oneBasedIndex);
         const string psapName = "PSAP Profile";
         var psapEfxName = "EfxTuning";
-        var uc = new UseCase(
+        return new UseCase(
             $"{psapName} {oneBasedIndex}",  
             new Tuning($"{psapEfxName}_{oneBasedIndex}L", $"{psapEfxName}_{oneBasedIndex}R", tv, tv,
                 FxType.Efx, AudioSignalProcessingMode.Default),
@@ -256,6 +255,5 @@ public class UseCase
             ],
             HearingProfile = StringHelper.ToIntList(hearingProfile)
         };
-        return uc;
     }
 }

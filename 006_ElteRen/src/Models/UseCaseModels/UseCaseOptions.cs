@@ -77,7 +77,7 @@ public class UseCaseOptions
         // The first use-case in list order whose conditions all match wins, so more specific
         // sections must come before general ones. If none match, the last form-factor match is the
         // default.
-        var match = matchingUseCases.FirstOrDefault(useCase =>
+        return matchingUseCases.FirstOrDefault(useCase =>
         {
             return IsConditionMatch(useCase.Endpoints, device.FormFactor) 
                 && IsConditionMatch(useCase.Contortions, contortion)
@@ -86,8 +86,6 @@ public class UseCaseOptions
                 && IsConditionGreaterThan(useCase.MinVolume, volume) 
                 && IsAppOrProcessMatch(device.Id, voipAppModels, useCase);
         }, matchingUseCases[^1]);
-
-        return match;
     }
 
     /// <summary>
@@ -124,7 +122,7 @@ public class UseCaseOptions
             return true;
         }
 
-        var match = voipAppModels.Exists(voipAppModel =>
+        return voipAppModels.Exists(voipAppModel =>
         {
             var exeName = voipAppModel.ExeName;
 
@@ -138,8 +136,6 @@ public class UseCaseOptions
             // another endpoint does not select this use-case.
             return matchPredicate && voipAppModel.PlaybackDevices.Contains(deviceId);
         });
-
-        return match;
     }
 
     /// <summary>
@@ -199,8 +195,8 @@ public class UseCaseOptions
         // Default subkey.
         if (ini is not string)
         {
-            using RegistryKey? key2 = key.OpenSubKey(ENHANCE_APO_TUNING_CONTEXT + @"\Default");
-            ini = key2?.GetValue(USE_CASE_INI_VALUE_NAME);
+            using RegistryKey? defaultKey = key.OpenSubKey(ENHANCE_APO_TUNING_CONTEXT + @"\Default");
+            ini = defaultKey?.GetValue(USE_CASE_INI_VALUE_NAME);
             if (ini is not string)
             {
                 LogHelper.Logger.LogInformation("Use case INI registry data not found for {device}", deviceId);
@@ -209,8 +205,7 @@ public class UseCaseOptions
         }
 
         var filePath = XuHelper.ApplySsidExIfPresent((string)ini, ssidex);
-        var useCaseOptions = UseCaseOptions.FromIni(filePath, formFactor);
-        return useCaseOptions;
+        return UseCaseOptions.FromIni(filePath, formFactor);
     }
     
     private static UseCaseOptions? FromIni(string? file, EndpointFormFactor formFactor)
@@ -307,7 +302,6 @@ public class UseCaseOptions
             return null;
         }
 
-        var options = new UseCaseOptions(FakePsapUseCases.UseCases.ToList(), nameof(FakePsapUseCases), new List<string>(1) { "" });
-        return options;
+        return new UseCaseOptions(FakePsapUseCases.UseCases.ToList(), nameof(FakePsapUseCases), new List<string>(1) { "" });
     }
 }
