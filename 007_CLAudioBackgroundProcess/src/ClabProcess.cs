@@ -63,9 +63,9 @@ namespace CLAudioBackgroundProcess
         /// <summary>
         /// Runs after hibernation, so the manager field stays null until the delay ends.
         /// </summary>
-        private void RunSecondaryAction(CancellationToken obj)
+        private void RunSecondaryAction(CancellationToken cancellationToken)
         {
-            obj.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             // BG process Startup time is crucial.
             // So run secondary resources asynchronously.
             _sourceModelManager = SourceModelManager.CreateAndStart();
