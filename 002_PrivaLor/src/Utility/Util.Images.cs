@@ -95,7 +95,7 @@ namespace PrivaLor.Utility
         }
 
         /// <summary>
-        /// PC versus IoT builds, imported statically by ZalriNex.5.cs; the service's own
+        /// PC versus IoT builds, imported statically by ZalriNex.ImageSwitching.cs; the service's own
         /// IsVersionPCIoT and IsSsidPCIoT tell the two apart.
         /// </summary>
         public static class PCIoT
