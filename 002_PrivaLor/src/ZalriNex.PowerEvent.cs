@@ -254,10 +254,10 @@ namespace PrivaLor
                         AddRegistryKey();
                         SyncRadioStateToUserAirPlane();
 
-                        object o;
+                        object interfaceOrId;
                         // The second result is set to an IMbnInterface in the MBIM modes and to a
                         // string in RmNet mode, and the casts below depend on that.
-                        moduleMode = GetModuleMode(out o, null);
+                        moduleMode = GetModuleMode(out interfaceOrId, null);
                       
                         if (moduleMode == ModuleMode.Unknown)
                         {
@@ -268,7 +268,7 @@ namespace PrivaLor
                         else if (moduleMode == ModuleMode.Mbim || moduleMode == ModuleMode.MbimIot)
                         {
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] OnPowerEvent: Got m_MbnInterface");
-                            m_MbnInterface = (MbnApi.IMbnInterface)o;
+                            m_MbnInterface = (MbnApi.IMbnInterface)interfaceOrId;
                             try
                             {
                                 // The polling is set up on a separate thread so the power event
@@ -425,7 +425,7 @@ namespace PrivaLor
                             Console.WriteLine("Got RMNET Interface. Switch to MBIM.");
                             // RmNet mode is only converted to MBIM here, with no image check, and
                             // the state returns to None. The next resume performs the check.
-                            SetRmnetToMbim(o as string);
+                            SetRmnetToMbim(interfaceOrId as string);
                             switchState = SwitchState.None;
                         }
                     }

@@ -317,7 +317,7 @@ namespace PrivaLor
                                                         return;
                                                     }
 
-                                                    bool flag = true;
+                                                    bool keepPolling = true;
                                                     // responses is the list captured from the 30-second
                                                     // handler. It is cleared and then replaced by the
                                                     // new reply.
@@ -335,7 +335,7 @@ namespace PrivaLor
 
                                                             timer.Stop();
                                                             timer.Elapsed -= timerHandler;
-                                                            flag = false;
+                                                            keepPolling = false;
                                                             needToRebootForLocSensor = false;
                                                             executeATCmd("at*breset", true);
                                                             break;
@@ -353,17 +353,17 @@ namespace PrivaLor
                                                             }
                                                             timer.Stop();
                                                             timer.Elapsed -= timerHandler;
-                                                            flag = false;
+                                                            keepPolling = false;
                                                             needToRebootForLocSensor = false;
                                                             executeATCmd("at*breset", true);
                                                             break;
                                                         }
                                                     }
 
-                                                    // flag stays true only when no decisive line was
+                                                    // keepPolling stays true only when no decisive line was
                                                     // seen. In that case the one-shot timer is
                                                     // restarted, unless the device has been removed.
-                                                    if (flag)
+                                                    if (keepPolling)
                                                     {
                                                         if (!getOnRemoval)
                                                             timer.Start();

@@ -112,8 +112,8 @@ namespace PrivaLor
                     powerCycle = GetRegistryValueOrDefault<Int32>(RegistryHive.LocalMachine, regKeyPath, "PowerCycle", 5, RegistryValueKind.DWord);
                     userModeCount = GetRegistryValueOrDefault<Int32>(RegistryHive.LocalMachine, regKeyPath, "UserModeCount", 10, RegistryValueKind.DWord);
 
-                    object value1 = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "Suspend");
-                    if (value1 == null)
+                    object suspendObj = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "Suspend");
+                    if (suspendObj == null)
                     {
                         System.Console.WriteLine("No suspend record in registry. Don't count this time.");
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] No suspend record in registry. Don't count this time.");
@@ -124,7 +124,7 @@ namespace PrivaLor
                         // flag is 1. Both counters decrement down to 0 and never go below it.
                         // Defaults when the values are absent: PowerCycle starts at 5,
                         // UserModeCount at 10.
-                        if ((int)value1 == 1)
+                        if ((int)suspendObj == 1)
                         {
                             if (powerCycle > 0)
                             {
@@ -275,8 +275,8 @@ namespace PrivaLor
                     SyncRadioStateToUserAirPlane();
 
                     // Get module mode
-                    object oInterface;
-                    moduleMode = GetModuleMode(out oInterface);
+                    object interfaceOrId;
+                    moduleMode = GetModuleMode(out interfaceOrId);
                     if (moduleMode == ModuleMode.Unknown)
                     {
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Got no m_MbnInterface.");
@@ -287,7 +287,7 @@ namespace PrivaLor
                     // Is MBIM mode
                     else if (moduleMode == ModuleMode.Mbim || moduleMode == ModuleMode.MbimIot)
                     {
-                        m_MbnInterface = (IMbnInterface)oInterface;
+                        m_MbnInterface = (IMbnInterface)interfaceOrId;
 
                         try
                         {
@@ -449,7 +449,7 @@ namespace PrivaLor
                         System.Console.WriteLine($"Got RMNET Interface. Switch to MBIM.");
                         // An RMNET module is switched to MBIM, and the check ends here. Image
                         // switching happens on a later pass once MBIM is in place.
-                        SetRmnetToMbim(oInterface as string);
+                        SetRmnetToMbim(interfaceOrId as string);
                         switchState = ZalriNex.SwitchState.None;
                         return;
                     }

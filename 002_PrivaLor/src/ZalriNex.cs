@@ -326,10 +326,10 @@ namespace PrivaLor
 
                     // Recovery monitoring is checked after every mode branch, including None. It
                     // starts only when the value is the string "1".
-                    var result2 = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "RecoveryEnable");
-                    if (result2 != null)
+                    var recoveryEnable = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "RecoveryEnable");
+                    if (recoveryEnable != null)
                     {
-                        if (((string)result2).CompareTo("1") == 0)
+                        if (((string)recoveryEnable).CompareTo("1") == 0)
                         {
                             Util.WriteRecoverMonitorLog($"[{ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] \"RecoveryEnable\" is 1, trigger Recovery Check.");
                             // The running flag is set before the thread starts so the loop sees it
