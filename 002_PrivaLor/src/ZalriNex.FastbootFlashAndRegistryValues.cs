@@ -590,8 +590,7 @@ namespace PrivaLor
         /// </summary>
         private void CheckLocationSensor()
         {
-            List<string> imgStatePath = new List<string>() { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State" };
-            object imageState = GetRegistryKeyValue(RegistryHive.LocalMachine, imgStatePath, "ImageState");
+            object imageState = GetRegistryKeyValue(RegistryHive.LocalMachine, imageStateKeyPath, "ImageState");
             object fwUpdate = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "FWUpdate");
 
             if (imageState == null)

@@ -171,8 +171,7 @@ namespace PrivaLor
             }
 
             // check ImageState registry value
-            List<String> sList = new List<string>() { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State" };
-            var imageState = GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, sList, "ImageState");
+            var imageState = GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, imageStateKeyPath, "ImageState");
             if (imageState == null)
             {
                 switchState = ZalriNex.SwitchState.None;

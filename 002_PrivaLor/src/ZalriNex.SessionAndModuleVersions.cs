@@ -57,15 +57,11 @@ namespace PrivaLor
                     fwupdateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForFwUpdate;
                     fwupdateWatcher.Start();
                 }
-                List<string> tmpRegKeyPath1 = new List<string>()
-                {
-                    { "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Setup\\State" }
-                };
-                object tempValue = GetRegistryKeyValue(RegistryHive.LocalMachine, tmpRegKeyPath1, "ImageState");
+                object imageState = GetRegistryKeyValue(RegistryHive.LocalMachine, imageStateKeyPath, "ImageState");
                 // The image-state watcher is set up only while Windows setup reports an image
                 // state other than IMAGE_STATE_COMPLETE. If the value is missing, no watcher is
                 // set up.
-                if (tempValue != null && ((string)tempValue).CompareTo("IMAGE_STATE_COMPLETE") != 0)
+                if (imageState != null && ((string)imageState).CompareTo("IMAGE_STATE_COMPLETE") != 0)
                 {
                     if (imgstateWatcher != null)
                     {
@@ -198,15 +194,15 @@ namespace PrivaLor
                     
                     RegisterForNotifications();
 
-                    object temp = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "InstallerPending");
-                    if (temp == null)
+                    object installerPendingObj = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "InstallerPending");
+                    if (installerPendingObj == null)
                     {
                         System.Console.WriteLine($"There is no InstallerPending item in registry.");
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] There is no InstallerPending item in registry.");
                     }
                     else
                     {
-                        installerPending = (Int32)temp;
+                        installerPending = (Int32)installerPendingObj;
                         System.Console.WriteLine($"installerPending: {installerPending}");
                         Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] installerPending: {installerPending}");
                         // While an installer is pending, the check is postponed. The registry
