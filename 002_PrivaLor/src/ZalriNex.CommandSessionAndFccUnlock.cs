@@ -520,31 +520,30 @@ namespace PrivaLor
 
             // The reply is unescaped first, so the command code, the status fields and the file
             // data below are all read from the converted bytes.
-            byte[] response2 = replace_byte_7d(response);
-            response = response2;
+            response = replace_byte_7d(response);
 
             if(efsState == EfsOperationState.FILE_READING)
             {
                 // Only the 20-byte header (or the shorter reply) is logged while reading, to keep
                 // file contents out of the log.
-                byte[] subReceive = new byte[Math.Min(20, response2.Length)];
-                Buffer.BlockCopy(response2, 0, subReceive, 0, subReceive.Length);
+                byte[] subReceive = new byte[Math.Min(20, response.Length)];
+                Buffer.BlockCopy(response, 0, subReceive, 0, subReceive.Length);
                 Console.WriteLine("Receive result: " + BitConverter.ToString(subReceive).Replace("-", " "));
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Receive result: " + BitConverter.ToString(subReceive).Replace("-", " "));
             }
             else
             {
-                Console.WriteLine("Receive result: " + BitConverter.ToString(response2).Replace("-", " "));
-                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Receive result: " + BitConverter.ToString(response2).Replace("-", " "));
+                Console.WriteLine("Receive result: " + BitConverter.ToString(response).Replace("-", " "));
+                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Receive result: " + BitConverter.ToString(response).Replace("-", " "));
             }
 
             //Get SYS_CODE
-            byte[] SUBSYS_CMD_CODE_3 = new byte[2];
+            byte[] subsysCmdCode = new byte[2];
             // Bytes 2 and 3 hold the subsystem command code, read little-endian, so 0x09 0x00
             // gives 9. Each state below expects one code: create folder 9, open 2, read 4, write
             // 5, close 3, sync 48.
-            Buffer.BlockCopy(response, 2, SUBSYS_CMD_CODE_3, 0, 2);
-            Int16 cmd = BitConverter.ToInt16(SUBSYS_CMD_CODE_3, 0);
+            Buffer.BlockCopy(response, 2, subsysCmdCode, 0, 2);
+            Int16 cmd = BitConverter.ToInt16(subsysCmdCode, 0);
 
             // Every handled state moves to its matching finished state and sets the event whether
             // the reply passed or failed. The caller tells success from failure by efsResult: 0 on
@@ -672,7 +671,7 @@ namespace PrivaLor
                         // 20-byte header, so a bad count from the modem cannot copy past either
                         // buffer.
                         if (bytesRead < 0 || bytesRead > efsReadData.Length
-                            || response2.Length < 20 || bytesRead > response2.Length - 20)
+                            || response.Length < 20 || bytesRead > response.Length - 20)
                         {
                             Console.WriteLine("Read file fail.");
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Read file fail.");
@@ -683,7 +682,7 @@ namespace PrivaLor
                             // The buffer is cleared first so bytes left from a longer earlier read
                             // do not trail after a shorter chunk.
                             Array.Clear(efsReadData, 0, efsReadData.Length);
-                            Buffer.BlockCopy(response2, 20, efsReadData, 0, bytesRead);
+                            Buffer.BlockCopy(response, 20, efsReadData, 0, bytesRead);
 
 
                             // The next read starts right after this chunk, for example offset 1024

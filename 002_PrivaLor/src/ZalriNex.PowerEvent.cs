@@ -412,10 +412,10 @@ namespace PrivaLor
                                     }
                                 })).Start();
                             }
-                            catch (Exception e1)
+                            catch (Exception ex)
                             {
-                                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ParseExceptionCode(e1));
-                                Console.WriteLine(ParseExceptionCode(e1));
+                                Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ParseExceptionCode(ex));
+                                Console.WriteLine(ParseExceptionCode(ex));
                                 switchState = SwitchState.None;
                             }
                         }
