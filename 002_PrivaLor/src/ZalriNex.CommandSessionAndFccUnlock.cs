@@ -157,17 +157,17 @@ namespace PrivaLor
                     // only when the state has changed since the last stored value.
                     if (isInit)
                     {
-                        Console.WriteLine(line ?? "");
+                        Console.WriteLine(line);
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + line);
-                        eventLog2.WriteEntry(string.Join("\n", result) ?? "", EventLogEntryType.Information, 2001);
+                        eventLog2.WriteEntry(string.Join("\n", result), EventLogEntryType.Information, 2001);
                         pcInfoState = state;
                         writeLog = true;
                     }
                     else if (state.CompareTo(pcInfoState) != 0)
                     {
-                        Console.WriteLine(line ?? "");
+                        Console.WriteLine(line);
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + line);
-                        eventLog2.WriteEntry(string.Join("\n", result) ?? "", EventLogEntryType.Information, 2001);
+                        eventLog2.WriteEntry(string.Join("\n", result), EventLogEntryType.Information, 2001);
                         pcInfoState = state;                        
                         writeLog = true;
                     }
@@ -176,7 +176,7 @@ namespace PrivaLor
                 {
                     if (writeLog)
                     {
-                        Console.WriteLine(line ?? "");
+                        Console.WriteLine(line);
                         Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + line);
                     }
                 }                

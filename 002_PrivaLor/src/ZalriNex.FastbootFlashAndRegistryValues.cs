@@ -519,8 +519,8 @@ namespace PrivaLor
             {
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.Message);
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.StackTrace);
-                Console.WriteLine(e.Message ?? "");
-                Console.WriteLine(e.StackTrace ?? "");
+                Console.WriteLine(e.Message);
+                Console.WriteLine(e.StackTrace);
                 return false;
             }
         }
@@ -548,8 +548,8 @@ namespace PrivaLor
             {
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.Message);
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.StackTrace);
-                Console.WriteLine(e.Message ?? "");
-                Console.WriteLine(e.StackTrace ?? "");
+                Console.WriteLine(e.Message);
+                Console.WriteLine(e.StackTrace);
                 return false;
             }
         }

@@ -454,9 +454,9 @@ namespace PrivaLor
                     if ((matchedFound & ZalriNex.MatchedFound.OEM_Found) == ZalriNex.MatchedFound.OEM_Found)
                     {
                         string[] w = oemVersion_in_files.First().version.Split(new char[] { '.', '_' });
-                        string w1 = w[0].Substring(0, 2) ?? "";
+                        string w1 = w[0].Substring(0, 2);
                         string w2 = w[0].Substring(2) + w[1].Substring(0, 1);
-                        string w3 = w[1].Substring(1, 2) ?? "";
+                        string w3 = w[1].Substring(1, 2);
                         dpv = "DPV00." + w1 + "." + w2 + "." + w3;
                         Console.WriteLine("Got the target OEM file: " + Path.GetFileName(oemVersion_in_files.First().full_filename) + ", version: " + oemVersion_in_files.First().version
                                           + ", DPVer: " + dpv);

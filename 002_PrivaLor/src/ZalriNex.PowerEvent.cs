@@ -222,7 +222,7 @@ namespace PrivaLor
                                 }
                                 catch (Exception e)
                                 {
-                                    Console.WriteLine(e.Message ?? "");
+                                    Console.WriteLine(e.Message);
                                     Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.Message);
                                 }
                             }
@@ -435,8 +435,8 @@ namespace PrivaLor
             {
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.Message);
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + e.StackTrace);
-                Console.WriteLine(e.Message ?? "");
-                Console.WriteLine(e.StackTrace ?? "");
+                Console.WriteLine(e.Message);
+                Console.WriteLine(e.StackTrace);
             }
 
             return base.OnPowerEvent(powerStatus);

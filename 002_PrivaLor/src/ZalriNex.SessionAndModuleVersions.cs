@@ -237,7 +237,7 @@ namespace PrivaLor
                             }
                             catch (Exception ex)
                             {
-                                System.Console.WriteLine(ex.Message ?? "");
+                                System.Console.WriteLine(ex.Message);
                                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ex.Message);
                             }
                         }
