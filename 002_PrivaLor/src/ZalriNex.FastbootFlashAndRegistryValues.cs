@@ -222,7 +222,7 @@ namespace PrivaLor
             // Only the first 1024 bytes of each input file are sent to the device as the sop-hdr
             // image. The device's reply decides which slot, carrier or configuration handler
             // processes the rest of the file.
-            byte[] capriBuf = new byte[1024];
+            byte[] capriBuf = new byte[Util.SOP_HEADER_SIZE];
             string tmpfolder = Path.GetTempPath();
             // Removes sop-hdr.img and all_pri.bin left over from an earlier run. sop-hdr.img is
             // appended to rather than overwritten, so a stale copy would prepend old bytes to the
@@ -245,7 +245,7 @@ namespace PrivaLor
                         // A file shorter than 1024 bytes ends the whole session, not just this
                         // file: as on a FAILED reply, switchState is reset, the auth key file
                         // deleted, the user told and the device rebooted.
-                        if (ao.Read(capriBuf, 0, 1024) < 1024)
+                        if (ao.Read(capriBuf, 0, Util.SOP_HEADER_SIZE) < Util.SOP_HEADER_SIZE)
                         {
                             Console.WriteLine("Not supported file format.");
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Not supported file format.");
