@@ -644,7 +644,7 @@ namespace PrivaLor
                 Console.WriteLine((data as string) + " in DoATCommand exception: " + exc.StackTrace);
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + (data as string) + " in DoATCommand exception: " + exc.Message);
                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + (data as string) + " in DoATCommand exception: " + exc.StackTrace);
-                if (factoryModeLogException == 0 && File.Exists(FACTORY_MODE_LOG_PATH))
+                if (factoryModeLogException == Share.ReturnCodeFlashFactoryMode.EXIT && File.Exists(FACTORY_MODE_LOG_PATH))
                 {
                     List<string> stringList = new List<string>();
                     stringList.Add("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + (data as string) + " exception fail.");

@@ -153,7 +153,7 @@ namespace PrivaLor
         // Factory mode log
         private bool canWriteFactoryModeLog = false;
         private List<string> factoryModeLog = new List<string>();
-        private Share.ReturnCodeFlashFactoryMode factoryModeLogException = 0;
+        private Share.ReturnCodeFlashFactoryMode factoryModeLogException = Share.ReturnCodeFlashFactoryMode.EXIT;
         private bool showHasUpdatedInFactoryMode = true;
 
         // QMI

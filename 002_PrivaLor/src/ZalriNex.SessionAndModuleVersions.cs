@@ -36,7 +36,7 @@ namespace PrivaLor
             if (changeDescription.Reason == SessionChangeReason.SessionLogon)
             {
                 showHasUpdatedInFactoryMode = true;
-                factoryModeLogException = 0;
+                factoryModeLogException = Share.ReturnCodeFlashFactoryMode.EXIT;
                 rebootCntForLocSensor = 0;
                 needToRebootForLocSensor = false;
                 // Restarting an existing watcher avoids creating a second watcher and a duplicate
