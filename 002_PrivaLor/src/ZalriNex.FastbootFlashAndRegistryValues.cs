@@ -222,7 +222,7 @@ namespace PrivaLor
             // Only the first 1024 bytes of each input file are sent to the device as the sop-hdr
             // image. The device's reply decides which slot, carrier or configuration handler
             // processes the rest of the file.
-            byte[] capriBuf = new byte[Util.SOP_HEADER_SIZE];
+            byte[] sopHeader = new byte[Util.SOP_HEADER_SIZE];
             string tmpfolder = Path.GetTempPath();
             // Removes sop-hdr.img and all_pri.bin left over from an earlier run. sop-hdr.img is
             // appended to rather than overwritten, so a stale copy would prepend old bytes to the
@@ -236,16 +236,16 @@ namespace PrivaLor
                 File.Delete(Path.Combine(tmpfolder, "all_pri.bin"));
             }
 
-            foreach (string i in files)
+            foreach (string file in files)
             {
-                if (File.Exists(i))
+                if (File.Exists(file))
                 {
-                    using (FileStream ao = new FileStream(i, FileMode.Open, FileAccess.Read))
+                    using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read))
                     {
                         // A file shorter than 1024 bytes ends the whole session, not just this
                         // file: as on a FAILED reply, switchState is reset, the auth key file
                         // deleted, the user told and the device rebooted.
-                        if (ao.Read(capriBuf, 0, Util.SOP_HEADER_SIZE) < Util.SOP_HEADER_SIZE)
+                        if (stream.Read(sopHeader, 0, Util.SOP_HEADER_SIZE) < Util.SOP_HEADER_SIZE)
                         {
                             Console.WriteLine("Not supported file format.");
                             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Not supported file format.");
@@ -258,7 +258,7 @@ namespace PrivaLor
                         }
                         // Appends one header to sop-hdr.img, which is deleted after each file. It
                         // therefore never holds more than one 1024-byte header at a time.
-                        Cmd.AppendAllBytes(Path.Combine(tmpfolder, "sop-hdr.img"), capriBuf);
+                        Cmd.AppendAllBytes(Path.Combine(tmpfolder, "sop-hdr.img"), sopHeader);
                     }
                     String flashSopHdr = "flash sop-hdr " + Path.Combine(tmpfolder, "sop-hdr.img");
                     output = Cmd.executeCmd(fastbootPath, flashSopHdr);
@@ -272,8 +272,7 @@ namespace PrivaLor
                             // When a handler returns false, the session ends without a toast, a
                             // factory log entry or a reboot. Only switchState and the temporary
                             // files are reset.
-                            bool x = Cmd.handle_slot(s.Split(' ')[1], i);
-                            if (!x)
+                            if (!Cmd.handle_slot(s.Split(' ')[1], file))
                             {
                                 switchState = SwitchState.None;
                                 File.Delete(authKeyFile);
@@ -284,8 +283,7 @@ namespace PrivaLor
                         }
                         if (s.Contains("capri_c:"))
                         {
-                            bool x = Cmd.handle_capri(s.Split(' ')[1], i);
-                            if (!x)
+                            if (!Cmd.handle_capri(s.Split(' ')[1], file))
                             {
                                 switchState = SwitchState.None;
                                 File.Delete(authKeyFile);
@@ -296,8 +294,7 @@ namespace PrivaLor
                         }
                         if (s.Contains("mcf_c:"))
                         {
-                            bool x = Cmd.handle_oempri(s.Split(' ')[1], i);
-                            if (!x)
+                            if (!Cmd.handle_oempri(s.Split(' ')[1], file))
                             {
                                 switchState = SwitchState.None;
                                 File.Delete(authKeyFile);
@@ -349,8 +346,7 @@ namespace PrivaLor
             {
                 // On failure this resets switchState, deletes the auth key file and the other
                 // temporary files, tells the user and reboots the device.
-                bool x = Cmd.flash_capri(Path.Combine(tmpfolder, "all_pri.bin"));
-                if (!x)
+                if (!Cmd.flash_capri(Path.Combine(tmpfolder, "all_pri.bin")))
                 {
                     File.Delete(Path.Combine(tmpfolder, "all_pri.bin"));
                     switchState = SwitchState.None;
