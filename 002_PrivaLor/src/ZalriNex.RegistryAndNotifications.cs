@@ -442,13 +442,13 @@ namespace PrivaLor
                 {
                     Console.WriteLine("Either curr_ver: " + curr_ver + " or comp_ver: " + comp_ver + " is unknown. Cannot compare.");
                     Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Either curr_ver: " + curr_ver + " or comp_ver: " + comp_ver + " is unknown. Cannot compare.");
-                    return default(Nullable<int>);
+                    return null;
                 }
                 else if (curr_fmt != comp_fmt)
                 {
                     Console.WriteLine("The version format of curr_ver: " + curr_ver + " and comp_ver: " + comp_ver + " are different.");
                     Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] The version format of curr_ver: " + curr_ver + " and comp_ver: " + comp_ver + " are different.");
-                    return default(Nullable<int>);
+                    return null;
                 }
             }
 
@@ -566,7 +566,7 @@ namespace PrivaLor
             }
             else
             {
-                return default(Nullable<int>);
+                return null;
             }
         }
         private void DoATCommand(Object data)
