@@ -152,10 +152,10 @@ namespace PrivaLor
             // so a failed read leaves no event log entry but m_MbnInterface stays assigned.
             try
             {
-                // Ready state 0 is excluded along with SIM-not-inserted and failure, because the
+                // The off state is excluded along with SIM-not-inserted and failure, because the
                 // home provider cannot be read in those states; the state is queried afresh for
                 // each test.
-                if (m_MbnInterface.GetReadyState() != MbnApi.MBN_READY_STATE.MBN_READY_STATE_SIM_NOT_INSERTED && m_MbnInterface.GetReadyState() != MbnApi.MBN_READY_STATE.MBN_READY_STATE_FAILURE && (int)m_MbnInterface.GetReadyState() != 0)
+                if (m_MbnInterface.GetReadyState() != MbnApi.MBN_READY_STATE.MBN_READY_STATE_SIM_NOT_INSERTED && m_MbnInterface.GetReadyState() != MbnApi.MBN_READY_STATE.MBN_READY_STATE_FAILURE && m_MbnInterface.GetReadyState() != MbnApi.MBN_READY_STATE.MBN_READY_STATE_OFF)
                 {
                     String strHomeProvide;
                     String strHomeProvideID;

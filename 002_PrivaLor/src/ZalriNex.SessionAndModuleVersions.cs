@@ -740,7 +740,7 @@ namespace PrivaLor
                          */
                         if (currentCarrier == "GENERIC")
                         {
-                            foreach (var item in distinctList.Where(c => c.carrier == "PTCRB").Select(v => v))
+                            foreach (var item in distinctList.Where(c => c.carrier == "PTCRB"))
                             {
                                 if (item.mcc.CompareTo(currMcc) == 0)
                                 {
