@@ -326,7 +326,7 @@ namespace PrivaLor
                     WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                     Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                     switchState = ZalriNex.SwitchState.Rebooting;
-                    if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                    if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                     else { executeATCmd("at*breset", true); }
                 }
                 Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -536,7 +536,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -658,7 +658,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -964,7 +964,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the Carrier or USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -1005,7 +1005,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);

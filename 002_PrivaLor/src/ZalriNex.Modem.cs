@@ -99,7 +99,7 @@ namespace PrivaLor
 
         /// <summary>
         /// A module in RmNet mode has no MBIM device service for AT commands, so it is moved over
-        /// QMI: the USB composition becomes the MBIM default 1010 and the module is reset (mode 4)
+        /// QMI: the USB composition becomes the MBIM default 1010 and the module is reset
         /// to come back as an MBIM interface.
         /// </summary>
         private void SetRmnetToMbim(string rmnetIFGUID)
@@ -108,7 +108,7 @@ namespace PrivaLor
             Console.WriteLine("SetRmnetToMbim " + rmnetIFGUID + ": " + result);
             Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] SetRmnetToMbim " + rmnetIFGUID + ": " + result);
             if (result == eQCWWANError.QCWWAN_ERR_NONE)
-                QMI.SetOperatingMode(rmnetIFGUID, 4);
+                QMI.SetOperatingMode(rmnetIFGUID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET);
         }
 
         /// <summary>
