@@ -604,13 +604,13 @@ namespace PrivaLor
                     }
                     else if (response.StartsWith("Active FW"))
                     {
-                        var y = response.Split(' ');
-                        uint sid = uint.Parse(y[6]);
-                        int tmp = lstFw_info.FindIndex(x => x.slot == sid);
-                        Fw_slot_info s = lstFw_info[tmp];
-                        lstFw_info.RemoveAt(tmp);
+                        var words = response.Split(' ');
+                        uint sid = uint.Parse(words[6]);
+                        int slotIndex = lstFw_info.FindIndex(x => x.slot == sid);
+                        Fw_slot_info s = lstFw_info[slotIndex];
+                        lstFw_info.RemoveAt(slotIndex);
                         s.actived = true;
-                        lstFw_info.Insert(tmp, s);
+                        lstFw_info.Insert(slotIndex, s);
                         currentVer = s.version;
                         Console.WriteLine("currentVer: " + currentVer);
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] currentVer: " + currentVer);
@@ -619,10 +619,10 @@ namespace PrivaLor
                     {
                         var tokMap = response.Trim()
                                                 .Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        var x = tokMap[7].Split('_');
+                        var nameParts = tokMap[7].Split('_');
                         Carrier_pri_version pri;
-                        pri.carrier_name = x[1];
-                        pri.version = x[0];
+                        pri.carrier_name = nameParts[1];
+                        pri.version = nameParts[0];
                         pri.capri_version = tokMap[6];
                         Console.WriteLine("pri.carrier_name: " + pri.carrier_name + ", pri.version: " + pri.version + ", pri.capri_version: " + pri.capri_version);
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] pri.carrier_name: " + pri.carrier_name
