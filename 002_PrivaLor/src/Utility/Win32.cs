@@ -13,7 +13,7 @@ namespace PrivaLor.Utility
         public extern static IntPtr CertCreateSelfSignCertificate(
             IntPtr hProv, //HCRYPTPROV
             ref CERT_NAME_BLOB pSubjectIssuerBlob,
-            uint dwFlagsm,
+            uint dwFlags,
             ref CRYPT_KEY_PROV_INFO pKeyProvInfo,
             IntPtr pSignatureAlgorithm, // PCRYPT_ALGORITHM_IDENTIFIER
             IntPtr pStartTime, // PSYSTEMTIME
