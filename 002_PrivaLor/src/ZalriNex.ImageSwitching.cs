@@ -171,8 +171,7 @@ namespace PrivaLor
             }
 
             // check ImageState registry value
-            List<String> sList = new List<string>() { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Setup\State" };
-            var imageState = GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, sList, "ImageState");
+            var imageState = GetRegistryKeyValue(Microsoft.Win32.RegistryHive.LocalMachine, imageStateKeyPath, "ImageState");
             if (imageState == null)
             {
                 switchState = ZalriNex.SwitchState.None;
@@ -327,7 +326,7 @@ namespace PrivaLor
                     WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                     Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                     switchState = ZalriNex.SwitchState.Rebooting;
-                    if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                    if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                     else { executeATCmd("at*breset", true); }
                 }
                 Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -455,9 +454,9 @@ namespace PrivaLor
                     if ((matchedFound & ZalriNex.MatchedFound.OEM_Found) == ZalriNex.MatchedFound.OEM_Found)
                     {
                         string[] w = oemVersion_in_files.First().version.Split(new char[] { '.', '_' });
-                        string w1 = w[0].Substring(0, 2) ?? "";
+                        string w1 = w[0].Substring(0, 2);
                         string w2 = w[0].Substring(2) + w[1].Substring(0, 1);
-                        string w3 = w[1].Substring(1, 2) ?? "";
+                        string w3 = w[1].Substring(1, 2);
                         dpv = "DPV00." + w1 + "." + w2 + "." + w3;
                         Console.WriteLine("Got the target OEM file: " + Path.GetFileName(oemVersion_in_files.First().full_filename) + ", version: " + oemVersion_in_files.First().version
                                           + ", DPVer: " + dpv);
@@ -537,7 +536,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -605,13 +604,13 @@ namespace PrivaLor
                     }
                     else if (response.StartsWith("Active FW"))
                     {
-                        var y = response.Split(' ');
-                        uint sid = uint.Parse(y[6]);
-                        int tmp = lstFw_info.FindIndex(x => x.slot == sid);
-                        Fw_slot_info s = lstFw_info[tmp];
-                        lstFw_info.RemoveAt(tmp);
+                        var words = response.Split(' ');
+                        uint sid = uint.Parse(words[6]);
+                        int slotIndex = lstFw_info.FindIndex(x => x.slot == sid);
+                        Fw_slot_info s = lstFw_info[slotIndex];
+                        lstFw_info.RemoveAt(slotIndex);
                         s.actived = true;
-                        lstFw_info.Insert(tmp, s);
+                        lstFw_info.Insert(slotIndex, s);
                         currentVer = s.version;
                         Console.WriteLine("currentVer: " + currentVer);
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] currentVer: " + currentVer);
@@ -620,10 +619,10 @@ namespace PrivaLor
                     {
                         var tokMap = response.Trim()
                                                 .Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        var x = tokMap[7].Split('_');
+                        var nameParts = tokMap[7].Split('_');
                         Carrier_pri_version pri;
-                        pri.carrier_name = x[1];
-                        pri.version = x[0];
+                        pri.carrier_name = nameParts[1];
+                        pri.version = nameParts[0];
                         pri.capri_version = tokMap[6];
                         Console.WriteLine("pri.carrier_name: " + pri.carrier_name + ", pri.version: " + pri.version + ", pri.capri_version: " + pri.capri_version);
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] pri.carrier_name: " + pri.carrier_name
@@ -659,7 +658,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -965,7 +964,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the Carrier or USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);
@@ -1006,7 +1005,7 @@ namespace PrivaLor
                         WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Changed the USBComp or downloaded EFS without fw upgrade. Reboot.");
                         Cmd.NotifyToast(DownloadState.REBOOTING, new List<string>() { "modem" });
                         switchState = ZalriNex.SwitchState.Rebooting;
-                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, 4); }
+                        if (useQMI) { QMI.SetOperatingMode(m_MbnInterface.InterfaceID, (uint)QLib.MBIM_DEVICE_OPERATING_MODES.RESET); }
                         else { executeATCmd("at*breset", true); }
                     }
                     Console.WriteLine("===================================== END =====================================" + Environment.NewLine);

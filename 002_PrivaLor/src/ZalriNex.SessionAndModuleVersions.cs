@@ -36,7 +36,7 @@ namespace PrivaLor
             if (changeDescription.Reason == SessionChangeReason.SessionLogon)
             {
                 showHasUpdatedInFactoryMode = true;
-                factoryModeLogException = 0;
+                factoryModeLogException = Share.ReturnCodeFlashFactoryMode.EXIT;
                 rebootCntForLocSensor = 0;
                 needToRebootForLocSensor = false;
                 // Restarting an existing watcher avoids creating a second watcher and a duplicate
@@ -57,15 +57,11 @@ namespace PrivaLor
                     fwupdateWatcher.RegistryKeyChangeEvent += OnRegistryKeyChangedForFwUpdate;
                     fwupdateWatcher.Start();
                 }
-                List<string> tmpRegKeyPath1 = new List<string>()
-                {
-                    { "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Setup\\State" }
-                };
-                object tempValue = GetRegistryKeyValue(RegistryHive.LocalMachine, tmpRegKeyPath1, "ImageState");
+                object imageState = GetRegistryKeyValue(RegistryHive.LocalMachine, imageStateKeyPath, "ImageState");
                 // The image-state watcher is set up only while Windows setup reports an image
                 // state other than IMAGE_STATE_COMPLETE. If the value is missing, no watcher is
                 // set up.
-                if (tempValue != null && ((string)tempValue).CompareTo("IMAGE_STATE_COMPLETE") != 0)
+                if (imageState != null && ((string)imageState).CompareTo("IMAGE_STATE_COMPLETE") != 0)
                 {
                     if (imgstateWatcher != null)
                     {
@@ -112,8 +108,8 @@ namespace PrivaLor
                     powerCycle = GetRegistryValueOrDefault<Int32>(RegistryHive.LocalMachine, regKeyPath, "PowerCycle", 5, RegistryValueKind.DWord);
                     userModeCount = GetRegistryValueOrDefault<Int32>(RegistryHive.LocalMachine, regKeyPath, "UserModeCount", 10, RegistryValueKind.DWord);
 
-                    object value1 = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "Suspend");
-                    if (value1 == null)
+                    object suspendObj = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "Suspend");
+                    if (suspendObj == null)
                     {
                         System.Console.WriteLine("No suspend record in registry. Don't count this time.");
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] No suspend record in registry. Don't count this time.");
@@ -124,7 +120,7 @@ namespace PrivaLor
                         // flag is 1. Both counters decrement down to 0 and never go below it.
                         // Defaults when the values are absent: PowerCycle starts at 5,
                         // UserModeCount at 10.
-                        if ((int)value1 == 1)
+                        if ((int)suspendObj == 1)
                         {
                             if (powerCycle > 0)
                             {
@@ -198,15 +194,15 @@ namespace PrivaLor
                     
                     RegisterForNotifications();
 
-                    object temp = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "InstallerPending");
-                    if (temp == null)
+                    object installerPendingObj = GetRegistryKeyValue(RegistryHive.LocalMachine, regKeyPath, "InstallerPending");
+                    if (installerPendingObj == null)
                     {
                         System.Console.WriteLine($"There is no InstallerPending item in registry.");
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] There is no InstallerPending item in registry.");
                     }
                     else
                     {
-                        installerPending = (Int32)temp;
+                        installerPending = (Int32)installerPendingObj;
                         System.Console.WriteLine($"installerPending: {installerPending}");
                         Util.WriteLog($"[{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff")}] installerPending: {installerPending}");
                         // While an installer is pending, the check is postponed. The registry
@@ -241,7 +237,7 @@ namespace PrivaLor
                             }
                             catch (Exception ex)
                             {
-                                System.Console.WriteLine(ex.Message ?? "");
+                                System.Console.WriteLine(ex.Message);
                                 Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ex.Message);
                             }
                         }
@@ -275,8 +271,8 @@ namespace PrivaLor
                     SyncRadioStateToUserAirPlane();
 
                     // Get module mode
-                    object oInterface;
-                    moduleMode = GetModuleMode(out oInterface);
+                    object interfaceOrId;
+                    moduleMode = GetModuleMode(out interfaceOrId);
                     if (moduleMode == ModuleMode.Unknown)
                     {
                         Util.WriteLog($"[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] Got no m_MbnInterface.");
@@ -287,7 +283,7 @@ namespace PrivaLor
                     // Is MBIM mode
                     else if (moduleMode == ModuleMode.Mbim || moduleMode == ModuleMode.MbimIot)
                     {
-                        m_MbnInterface = (IMbnInterface)oInterface;
+                        m_MbnInterface = (IMbnInterface)interfaceOrId;
 
                         try
                         {
@@ -449,7 +445,7 @@ namespace PrivaLor
                         System.Console.WriteLine($"Got RMNET Interface. Switch to MBIM.");
                         // An RMNET module is switched to MBIM, and the check ends here. Image
                         // switching happens on a later pass once MBIM is in place.
-                        SetRmnetToMbim(oInterface as string);
+                        SetRmnetToMbim(interfaceOrId as string);
                         switchState = ZalriNex.SwitchState.None;
                         return;
                     }
@@ -744,7 +740,7 @@ namespace PrivaLor
                          */
                         if (currentCarrier == "GENERIC")
                         {
-                            foreach (var item in distinctList.Where(c => c.carrier == "PTCRB").Select(v => v))
+                            foreach (var item in distinctList.Where(c => c.carrier == "PTCRB"))
                             {
                                 if (item.mcc.CompareTo(currMcc) == 0)
                                 {
