@@ -697,16 +697,16 @@ namespace PrivaLor
                             ver_in_file.carrier_info.version = ver.version;
                             ver_in_file.carrier_info.capri_version = ver.capri_version;
                             // software weighted
-                            var number1 = ver.version.Split(new char[] { '.' });
-                            var number2 = ver.capri_version.Split(new char[] { '.', '_' });
+                            var versionParts = ver.version.Split(new char[] { '.' });
+                            var capriVersionParts = ver.capri_version.Split(new char[] { '.', '_' });
 
-                            ver_in_file.main_weighted = uint.Parse(number1[0]) * 1000000;
-                            ver_in_file.main_weighted += uint.Parse(number1[1]) * 10000;
-                            ver_in_file.main_weighted += uint.Parse(number1[2]) * 100;
-                            ver_in_file.main_weighted += uint.Parse(number1[3]);
-                            ver_in_file.ca_weighted = uint.Parse(number2[0]) * 1000000;
-                            ver_in_file.ca_weighted += uint.Parse(number2[1]) * 1000;
-                            ver_in_file.ca_weighted += uint.Parse(number2[2]);
+                            ver_in_file.main_weighted = uint.Parse(versionParts[0]) * 1000000;
+                            ver_in_file.main_weighted += uint.Parse(versionParts[1]) * 10000;
+                            ver_in_file.main_weighted += uint.Parse(versionParts[2]) * 100;
+                            ver_in_file.main_weighted += uint.Parse(versionParts[3]);
+                            ver_in_file.ca_weighted = uint.Parse(capriVersionParts[0]) * 1000000;
+                            ver_in_file.ca_weighted += uint.Parse(capriVersionParts[1]) * 1000;
+                            ver_in_file.ca_weighted += uint.Parse(capriVersionParts[2]);
 
                             newOnes.Add(ver_in_file);
                         }
@@ -729,16 +729,16 @@ namespace PrivaLor
                             newestOne.carrier_info.version = ver.version;
                             newestOne.carrier_info.capri_version = ver.capri_version;
                             // software weighted
-                            var number1 = ver.version.Split(new char[] { '.' });
-                            var number2 = ver.capri_version.Split(new char[] { '.', '_' });
+                            var versionParts = ver.version.Split(new char[] { '.' });
+                            var capriVersionParts = ver.capri_version.Split(new char[] { '.', '_' });
 
-                            newestOne.main_weighted = uint.Parse(number1[0]) * 1000000;
-                            newestOne.main_weighted += uint.Parse(number1[1]) * 10000;
-                            newestOne.main_weighted += uint.Parse(number1[2]) * 100;
-                            newestOne.main_weighted += uint.Parse(number1[3]);
-                            newestOne.ca_weighted = uint.Parse(number2[0]) * 1000000;
-                            newestOne.ca_weighted += uint.Parse(number2[1]) * 1000;
-                            newestOne.ca_weighted += uint.Parse(number2[2]);
+                            newestOne.main_weighted = uint.Parse(versionParts[0]) * 1000000;
+                            newestOne.main_weighted += uint.Parse(versionParts[1]) * 10000;
+                            newestOne.main_weighted += uint.Parse(versionParts[2]) * 100;
+                            newestOne.main_weighted += uint.Parse(versionParts[3]);
+                            newestOne.ca_weighted = uint.Parse(capriVersionParts[0]) * 1000000;
+                            newestOne.ca_weighted += uint.Parse(capriVersionParts[1]) * 1000;
+                            newestOne.ca_weighted += uint.Parse(capriVersionParts[2]);
 
                             newOnes.Add(newestOne);
                         }
