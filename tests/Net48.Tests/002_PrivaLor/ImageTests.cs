@@ -80,8 +80,7 @@ namespace Net48.Tests.PrivaLor
 
         string ModemFile(string name)
         {
-            string file = Path.Combine(home, "modem", name);
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return ModemTests.ReadShared(Path.Combine(home, "modem", name));
         }
 
         object Call(string method, params object[] args) { return typeof(ZalriNex).GetMethod(method, Any).Invoke(service, args); }

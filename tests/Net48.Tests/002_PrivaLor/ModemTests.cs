@@ -25,6 +25,7 @@ namespace Net48.Tests.PrivaLor
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         readonly string home = Path.Combine(Path.GetTempPath(), "modem-" + Guid.NewGuid().ToString("N"));
+        readonly long serviceLogStart = ServiceLogEnd();
         ZalriNex service;
 
         public ModemTests()
@@ -70,8 +71,22 @@ namespace Net48.Tests.PrivaLor
 
         string ModemFile(string name)
         {
-            string file = Path.Combine(home, "modem", name);
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return ReadShared(Path.Combine(home, "modem", name));
+        }
+
+        /// The text of a file that the service or a stand-in may be appending to, from offset on. It
+        /// is opened sharing writing as well: under Mono a reader that shares only reading makes
+        /// their appends fail.
+        internal static string ReadShared(string file, long offset = 0)
+        {
+            if (!File.Exists(file))
+                return "";
+            using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                stream.Position = Math.Min(offset, stream.Length);
+                return reader.ReadToEnd();
+            }
         }
 
         static void Set(string key, string name, object value)
@@ -108,10 +123,21 @@ namespace Net48.Tests.PrivaLor
             return Directory.Exists(dir) ? string.Join("\n", Directory.GetFiles(dir, "*.log").Select(File.ReadAllText)) : "";
         }
 
-        static string ServiceLog()
+        internal static string ServiceLogFile()
         {
-            string file = Path.Combine(global::PrivaLor.Utility.Util.LogFolder, "ZalriNex " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return Path.Combine(global::PrivaLor.Utility.Util.LogFolder, "ZalriNex " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+        }
+
+        internal static long ServiceLogEnd()
+        {
+            var file = new FileInfo(ServiceLogFile());
+            return file.Exists ? file.Length : 0;
+        }
+
+        /// What the service logged since the test began.
+        string ServiceLog()
+        {
+            return ReadShared(ServiceLogFile(), serviceLogStart);
         }
 
         static void WaitFor(Func<bool> condition, string what)

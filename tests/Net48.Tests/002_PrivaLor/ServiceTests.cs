@@ -24,6 +24,7 @@ namespace Net48.Tests.PrivaLor
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         readonly string home = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
+        readonly long serviceLogStart = ModemTests.ServiceLogEnd();
         readonly ZalriNex service;
         bool started;
 
@@ -91,10 +92,10 @@ namespace Net48.Tests.PrivaLor
             EventLog.WriteEvent(KernelPower, new EventInstance(id, 0), strings);
         }
 
-        static string ServiceLog()
+        /// What the service logged since the test began.
+        string ServiceLog()
         {
-            string file = Path.Combine(global::PrivaLor.Utility.Util.LogFolder, "ZalriNex " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            return ModemTests.ReadShared(ModemTests.ServiceLogFile(), serviceLogStart);
         }
 
         static void WaitFor(Func<bool> condition, string what)
