@@ -299,7 +299,7 @@ namespace PrivaLor
                                         // timerCount 0 through 20, which is about 63 s, it gives
                                         // up and returns to None.
                                         timer.Interval = 3 * 1000;
-                                        timerHandler = (sender, e) =>
+                                        timerHandler = EndCheckOnException((sender, e) =>
                                         {
                                             Console.WriteLine("timer on elapsed....");
                                             // The post-increment compares first, so the 21st tick
@@ -402,7 +402,7 @@ namespace PrivaLor
                                                         return;
                                                 }
                                             }
-                                        };
+                                        });
 
                                         timer.Elapsed += timerHandler;
                                         // With AutoReset off, the timer fires only once until it

@@ -396,7 +396,7 @@ namespace PrivaLor
                                 // loop on the 21st tick, about 60 s, and sets the state back to
                                 // None so a later event can retry.
                                 timer.Interval = 3000;
-                                timerHandler = (obj, args) =>
+                                timerHandler = EndCheckOnException((obj, args) =>
                                 {
                                     Console.WriteLine("timer on elapsed....");
                                     if (timerCount++ >= 20)
@@ -628,7 +628,7 @@ namespace PrivaLor
                                     else if (!getOnRemoval)
                                         timer.Start();
 
-                                };
+                                });
                                 timer.Elapsed += timerHandler;
                                 timer.AutoReset = false;
                                 timer.Enabled = true;
@@ -658,6 +658,30 @@ namespace PrivaLor
                 Utility.Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] It will enter ImageSwitching() after AT command ready. Ignore this event.");
                 return;
             }
+        }
+
+        /// <summary>
+        /// The timer handler of a check's readiness poll. The timer would swallow an exception
+        /// silently, so a check that ends in one (a refused FCC unlock) is logged here and, like
+        /// its other ends, sets Checking or Uninstalled_done back to None: the next ready event or
+        /// logon then checks again.
+        /// </summary>
+        private ElapsedEventHandler EndCheckOnException(ElapsedEventHandler check)
+        {
+            return (sender, e) =>
+            {
+                try
+                {
+                    check(sender, e);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                    Utility.Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ex.Message);
+                    if (switchState == SwitchState.Checking || switchState == SwitchState.Uninstalled_done)
+                        switchState = SwitchState.None;
+                }
+            };
         }
 
         private void ProcessOnRegisterStateChange(MbnApi.IMbnRegistration newInterface)

@@ -317,7 +317,7 @@ namespace PrivaLor
                                 {
                                     timerCount = 0;
                                     timer.Interval = 3000; // 3 seconds
-                                    timerHandler = (object sender, ElapsedEventArgs e) =>
+                                    timerHandler = EndCheckOnException((object sender, ElapsedEventArgs e) =>
                                     {
                                         System.Console.WriteLine("timer on elapsed....");
                                         // Gives up after 21 ticks of 3 seconds each, about a
@@ -419,7 +419,7 @@ namespace PrivaLor
                                             // switchState is left as Checking.
                                             timer.Start();
                                         }
-                                    };
+                                    });
                                     timer.Elapsed += timerHandler;
                                     // With AutoReset off the timer fires once per Start. That is
                                     // why the handler restarts it itself on the not-ready path,

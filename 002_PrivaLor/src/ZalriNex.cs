@@ -194,7 +194,7 @@ namespace PrivaLor
                                 {
                                     timerCount = 0;
                                     timer.Interval = 3000;
-                                    timerHandler = new System.Timers.ElapsedEventHandler((send, ev) =>
+                                    timerHandler = EndCheckOnException(new System.Timers.ElapsedEventHandler((send, ev) =>
                                     {
                                         Console.WriteLine("timer on elapsed....");
                                         // The timer is one-shot (AutoReset false) and is re-armed
@@ -300,7 +300,7 @@ namespace PrivaLor
                                             // Polling re-arms only while getOnRemoval is false.
                                             timer.Start();
                                         }
-                                    });
+                                    }));
                                     timer.Elapsed += timerHandler;
                                     timer.AutoReset = false;
                                     timer.Enabled = true;

@@ -140,6 +140,11 @@ namespace Net48.Tests.PrivaLor
             return ReadShared(ServiceLogFile(), serviceLogStart);
         }
 
+        int Checks()
+        {
+            return ServiceLog().Split(new[] { "OnReadyState: It is ready to check image switching." }, StringSplitOptions.None).Length - 1;
+        }
+
         static void WaitFor(Func<bool> condition, string what)
         {
             for (int i = 0; i < 300 && !condition(); i++)
@@ -186,6 +191,16 @@ namespace Net48.Tests.PrivaLor
             Assert.DoesNotContain("at*bauth=", ModemFile("at.log"));
             Assert.Contains("fcc_locked=1", ModemFile("modem.ini"));
             Assert.DoesNotContain("FCC unlock successfully.", EventLog("Application"));
+
+            // The refused check holds off no later one: the next ready event checks again, and so
+            // does the module plugged back unlocked.
+            Modem("present=1", "ready=OFF", "fcc_locked=1");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=1");
+            WaitFor(() => Checks() == 2 && ModemFile("at.log").Split(new[] { "at*bauth?" }, StringSplitOptions.None).Length == 3, "the second check");
+            Modem("present=0");
+            WaitFor(() => EventLog("Application").Contains("The module is removal."), "removal");
+            Modem("present=1", "ready=INITIALIZED", "fcc_locked=0");
+            WaitFor(() => Checks() == 3 && ModemFile("at.log").Contains("at*bpcinfo?"), "the unlocked module's check");
         }
 
         /// IoT disabled on a black-listed host, test profile deletion counted down, eUICC key written.
