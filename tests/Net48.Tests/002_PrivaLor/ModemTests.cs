@@ -140,9 +140,9 @@ namespace Net48.Tests.PrivaLor
             return ReadShared(ServiceLogFile(), serviceLogStart);
         }
 
-        int Checks()
+        static int Occurrences(string text, string what)
         {
-            return ServiceLog().Split(new[] { "OnReadyState: It is ready to check image switching." }, StringSplitOptions.None).Length - 1;
+            return text.Split(new[] { what }, StringSplitOptions.None).Length - 1;
         }
 
         static void WaitFor(Func<bool> condition, string what)
@@ -170,7 +170,7 @@ namespace Net48.Tests.PrivaLor
 
             Modem("present=1", "provider_id=44010", "provider_name=Docomo", "register=HOME", "ready=SIM_NOT_INSERTED");
             WaitFor(() => ServiceLog().Contains("state: MBN_READY_STATE_SIM_NOT_INSERTED, getOnArrival: False"), "ready state log");
-            Assert.Equal(1, EventLog("RallaNex").Split(new[] { "The module is on roaming." }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(1, Occurrences(EventLog("RallaNex"), "The module is on roaming."));
 
             Modem("present=0");
             // The handler logs the removal first and clears the interface last.
@@ -196,11 +196,12 @@ namespace Net48.Tests.PrivaLor
             // does the module plugged back unlocked.
             Modem("present=1", "ready=OFF", "fcc_locked=1");
             Modem("present=1", "ready=INITIALIZED", "fcc_locked=1");
-            WaitFor(() => Checks() == 2 && ModemFile("at.log").Split(new[] { "at*bauth?" }, StringSplitOptions.None).Length == 3, "the second check");
+            const string check = "OnReadyState: It is ready to check image switching.";
+            WaitFor(() => Occurrences(ServiceLog(), check) == 2 && Occurrences(ModemFile("at.log"), "at*bauth?") == 2, "the second check");
             Modem("present=0");
             WaitFor(() => EventLog("Application").Contains("The module is removal."), "removal");
             Modem("present=1", "ready=INITIALIZED", "fcc_locked=0");
-            WaitFor(() => Checks() == 3 && ModemFile("at.log").Contains("at*bpcinfo?"), "the unlocked module's check");
+            WaitFor(() => Occurrences(ServiceLog(), check) == 3 && ModemFile("at.log").Contains("at*bpcinfo?"), "the unlocked module's check");
         }
 
         /// IoT disabled on a black-listed host, test profile deletion counted down, eUICC key written.
