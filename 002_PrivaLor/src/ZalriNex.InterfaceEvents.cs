@@ -89,6 +89,7 @@ namespace PrivaLor
                 switchState = SwitchState.None;
             }
             getOnRemoval = true;
+            removalCount++;
             getOnArrival = false;
             //---WMI_Service_Lite_for_RallaNex
             if (_handle != IntPtr.Zero)

@@ -664,12 +664,14 @@ namespace PrivaLor
         /// The timer handler of a check's readiness poll. The timer would swallow an exception
         /// silently, so a check that ends in one (a refused FCC unlock) is logged here and, like
         /// its other ends, sets Checking or Uninstalled_done back to None: the next ready event or
-        /// logon then checks again.
+        /// logon then checks again. A removal while the check ran has set the state back already,
+        /// and the check of the module plugged back in may hold it by now, so then it stays.
         /// </summary>
         private ElapsedEventHandler EndCheckOnException(ElapsedEventHandler check)
         {
             return (sender, e) =>
             {
+                int removals = removalCount;
                 try
                 {
                     check(sender, e);
@@ -678,7 +680,7 @@ namespace PrivaLor
                 {
                     Console.WriteLine(ex.Message);
                     Utility.Util.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "] " + ex.Message);
-                    if (switchState == SwitchState.Checking || switchState == SwitchState.Uninstalled_done)
+                    if (removals == removalCount && (switchState == SwitchState.Checking || switchState == SwitchState.Uninstalled_done))
                         switchState = SwitchState.None;
                 }
             };

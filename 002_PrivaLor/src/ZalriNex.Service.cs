@@ -184,6 +184,8 @@ namespace PrivaLor
         private OnQueryCommandCompleteHandler m_OnQueryCommandCompleteEventDelegate;
         private bool getOnArrival = false;
         private bool getOnRemoval = false;
+        // Counts removals, so a check's handler can tell that the module was removed while it ran.
+        private int removalCount = 0;
 
         // AT commands
         private bool writeLog = true;

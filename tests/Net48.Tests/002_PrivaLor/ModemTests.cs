@@ -195,6 +195,7 @@ namespace Net48.Tests.PrivaLor
             // The refused check holds off no later one: the next ready event checks again, and so
             // does the module plugged back unlocked.
             Modem("present=1", "ready=OFF", "fcc_locked=1");
+            WaitFor(() => ServiceLog().Contains("MBIM device is off. Do nothing."), "the module off");
             Modem("present=1", "ready=INITIALIZED", "fcc_locked=1");
             const string check = "OnReadyState: It is ready to check image switching.";
             WaitFor(() => Occurrences(ServiceLog(), check) == 2 && Occurrences(ModemFile("at.log"), "at*bauth?") == 2, "the second check");
